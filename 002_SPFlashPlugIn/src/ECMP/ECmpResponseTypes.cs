@@ -1,0 +1,7 @@
+namespace Code_Tables.ECMP
+{
+    public interface IECmpGenericResponse
+    {
+        sbyte Status { get; }
+    }
+}
