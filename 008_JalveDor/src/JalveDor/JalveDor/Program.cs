@@ -1,5 +1,5 @@
 using System;
-using PackHexFilesLibrary;
+using PackHexFiles;
 
 namespace PackHexFiles
 {
