@@ -14,9 +14,9 @@ namespace R8CFamily_Flash
 
         private readonly List<ProgrammableTarget> _supportedTargets = new List<ProgrammableTarget>
         {
-            new ProgrammableTarget("Unidrive M600-M800 Standard Keypad", "Keypad", Resources.Keypad, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.UseProgram, ProgrammableTarget.EraseMethods.BulkErase, false),
-            new ProgrammableTarget("Renesas R8C Series", "Microcontroller", Resources.Micro, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.UseProgram, ProgrammableTarget.EraseMethods.BulkErase, true),
-            new ProgrammableTarget("Unidrive M400 Keypad", "Keypad", Resources.M400_Keypad, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.UseProgram, ProgrammableTarget.EraseMethods.BulkErase, false)
+            new ProgrammableTarget("Unidrive M600-M800 Standard Keypad", "Keypad", Resources.Keypad, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, false),
+            new ProgrammableTarget("Renesas R8C Series", "Microcontroller", Resources.Micro, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, true),
+            new ProgrammableTarget("Unidrive M400 Keypad", "Keypad", Resources.M400_Keypad, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, false)
         };
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace R8CFamily_Flash
                     case ProgrammingStates.Idle:
                         
                         // Let the host application know we've started.
-                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Idle, ""));
+                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Start, ""));
 
                         // Initialise communication port and open it
                         data.SerialPort.BaudRate = 9600;
@@ -115,7 +115,7 @@ namespace R8CFamily_Flash
                         break;
 
                     case ProgrammingStates.Connecting:
-                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Programming, "Connecting to target"));
+                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Connecting to target"));
 
                         // Send control characters to reset serial state
                         data.SerialPort.ReadTimeout = 200;
@@ -164,7 +164,7 @@ namespace R8CFamily_Flash
                             break;
                         }
 
-                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Programming, "Changing baud rate"));
+                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Changing baud rate"));
 
                         byte btmp;
                         switch(data.ProgrammingBaudRate)
@@ -236,11 +236,11 @@ namespace R8CFamily_Flash
                             {
                                 text.Append((char) _idCodeBytes[i]);
                             }
-                            workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Programming, string.Format("Performing ID check - {0} ({1}{2}{3}{4}{5}{6}{7})", text, _idCodeBytes[0].ToString("X2"), _idCodeBytes[1].ToString("X2"), _idCodeBytes[2].ToString("X2"), _idCodeBytes[3].ToString("X2"), _idCodeBytes[4].ToString("X2"), _idCodeBytes[5].ToString("X2"), _idCodeBytes[6].ToString("X2"))));
+                            workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, string.Format("Performing ID check - {0} ({1}{2}{3}{4}{5}{6}{7})", text, _idCodeBytes[0].ToString("X2"), _idCodeBytes[1].ToString("X2"), _idCodeBytes[2].ToString("X2"), _idCodeBytes[3].ToString("X2"), _idCodeBytes[4].ToString("X2"), _idCodeBytes[5].ToString("X2"), _idCodeBytes[6].ToString("X2"))));
                         }
                         else
                         {
-                            workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Programming, "Performing ID check"));
+                            workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Performing ID check"));
                         }
 
                         // Construct id code check packet
@@ -285,7 +285,7 @@ namespace R8CFamily_Flash
                         break;
 
                     case ProgrammingStates.EraseDevice:
-                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Programming, "Erasing target flash memory"));
+                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Erasing target flash memory"));
                         data.SerialPort.Write(new byte[] { 0xA7, 0xD0 }, 0, 2);    // send block erase command
 
                         var t = DateTime.Now;
@@ -323,7 +323,7 @@ namespace R8CFamily_Flash
                         break;
 
                     case ProgrammingStates.DownloadingProgram:
-                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Programming, "Downloading program to target"));
+                        workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Downloading program to target"));
                         
                         // Send clear status command
                         data.SerialPort.Write(new byte[] { 0x50 }, 0, 1);
@@ -368,7 +368,7 @@ namespace R8CFamily_Flash
                                 throw new Exception(string.Format("Programming failed at address {0:X8}", address));
                             }
 
-                            if(theFile.GetDataBlock(address, 256, 255, ref dataBlock, true))
+                            if(theFile.GetDataBlock(address, 256, 255, out dataBlock, true))
                             {
                                 txBuffer[0] = 0X41;     // program flash command
                                 txBuffer[1] = (byte) ((address >> 8) & 0xFF);
@@ -379,7 +379,7 @@ namespace R8CFamily_Flash
                                 }
                                 if(data.UseVerboseMessaging)
                                 {
-                                    workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Programming, string.Format("Programming block starting at address 0x{0:X8}", address)));
+                                    workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, string.Format("Programming block starting at address 0x{0:X8}", address)));
                                 }
                                 data.SerialPort.Write(txBuffer, 0, txBuffer.Length);
 
@@ -406,7 +406,7 @@ namespace R8CFamily_Flash
                     case ProgrammingStates.ProgrammingComplete:
                         if(data.UseVerboseMessaging)
                         {
-                            workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Programming, "Completing programming"));
+                            workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Completing programming"));
                         }
 
                         data.SerialPort.ReadTimeout = 1000;

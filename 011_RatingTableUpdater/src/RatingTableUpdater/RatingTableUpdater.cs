@@ -48,15 +48,15 @@ namespace RatingTableUpdater
                     "Rating Table",
                     Resources.RatingTable,
                     AvailableBaudRates,
-                    SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.SerialFlash,
-                    SPFlashPlugIn.ProgrammableTarget.EraseMethods.EntireMemoryOnly,
+                    SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.SingleCycleOnly,
+                    SPFlashPlugIn.ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,
                     false),
                 new SPFlashPlugIn.ProgrammableTarget(SelectableRatingTargetName,
                     "Rating Table",
                     Resources.RatingTable,
                     AvailableBaudRates,
-                    SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.SerialFlash,
-                    SPFlashPlugIn.ProgrammableTarget.EraseMethods.EntireMemoryOnly,
+                    SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.SingleCycleOnly,
+                    SPFlashPlugIn.ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,
                     true),
             };
 
@@ -108,7 +108,7 @@ namespace RatingTableUpdater
                     {
                         case ProgrammingStates.Idle:
                             worker.ReportProgress(-1, new SPFlashPlugIn.PluginEventMessage(
-                                SPFlashPlugIn.PluginEventMessage.EventTypes.TabUnlock, ""));
+                                SPFlashPlugIn.PluginEventMessage.EventTypes.Start, ""));
 
                             if (data.SerialPort.IsOpen)
                             {
@@ -123,7 +123,7 @@ namespace RatingTableUpdater
 
                         case ProgrammingStates.Processing:
                             worker.ReportProgress(-1, new SPFlashPlugIn.PluginEventMessage(
-                                SPFlashPlugIn.PluginEventMessage.EventTypes.StateChange, "Connecting to drive"));
+                                SPFlashPlugIn.PluginEventMessage.EventTypes.Note, "Connecting to drive"));
 
                             data.SerialPort.ReadTimeout = 10000;
                             var eCmpFile = Path.GetTempFileName();
@@ -170,7 +170,7 @@ namespace RatingTableUpdater
                                 }
 
                                 worker.ReportProgress(-1, new SPFlashPlugIn.PluginEventMessage(
-                                    SPFlashPlugIn.PluginEventMessage.EventTypes.StateChange,
+                                    SPFlashPlugIn.PluginEventMessage.EventTypes.Note,
                                     "Determining number of power modules on drive"));
 
                                 eCmp.ReadParameter(11, 71, out value);
@@ -242,7 +242,7 @@ namespace RatingTableUpdater
                                     "01");
 
                                 worker.ReportProgress(-1, new SPFlashPlugIn.PluginEventMessage(
-                                    SPFlashPlugIn.PluginEventMessage.EventTypes.StateChange,
+                                    SPFlashPlugIn.PluginEventMessage.EventTypes.Note,
                                     "Downloading rating data"));
 
                                 if (!eCmp.DownloadFileToTarget(worker, eCmpFile, downloadPath, false))
@@ -251,7 +251,7 @@ namespace RatingTableUpdater
                                 }
 
                                 worker.ReportProgress(-1, new SPFlashPlugIn.PluginEventMessage(
-                                    SPFlashPlugIn.PluginEventMessage.EventTypes.StateChange,
+                                    SPFlashPlugIn.PluginEventMessage.EventTypes.Note,
                                     "Downloading secondary rating data"));
 
                                 Thread.Sleep(1000);
@@ -264,7 +264,7 @@ namespace RatingTableUpdater
                                 }
 
                                 worker.ReportProgress(-1, new SPFlashPlugIn.PluginEventMessage(
-                                    SPFlashPlugIn.PluginEventMessage.EventTypes.Message,
+                                    SPFlashPlugIn.PluginEventMessage.EventTypes.Note,
                                     "Rating data update completed successfully"));
 
                                 nextState = ProgrammingStates.Done;

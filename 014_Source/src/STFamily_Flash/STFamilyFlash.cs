@@ -51,13 +51,13 @@ namespace STFamily_Flash
         #region Programmable Targets
 
         private readonly List<ProgrammableTarget> _programmableTargets = new List<ProgrammableTarget> {
-            new ProgrammableTarget(UnidriveM100M400,"Drive",null,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SerialWithHandshake, ProgrammableTarget.EraseMethods.None,false),
-            new ProgrammableTarget(UnidriveM100M400LargeFrame,"Drive",null,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SerialWithHandshake, ProgrammableTarget.EraseMethods.None,false),
-            new ProgrammableTarget(UnidriveM100M400FrameAtoD, "Drive", null, AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SerialWithHandshake,ProgrammableTarget.EraseMethods.None,false),
-            new ProgrammableTarget(UnidriveMStm32F103xC,"Microcontroller",Resources.Micro,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SerialWithHandshake,ProgrammableTarget.EraseMethods.None,true),
-            new ProgrammableTarget(UnidriveMStm32F101xC,"Microcontroller",Resources.Micro,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SerialWithHandshake,ProgrammableTarget.EraseMethods.None,true),
-            new ProgrammableTarget(UnidriveMStm32F101xCVerified,"Microcontroller",Resources.Micro,AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.SerialWithHandshake,ProgrammableTarget.EraseMethods.None,true),
-            new ProgrammableTarget(SiIO,"Option Module",null,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SerialWithHandshake,ProgrammableTarget.EraseMethods.None,false)
+            new ProgrammableTarget(UnidriveM100M400,"Drive",null,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SingleCycleOnly, ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,false),
+            new ProgrammableTarget(UnidriveM100M400LargeFrame,"Drive",null,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SingleCycleOnly, ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,false),
+            new ProgrammableTarget(UnidriveM100M400FrameAtoD, "Drive", null, AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SingleCycleOnly,ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,false),
+            new ProgrammableTarget(UnidriveMStm32F103xC,"Microcontroller",Resources.Micro,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SingleCycleOnly,ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,true),
+            new ProgrammableTarget(UnidriveMStm32F101xC,"Microcontroller",Resources.Micro,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SingleCycleOnly,ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,true),
+            new ProgrammableTarget(UnidriveMStm32F101xCVerified,"Microcontroller",Resources.Micro,AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.SingleCycleOnly,ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,true),
+            new ProgrammableTarget(SiIO,"Option Module",null,AvailableBaudRates,ProgrammableTarget.ProgrammingMethods.SingleCycleOnly,ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,false)
         };
 
         private readonly Dictionary<string, TargetSettings> _stMapDict = new Dictionary<string, TargetSettings>
@@ -142,7 +142,7 @@ namespace STFamily_Flash
                     success = (byte)STMWrapper.ERRORS.SUCCESS;
 
                     progPct += 3;
-                    bwAsync.ReportProgress(progPct,new PluginEventMessage(MessageEventType.Message, "Connecting to target"));
+                    bwAsync.ReportProgress(progPct,new PluginEventMessage(MessageEventType.Note, "Connecting to target"));
 
                     stepResult = stProg.GetTargetInfo();
                     if (success != (byte) STMWrapper.ERRORS.SUCCESS + stepResult)
@@ -150,11 +150,11 @@ namespace STFamily_Flash
                         throw new InvalidOperationException("Communication failed - verify target connection");
                     }
 
-                    bwAsync.ReportProgress(progPct, new PluginEventMessage(MessageEventType.Message, "Connected to target"));
+                    bwAsync.ReportProgress(progPct, new PluginEventMessage(MessageEventType.Note, "Connected to target"));
                     if (attempt == 0)
                     {
                         bwAsync.ReportProgress(progPct,
-                                               new PluginEventMessage(MessageEventType.Message, "Removing protection"));
+                                               new PluginEventMessage(MessageEventType.Note, "Removing protection"));
                         binSuccess = STMWrapper.STBL_READOUT_PERM_UNPROTECT();
                         if (binSuccess != (byte)STMWrapper.ERRORS.SUCCESS)
                         {
@@ -163,7 +163,7 @@ namespace STFamily_Flash
 
                         // Wait for the drive to reset.
                         bwAsync.ReportProgress(progPct,
-                                               new PluginEventMessage(MessageEventType.Message,
+                                               new PluginEventMessage(MessageEventType.Note,
                                                                       "Waiting for device reset"));
                         var waitStart = DateTime.Now;
                         do
@@ -177,7 +177,7 @@ namespace STFamily_Flash
                     {
                         progPct += 5;
                         bwAsync.ReportProgress(progPct,
-                                               new PluginEventMessage(MessageEventType.Message,
+                                               new PluginEventMessage(MessageEventType.Note,
                                                                       "Erasing target flash memory"));
                         binSuccess = (byte)stProg.EraseTarget(bwAsync);
 
@@ -200,7 +200,7 @@ namespace STFamily_Flash
                 if (binSuccess == 0)
                 {
                     bwAsync.ReportProgress(progPct,
-                                           new PluginEventMessage(MessageEventType.Message, "Downloading program to target"));
+                                           new PluginEventMessage(MessageEventType.Note, "Downloading program to target"));
                     stepResult = stProg.DownloadToTarget(progData.FileName, bwAsync, ref progPct, progData.UseVerboseMessaging);
                     if (stepResult != 0)
                     {
@@ -210,7 +210,7 @@ namespace STFamily_Flash
                     if (_stMapDict[progData.TargetName].VerifyAfterDownload)
                     {
                         progPct = 0;
-                        bwAsync.ReportProgress(progPct,new PluginEventMessage(MessageEventType.Message, "Verifying downloaded program"));
+                        bwAsync.ReportProgress(progPct,new PluginEventMessage(MessageEventType.Note, "Verifying downloaded program"));
                         stepResult = stProg.VerifyDownloadCode(bwAsync, ref progPct, progData.UseVerboseMessaging);
                     }
 
@@ -220,7 +220,7 @@ namespace STFamily_Flash
                     }
                     stepResult = STMWrapper.STBL_READOUT_PROTECT();
 
-                    bwAsync.ReportProgress(progPct, new PluginEventMessage(MessageEventType.Message, "Applying device protection"));
+                    bwAsync.ReportProgress(progPct, new PluginEventMessage(MessageEventType.Note, "Applying device protection"));
                     if (stepResult != 0)
                     {
                         throw new InvalidOperationException("Failed to apply device protection");
@@ -246,7 +246,7 @@ namespace STFamily_Flash
                 }
                 if (STMWrapper.COM_is_Open() == 1)
                 {
-                    bwAsync.ReportProgress(0, new PluginEventMessage(MessageEventType.Message, "Closing serial port"));
+                    bwAsync.ReportProgress(0, new PluginEventMessage(MessageEventType.Note, "Closing serial port"));
 
                     STMWrapper.COM_Close();
                 }

@@ -43,7 +43,7 @@ namespace Tiny20MFamily_Flash
                         case ProgrammingStates.Idle:
                             backgroundWorker.ReportProgress(
                                 -1,
-                                new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.SetToPrimaryTabPage, ""));
+                                new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.Start, ""));
 
                             if (serialPort.IsOpen)
                             {
@@ -61,7 +61,7 @@ namespace Tiny20MFamily_Flash
                             //
                             backgroundWorker.ReportProgress(
                                 -1,
-                                new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.OutputTextWithTimestamp, "Connecting to target"));
+                                new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.Note, "Connecting to target"));
                             {
                                 DateTime connectionAttemptStartTime = DateTime.Now;
                                 serialPort.ReadTimeout = 200;
@@ -122,7 +122,7 @@ namespace Tiny20MFamily_Flash
                                 {
                                     backgroundWorker.ReportProgress(
                                         -1,
-                                        new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.OutputTextWithTimestamp, "Verifying connection"));
+                                        new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.Note, "Verifying connection"));
                                 }
 
                                 serialPort.ReadTimeout = 1000;
@@ -163,7 +163,7 @@ namespace Tiny20MFamily_Flash
                             {
                                 backgroundWorker.ReportProgress(
                                     -1,
-                                    new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.OutputTextWithTimestamp, "Downloading boot loader program"));
+                                    new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.Note, "Downloading boot loader program"));
 
                                 byte[] buffer = null;
 
@@ -240,7 +240,7 @@ namespace Tiny20MFamily_Flash
                                     response[x] = 0xFF;
                                 }
 
-                                bootLoaderHexFile.GetDataBlock(bootLoaderHexFile.StartAddress, bootLoaderLength, 0xFF, ref buffer, false);
+                                bootLoaderHexFile.GetDataBlock(bootLoaderHexFile.StartAddress, bootLoaderLength, 0xFF, out buffer, false);
 
                                 serialPort.Write(buffer, 0, bootLoaderLength);
                                 while (serialPort.BytesToWrite > 0 && !backgroundWorker.CancellationPending)
@@ -313,7 +313,7 @@ namespace Tiny20MFamily_Flash
                             {
                                 backgroundWorker.ReportProgress(
                                     -1,
-                                    new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.OutputTextWithTimestamp, "Checking boot loader is running"));
+                                    new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.Note, "Checking boot loader is running"));
                             }
                             serialPort.ReadTimeout = 200;
                             serialPort.Write(new byte[1] { 0 }, 0, 1);
@@ -345,7 +345,7 @@ namespace Tiny20MFamily_Flash
                             {
                                 backgroundWorker.ReportProgress(
                                     -1,
-                                    new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.OutputTextWithTimestamp, "Changing baud rate"));
+                                    new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.Note, "Changing baud rate"));
                             }
                             serialPort.ReadTimeout = 200;
 
@@ -404,7 +404,7 @@ namespace Tiny20MFamily_Flash
                             //
                             backgroundWorker.ReportProgress(
                                 -1,
-                                new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.OutputTextWithTimestamp, "Downloading program to target"));
+                                new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.Note, "Downloading program to target"));
 
                             SPFlashPlugIn.MotorolaHexFile hexFile;
                             try
@@ -465,7 +465,7 @@ namespace Tiny20MFamily_Flash
 
                                 if (done < totalDataLength)
                                 {
-                                    sendPage = hexFile.GetDataBlock(currentPage, 256L, Convert.ToByte(255), ref pageData, true);
+                                    sendPage = hexFile.GetDataBlock(currentPage, 256L, Convert.ToByte(255), out pageData, true);
                                     if (sendPage)
                                     {
                                         long pageNumber = currentPage / 256;
@@ -545,7 +545,7 @@ namespace Tiny20MFamily_Flash
                         case ProgrammingStates.ProgrammingComplete:
                             backgroundWorker.ReportProgress(
                                 -1,
-                                new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.Completed, String.Format("Completed successfully in {0:N3} seconds", DateTime.Now.Subtract(programmingStartTime).TotalSeconds)));
+                                new SPFlashPlugIn.PluginEventMessage(SPFlashPlugIn.PluginEventMessage.EventTypes.Complete, String.Format("Completed successfully in {0:N3} seconds", DateTime.Now.Subtract(programmingStartTime).TotalSeconds)));
 
                             if (programmingData.CyclicProgramming)
                             {
@@ -606,13 +606,13 @@ namespace Tiny20MFamily_Flash
 
         private readonly List<SPFlashPlugIn.ProgrammableTarget> _supportedTargets = new List<SPFlashPlugIn.ProgrammableTarget>
                                                                                         {
-                                                                                            new SPFlashPlugIn.ProgrammableTarget("Affinity BA Module", "Embedded solutions module", null, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.ByApplication, SPFlashPlugIn.ProgrammableTarget.EraseMethods.ByApplication, false),
-                                                                                            new SPFlashPlugIn.ProgrammableTarget("SM-I/O 32", "Solutions module", Resources.smio32Image, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.ByApplication, SPFlashPlugIn.ProgrammableTarget.EraseMethods.ByApplication, false),
-                                                                                            new SPFlashPlugIn.ProgrammableTarget("SM-Lon", "Solutions module", Resources.SMLon, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.ByApplication, SPFlashPlugIn.ProgrammableTarget.EraseMethods.ByApplication, false),
-                                                                                            new SPFlashPlugIn.ProgrammableTarget("FXMP25 Power", "Field Controller", Resources.FXMP25_Power, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.ByApplication, SPFlashPlugIn.ProgrammableTarget.EraseMethods.ByApplication, false),
-                                                                                            new SPFlashPlugIn.ProgrammableTarget("FXMP25 User", "Field Controller", Resources.FXMP25_User, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.ByApplication, SPFlashPlugIn.ProgrammableTarget.EraseMethods.ByApplication, false),
-                                                                                            new SPFlashPlugIn.ProgrammableTarget("Renesas H8 Tiny Series (20MHz)", "Microcontroller", Resources.Micro, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.ByApplication, SPFlashPlugIn.ProgrammableTarget.EraseMethods.ByApplication, true),
-                                                                                            new SPFlashPlugIn.ProgrammableTarget("Mentor MP Power", "Drive", Resources.MentorMP_Power, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.ByApplication, SPFlashPlugIn.ProgrammableTarget.EraseMethods.ByApplication, false),
+                                                                                            new SPFlashPlugIn.ProgrammableTarget("Affinity BA Module", "Embedded solutions module", null, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.CyclicProgramming, SPFlashPlugIn.ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, false),
+                                                                                            new SPFlashPlugIn.ProgrammableTarget("SM-I/O 32", "Solutions module", Resources.smio32Image, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.CyclicProgramming, SPFlashPlugIn.ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, false),
+                                                                                            new SPFlashPlugIn.ProgrammableTarget("SM-Lon", "Solutions module", Resources.SMLon, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.CyclicProgramming, SPFlashPlugIn.ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, false),
+                                                                                            new SPFlashPlugIn.ProgrammableTarget("FXMP25 Power", "Field Controller", Resources.FXMP25_Power, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.CyclicProgramming, SPFlashPlugIn.ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, false),
+                                                                                            new SPFlashPlugIn.ProgrammableTarget("FXMP25 User", "Field Controller", Resources.FXMP25_User, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.CyclicProgramming, SPFlashPlugIn.ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, false),
+                                                                                            new SPFlashPlugIn.ProgrammableTarget("Renesas H8 Tiny Series (20MHz)", "Microcontroller", Resources.Micro, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.CyclicProgramming, SPFlashPlugIn.ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, true),
+                                                                                            new SPFlashPlugIn.ProgrammableTarget("Mentor MP Power", "Drive", Resources.MentorMP_Power, AvailableBaudRates, SPFlashPlugIn.ProgrammableTarget.ProgrammingMethods.CyclicProgramming, SPFlashPlugIn.ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, false),
                                                                                         };
 
         #endregion

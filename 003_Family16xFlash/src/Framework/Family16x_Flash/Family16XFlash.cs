@@ -23,18 +23,18 @@ namespace Family16x_Flash
         #region Private fields
         private readonly List<ProgrammableTarget> _supportedTargets = new List<ProgrammableTarget>
         {
-            new ProgrammableTarget("SM-Profibus", "Solutions module", Resources.SM_Profibus, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-            new ProgrammableTarget("SM-CAN", "Solutions module", Resources.SM_CAN, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-            new ProgrammableTarget("SM-CANopen", "Solutions module", Resources.SM_CANopen, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-            new ProgrammableTarget("SM-INTERBUS", "Solutions module", Resources.SM_Interbus, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-            new ProgrammableTarget("SM-DeviceNet", "Solutions module", Resources.SM_DeviceNet, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-            new ProgrammableTarget("SM-Keypad+", "Keypad", Resources.SM_Keypad_Plus, new[] { 38400, 19200, 9600, 4800, 2400 }, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-            new ProgrammableTarget("BA-Keypad", "Keypad", Resources.SM_Keypad_Plus, new[] { 38400, 19200, 9600, 4800, 2400 }, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-            new ProgrammableTarget("MP-Keypad", "Keypad", Resources.SM_Keypad_Plus, new[] { 38400, 19200, 9600, 4800, 2400 }, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-            new ProgrammableTarget("M'Ax", "Drive", Resources.Max, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-            new ProgrammableTarget("SM-SLM", "Solutions module", Resources.SM_SLM, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, false),
-			new ProgrammableTarget("Siemens C16x 4Mbit External Flash", "Microcontroller", Resources.Micro, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, true),
-			new ProgrammableTarget("Siemens C16x 8Mbit External Flash", "Microcontroller", Resources.Micro, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.ViaKeypad, ProgrammableTarget.EraseMethods.NoEraseRequired, true),
+            new ProgrammableTarget("SM-Profibus", "Solutions module", Resources.SM_Profibus, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+            new ProgrammableTarget("SM-CAN", "Solutions module", Resources.SM_CAN, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+            new ProgrammableTarget("SM-CANopen", "Solutions module", Resources.SM_CANopen, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+            new ProgrammableTarget("SM-INTERBUS", "Solutions module", Resources.SM_Interbus, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+            new ProgrammableTarget("SM-DeviceNet", "Solutions module", Resources.SM_DeviceNet, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+            new ProgrammableTarget("SM-Keypad+", "Keypad", Resources.SM_Keypad_Plus, new[] { 38400, 19200, 9600, 4800, 2400 }, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+            new ProgrammableTarget("BA-Keypad", "Keypad", Resources.SM_Keypad_Plus, new[] { 38400, 19200, 9600, 4800, 2400 }, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+            new ProgrammableTarget("MP-Keypad", "Keypad", Resources.SM_Keypad_Plus, new[] { 38400, 19200, 9600, 4800, 2400 }, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+            new ProgrammableTarget("M'Ax", "Drive", Resources.Max, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+            new ProgrammableTarget("SM-SLM", "Solutions module", Resources.SM_SLM, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, false),
+			new ProgrammableTarget("Siemens C16x 4Mbit External Flash", "Microcontroller", Resources.Micro, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, true),
+			new ProgrammableTarget("Siemens C16x 8Mbit External Flash", "Microcontroller", Resources.Micro, AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming, ProgrammableTarget.EraseMethods.ProgrammedBlocksErased, true),
         };
         #endregion
 
@@ -94,7 +94,7 @@ namespace Family16x_Flash
                     {
                         case ProgrammingStates.Idle:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.PluginName, ""));
+                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Start, ""));
                             if (pd.ProgramRangeDefined)
                             {
                                 if (pd.ProgramStartAddress%256 != 0)
@@ -119,7 +119,7 @@ namespace Family16x_Flash
                         break;
                         case ProgrammingStates.Connecting:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.StatusMessage, "Connecting to target"));
+                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Connecting to target"));
                             var enterBootLoader = true;
                             var connectionStart = DateTime.Now;
                             pd.SerialPort.ReadTimeout = 500;
@@ -128,7 +128,7 @@ namespace Family16x_Flash
                             {
                                 if (pd.UseVerboseMessaging)
                                 {
-                                    from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Verbose, $"Sending at {DateTime.Now}"));
+                                    from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Sending at {DateTime.Now}"));
                                 }
                                 pd.SerialPort.Write(new byte[1], 0, 1);
                                 try
@@ -155,7 +155,7 @@ namespace Family16x_Flash
                                 {
                                     if (pd.UseVerboseMessaging)
                                     {
-                                        from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Verbose, $"Attempt {attempt++} failed at {DateTime.Now}"));
+                                        from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Attempt {attempt++} failed at {DateTime.Now}"));
                                     }
                                     if (!pd.CyclicProgramming)
                                         from.ReportProgress((int)((1 - (DateTime.Now.Subtract(connectionStart).TotalSeconds / pd.ConnectionTimeOut)) * 100), null);
@@ -173,7 +173,7 @@ namespace Family16x_Flash
                         break;
                         case ProgrammingStates.DownloadingBootLoader:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.StatusMessage, "Downloading boot loader program"));
+                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Downloading boot loader program"));
 
                             var bl = new IntelHexFile();
                             bl.Parse(loadIntel ? System.Text.Encoding.ASCII.GetString(Resources.intel_bootloader) : System.Text.Encoding.ASCII.GetString(Resources.amd_bootloader));
@@ -187,7 +187,7 @@ namespace Family16x_Flash
 
                             pd.SerialPort.DiscardOutBuffer();
                             byte[] buffer = null;
-                            bl.GetDataBlock(bl.StartAddress, 704, 0xFF, ref buffer, false);
+                            bl.GetDataBlock(bl.StartAddress, 704, 0xFF, out buffer, false);
                             pd.SerialPort.Write(buffer, 0, 704);
                             while ((pd.SerialPort.BytesToWrite > 0) && !from.CancellationPending)
                             {
@@ -221,7 +221,7 @@ namespace Family16x_Flash
                         {
                             if (pd.UseVerboseMessaging)
                             {
-                                from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.StatusMessage, "Checking boot loader is running"));
+                                from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Checking boot loader is running"));
                             }
                             pd.SerialPort.ReadTimeout = 200;
                             pd.SerialPort.Write(new byte[1], 0, 1);
@@ -256,7 +256,7 @@ namespace Family16x_Flash
                             }
                             if (!loadIntel && (val == 0x89))
                             {
-                                from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.StatusMessage, "Intel flash memory is used on target, need to restart boot loader load process"));
+                                from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Intel flash memory is used on target, need to restart boot loader load process"));
                                 if (MessageBox.Show("Please power off and on the target then click OK", "Target Reset Required", MessageBoxButtons.OKCancel) == DialogResult.Cancel)
                                 {
                                     throw new Exception("Cancelled by user");
@@ -273,8 +273,8 @@ namespace Family16x_Flash
                         case ProgrammingStates.EraseRequiredBlocks:
                         {
                             from.ReportProgress(-1, pd.PerformFullErase ?
-                                new PluginEventMessage(PluginEventMessage.EventTypes.StatusMessage, "Erasing entire target flash memory") :
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.StatusMessage, "Erasing target flash memory"));
+                                new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Erasing entire target flash memory") :
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Erasing target flash memory"));
                             try
                             {
                                 programFile = new IntelHexFile();
@@ -307,7 +307,7 @@ namespace Family16x_Flash
                                     continue;
                                 }
                                 // nb need to erase the last block (unused by boot loader) on the Solutions modules with AMD (was Intel) flash memory
-                                if (programFile.GetDataBlock(blockAddress, FlashBlockSizes[type, block] * 1024, 0xFF, ref blockBuffer, true)  
+                                if (programFile.GetDataBlock(blockAddress, FlashBlockSizes[type, block] * 1024, 0xFF, out blockBuffer, true)  
                                     || pd.PerformFullErase || (flashTypeSMIndex.Contains(pd.TargetName) && (block == 7)))
                                 {
                                     bool doErase;
@@ -324,7 +324,7 @@ namespace Family16x_Flash
                                     {
                                         if (pd.UseVerboseMessaging)
                                         {
-                                            from.ReportProgress(progress, new PluginEventMessage(PluginEventMessage.EventTypes.StatusMessage, $"Erasing block {block} starting at address {blockAddress} with block address {blockAddress >> 14}"));
+                                            from.ReportProgress(progress, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Erasing block {block} starting at address {blockAddress} with block address {blockAddress >> 14}"));
                                         }
                                         pd.SerialPort.ReadTimeout = 10000;
                                         var data = new byte[2];
@@ -355,7 +355,7 @@ namespace Family16x_Flash
                         break;
                         case ProgrammingStates.DownloadingProgram:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.StatusMessage, "Downloading program to target"));
+                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Downloading program to target"));
                             if (programFile == null)
                             {
                                 throw new InvalidOperationException("Program file object is null");
@@ -387,7 +387,7 @@ namespace Family16x_Flash
                             {
                                 address = pd.ProgramStartAddress;
                                 writeLength = (pd.ProgramEndAddress - pd.ProgramStartAddress) + 1;
-                                from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.StatusMessage, $"Range programming {writeLength} bytes starting at address {address}"));
+                                from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Range programming {writeLength} bytes starting at address {address}"));
                             }
                             var packet = new byte[pd.SerialPort.WriteBufferSize];
                             byte[] blockData = null;
@@ -402,7 +402,7 @@ namespace Family16x_Flash
                                 bool success;
                                 if (bytesWritten < writeLength)
                                 {
-                                    success = programFile.GetDataBlock(address, 256, 0xFF, ref blockData, true);
+                                    success = programFile.GetDataBlock(address, 256, 0xFF, out blockData, true);
                                     if (success)
                                     {
                                         var block = address/256;
@@ -481,7 +481,7 @@ namespace Family16x_Flash
                         break;
                         case ProgrammingStates.ProgrammingComplete:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.FinalResult, $"Completed successfully in {DateTime.Now.Subtract(programStart).TotalSeconds:N3} seconds"));
+                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Complete, $"Completed successfully in {DateTime.Now.Subtract(programStart).TotalSeconds:N3} seconds"));
                             if (pd.CyclicProgramming)
                             {
                                 pd.SerialPort.ReadTimeout = 200;

@@ -68,7 +68,7 @@ namespace Family7080_Flash
                         case ProgrammingStates.Idle:
 
                             backgroundWorker.ReportProgress(-1,
-                                new PluginEventMessage(PluginEventMessage.EventTypes.ReInitialiseProgress, ""));
+                                new PluginEventMessage(PluginEventMessage.EventTypes.Start, ""));
 
                             // Set up serial port
                             if (programmingData.SerialPort.IsOpen)
@@ -86,7 +86,7 @@ namespace Family7080_Flash
                         case ProgrammingStates.Connecting:
 
                             backgroundWorker.ReportProgress(-1,
-                                new PluginEventMessage(PluginEventMessage.EventTypes.Message, "Connecting to target"));
+                                new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Connecting to target"));
 
                             var connectStartTime = DateTime.Now;
 
@@ -168,7 +168,7 @@ namespace Family7080_Flash
 
                             if(programmingData.UseVerboseMessaging)
                                 backgroundWorker.ReportProgress(-1,
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.Message,
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                                            "Verifying connection"));
 
                             // Must have a read timeout here or the read method can hang indefinitely
@@ -198,7 +198,7 @@ namespace Family7080_Flash
                             if(programmingData.UseVerboseMessaging)
                                 backgroundWorker.ReportProgress(-1,
                                                                 new PluginEventMessage(
-                                                                    PluginEventMessage.EventTypes.Message,
+                                                                    PluginEventMessage.EventTypes.Note,
                                                                     "Finding supported devices"));
 
                             // Send 'Read supported devices command
@@ -273,7 +273,7 @@ namespace Family7080_Flash
                             
                             backgroundWorker.ReportProgress(-1,
                                                             new PluginEventMessage(
-                                                                PluginEventMessage.EventTypes.Message,
+                                                                PluginEventMessage.EventTypes.Note,
                                                                 "Connected to target"));
                             programmingState = ProgrammingStates.SetupClockMode;
                             break;
@@ -286,7 +286,7 @@ namespace Family7080_Flash
                             if(programmingData.UseVerboseMessaging)
                                 backgroundWorker.ReportProgress(-1,
                                                                 new PluginEventMessage(
-                                                                    PluginEventMessage.EventTypes.Message,
+                                                                    PluginEventMessage.EventTypes.Note,
                                                                     "Selecting clock mode"));
 
                             // Must have a read timeout here or the read method can hang indefinitely
@@ -346,7 +346,7 @@ namespace Family7080_Flash
 
                             if(programmingData.UseVerboseMessaging)
                                 backgroundWorker.ReportProgress(-1,
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.Message,
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                         string.Format("Clock mode selected")));
 
                             programmingState = ProgrammingStates.CheckProgrammingSize;
@@ -359,7 +359,7 @@ namespace Family7080_Flash
 
                             if(programmingData.UseVerboseMessaging)
                                 backgroundWorker.ReportProgress(-1,
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.Message,
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                         string.Format("Checking device programming size")));
 
                             // Must have a read timeout here or the read method can hang indefinitely
@@ -395,7 +395,7 @@ namespace Family7080_Flash
                             
                             if(programmingData.UseVerboseMessaging)
                                 backgroundWorker.ReportProgress(-1,
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.Message,
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                         string.Format("Device programming size is {0}", maxProgrammingChunkSize)));
 
                             programmingState = ProgrammingStates.ChangeBaudRate;
@@ -491,7 +491,7 @@ namespace Family7080_Flash
                         case ProgrammingStates.EraseDevice:
 
                             backgroundWorker.ReportProgress(-1,
-                                new PluginEventMessage(PluginEventMessage.EventTypes.Message, "Erasing target flash memory"));
+                                new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Erasing target flash memory"));
 
                             // Send erase command
                             programmingData.SerialPort.Write(new byte[] { 0x40 }, 0, 1);
@@ -565,7 +565,7 @@ namespace Family7080_Flash
                             if (!string.IsNullOrEmpty(pmemTempFileName))
                             {
                                 backgroundWorker.ReportProgress(-1,
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.Message,
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                         "Downloading boot program to target"));
                                 cmBuffer = new byte[] { 0x42 };
                                 programmingHexFileName = pmemTempFileName;
@@ -574,7 +574,7 @@ namespace Family7080_Flash
                             else if (!string.IsNullOrEmpty(dataTempFileName))
                             {
                                 backgroundWorker.ReportProgress(-1,
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.Message,
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                         "Downloading program to target"));
                                 cmBuffer = new byte[] { 0x43 };
                                 programmingHexFileName = dataTempFileName;
@@ -623,7 +623,7 @@ namespace Family7080_Flash
 
                             if(programmingData.UseVerboseMessaging)
                                 backgroundWorker.ReportProgress(-1,
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.Data,
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                         string.Format("About to program 0x{0:X8} bytes of data", benchMarkLength)));
 
                             var dataMoved = 0L; //added the L to make it an Int64 as opposed to INT32, resolved issue
@@ -650,7 +650,7 @@ namespace Family7080_Flash
                                 // Check for cancel request
                                 if (backgroundWorker.CancellationPending) throw new Exception("Cancelled by user");
 
-                                if (hexFile.GetDataBlock(startAddress, maxProgrammingChunkSize, 0xFF, ref dataBlock, true))
+                                if (hexFile.GetDataBlock(startAddress, maxProgrammingChunkSize, 0xFF, out dataBlock, true))
                                 {
                                     // Compose raw pack message
                                     writeBuffer[0] = 0x50;
@@ -669,7 +669,7 @@ namespace Family7080_Flash
                                     // Send the packed message
                                     if(programmingData.UseVerboseMessaging)
                                         backgroundWorker.ReportProgress(-1,
-                                            new PluginEventMessage(PluginEventMessage.EventTypes.Message,
+                                            new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                                 string.Format("Programming block starting at address 0x{0:X8}",
                                                               startAddress)));
                                     programmingData.SerialPort.Write(writeBuffer, 0, writeBuffer.Length);
@@ -717,7 +717,7 @@ namespace Family7080_Flash
 
                                     if(programmingData.UseVerboseMessaging)
                                         backgroundWorker.ReportProgress(-1,
-                                            new PluginEventMessage(PluginEventMessage.EventTypes.Message,
+                                            new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                                 string.Format("Block starting at address 0x{0:X8} successfully programmed",
                                                               startAddress)));
 
@@ -742,7 +742,7 @@ namespace Family7080_Flash
 
                             if(programmingData.UseVerboseMessaging)
                                 backgroundWorker.ReportProgress(-1,
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.Message,
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Note,
                                         "Completing programming"));
 
                             // Terminate boot mode
@@ -780,7 +780,7 @@ namespace Family7080_Flash
                             else
                             {
                                 backgroundWorker.ReportProgress(-1,
-                                new PluginEventMessage(PluginEventMessage.EventTypes.Completed,
+                                new PluginEventMessage(PluginEventMessage.EventTypes.Complete,
                                         string.Format("Completed successfully in {0:N3} seconds",
                                                 DateTime.Now.Subtract(startTime).TotalSeconds)));
 
@@ -848,42 +848,42 @@ namespace Family7080_Flash
             new ProgrammableTarget("SM-Applications Plus", 
                                     "Solutions module",
                                     Resources.SMApplicationsPlus,
-                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.Reset,
+                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming,
                                     default(ProgrammableTarget.EraseMethods), false),
             new ProgrammableTarget("SM-Applications Lite V2", 
                                     "Solutions module",
                                     Resources.SMApplicationsLiteV2,
-                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.Reset,
+                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming,
                                     default(ProgrammableTarget.EraseMethods), false),
             new ProgrammableTarget("SM-Register", 
                                     "Solutions module",
                                     Resources.SMRegister,
-                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.Reset,
+                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming,
                                     default(ProgrammableTarget.EraseMethods), false),
             new ProgrammableTarget("Mentor MP", 
                                     "Drive",
                                     Resources.MentorMP,
-                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.Reset,
+                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming,
                                     default(ProgrammableTarget.EraseMethods), false),
             new ProgrammableTarget("Unidrive M600-M800", 
                                     "Drive",
                                     Resources.UnidriveM,
-                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.Reset,
+                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming,
                                     default(ProgrammableTarget.EraseMethods), false),
             new ProgrammableTarget("Renesas SH-7211 (10.0MHz)", 
                                     "Microcontroller",
                                     Resources.Micro_User_Boot,
-                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.Reset,
+                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming,
                                     default(ProgrammableTarget.EraseMethods), true),
             new ProgrammableTarget("Renesas SH-7080 (7.17MHz)", 
                                     "Microcontroller",
                                     Resources.Micro_User_Boot,
-                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.Reset,
+                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming,
                                     default(ProgrammableTarget.EraseMethods), true),
             new ProgrammableTarget("Renesas SH-7216 (12.5MHz)", 
                                     "Microcontroller",
                                     Resources.Micro_User_Boot,
-                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.Reset,
+                                    AvailableBaudRates, ProgrammableTarget.ProgrammingMethods.CyclicProgramming,
                                     default(ProgrammableTarget.EraseMethods), true)
         });
 

@@ -24,8 +24,8 @@ namespace Lcd_Keypad
                 "Keypad",
                 null,
                 AvailableBaudRates,
-                ProgrammableTarget.ProgrammingMethods.NonMemoryMapped,
-                ProgrammableTarget.EraseMethods.FullErase,
+                ProgrammableTarget.ProgrammingMethods.SingleCycleOnly,
+                ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,
                 true
                 )
         };
@@ -93,7 +93,7 @@ namespace Lcd_Keypad
                                 // to the host application informing it that this plugin is going to obtain
                                 // exclusive access to the serial port
                                 worker.ReportProgress(-1,
-                                    new PluginEventMessage(PluginEventMessage.EventTypes.ClaimResourceStart, ""));
+                                    new PluginEventMessage(PluginEventMessage.EventTypes.Start, ""));
                                                                 
                                 // force the port to the correct initial speed
 
@@ -267,7 +267,7 @@ namespace Lcd_Keypad
                                                     // Program the device
 
                                                     worker.ReportProgress(-1,
-                                                        new PluginEventMessage(PluginEventMessage.EventTypes.Message, string.Format("Downloading file {0} to keypad", subInstructions[1])));
+                                                        new PluginEventMessage(PluginEventMessage.EventTypes.Note, string.Format("Downloading file {0} to keypad", subInstructions[1])));
 
                                                    
                                                     if (!cmpFunctions.DownloadFileToTarget(
@@ -282,7 +282,7 @@ namespace Lcd_Keypad
                                                     else
                                                     {
                                                         worker.ReportProgress((int)(100.0),
-                                                                new PluginEventMessage(PluginEventMessage.EventTypes.Done,
+                                                                new PluginEventMessage(PluginEventMessage.EventTypes.Complete,
                                                                     string.Format("Downloading file {0} to keypad complete", subInstructions[1])));
                                                     }
                                                 }

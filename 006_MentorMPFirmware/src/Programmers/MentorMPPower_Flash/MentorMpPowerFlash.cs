@@ -22,8 +22,8 @@ namespace MentorMPPower_Flash
                 "Drive",
                 Resources.image,
                 new[] { 115200, 57600, 38400, 19200, 9600, 4800, 2400 },
-                ProgrammableTarget.ProgrammingMethods.Motorola,
-                ProgrammableTarget.EraseMethods.None,
+                ProgrammableTarget.ProgrammingMethods.CyclicProgramming,
+                ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,
                 true)
             };
 
@@ -56,11 +56,11 @@ namespace MentorMPPower_Flash
                     switch (programmingState)
                     {
                         case ProgrammingStates.Idle:
-                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Idle, ""));
+                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Start, ""));
                             programmingState = ProgrammingStates.ActiveControlProcessorBridgeMode;
                             break;
                         case ProgrammingStates.ActiveControlProcessorBridgeMode:
-                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Configuring, $"Configuring control board processor bridge"));
+                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Configuring control board processor bridge"));
 
                             // Change baud rate
                             if (serialPort.IsOpen) serialPort.Close();
@@ -74,7 +74,7 @@ namespace MentorMPPower_Flash
                             programmingState = ProgrammingStates.Connecting;
                             break;
                         case ProgrammingStates.Connecting:
-                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Connecting, $"Connecting to power stage processor"));
+                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Connecting to power stage processor"));
 
                             // Change baud rate
                             if (serialPort.IsOpen) serialPort.Close();
@@ -133,7 +133,7 @@ namespace MentorMPPower_Flash
                             break;
                         case ProgrammingStates.VerifyConnection:
                             {
-                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Connecting, $"Verifying connection"));
+                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Verifying connection"));
 
                                 // Set response timeout for verification
                                 serialPort.ReadTimeout = 1000;
@@ -164,7 +164,7 @@ namespace MentorMPPower_Flash
                         case ProgrammingStates.DownloadingBootLoader:
                             {
                                 // Boot Loader download
-                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Connecting, $"Downloading boot loader program"));
+                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Downloading boot loader program"));
 
                                 // Download boot loader
                                 MotorolaHexFile bootLoader = new MotorolaHexFile();
@@ -269,7 +269,7 @@ namespace MentorMPPower_Flash
                             }
                         case ProgrammingStates.VerifyBootLoaderRunning:
                             {
-                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Connecting, $"Checking boot loader is running"));
+                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Checking boot loader is running"));
 
                                 serialPort.ReadTimeout = connectionDelayLength;
                                 serialPort.Write(new byte[] { 0 }, 0, 1);
@@ -288,7 +288,7 @@ namespace MentorMPPower_Flash
                             }
                         case ProgrammingStates.ChangeBaudRate:
                             {
-                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Connecting, $"Changing baud rate"));
+                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Changing baud rate"));
 
                                 serialPort.ReadTimeout = connectionDelayLength;
                                 serialPort.Write(new byte[] { 0x04 }, 0, 1);
@@ -329,7 +329,7 @@ namespace MentorMPPower_Flash
                             }
                         case ProgrammingStates.DownloadingProgram:
                             {
-                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Connecting, $"Downloading program to power stage processor"));
+                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Downloading program to power stage processor"));
 
                                 // Download application to power stage processor
                                 var hexFile = new MotorolaHexFile();
@@ -455,7 +455,7 @@ namespace MentorMPPower_Flash
                             }
                         case ProgrammingStates.ProgrammingComplete:
 
-                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.DoneOk, $"Completed successfully in {DateTime.Now.Subtract(startProgrammingTime).TotalSeconds:N3} seconds"));
+                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Complete, $"Completed successfully in {DateTime.Now.Subtract(startProgrammingTime).TotalSeconds:N3} seconds"));
 
                             // Jump to application
                             if (programmingData.CyclicProgramming)

@@ -262,7 +262,7 @@ namespace STM32Programmer
 								if (iStatus != 0)
 								{
 									message2 = String.Format("Verifying page {1} ({2:X}), Status {0} ", iStatus, i, element.dwAddress);
-									worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.LogEntry, UseVerboseMessaging ? message2 : null));
+									worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.Note, UseVerboseMessaging ? message2 : null));
 
 									iStatus = STMWrapper.STBL_VERIFY(element.dwAddress, dataToFlash, element.dwDataLength, optimize);
 
@@ -276,12 +276,12 @@ namespace STM32Programmer
 									}
 									else
 									{
-										worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.LogEntry, UseVerboseMessaging ? "Verified OK - continuing" : null));
+										worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.Note, UseVerboseMessaging ? "Verified OK - continuing" : null));
 									}
 								}
 
 								message2 = String.Format("Programmed page {1} ({2:X}), Status {0} ", iStatus, i, element.dwAddress);
-								worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.LogEntry, UseVerboseMessaging ? message2 : null));
+								worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.Note, UseVerboseMessaging ? message2 : null));
 							}
 						}
 					}
@@ -341,11 +341,11 @@ namespace STM32Programmer
 
 						if (UseVerboseMessaging == true)
 						{
-							worker.ReportProgress(WorkerCnt + verifyProgress, new PluginEventMessage(PluginEventMessage.EventTypes.LogEntry, message));
+							worker.ReportProgress(WorkerCnt + verifyProgress, new PluginEventMessage(PluginEventMessage.EventTypes.Note, message));
 						}
 						else
 						{
-							worker.ReportProgress(WorkerCnt + verifyProgress, new PluginEventMessage(PluginEventMessage.EventTypes.LogEntry, null));
+							worker.ReportProgress(WorkerCnt + verifyProgress, new PluginEventMessage(PluginEventMessage.EventTypes.Note, null));
 						}
 					}
 				}
