@@ -27,6 +27,10 @@ public sealed class SerialLine : IDisposable
         {
             Thread.Sleep(100);
         }
+        if (protocol == null)
+        {
+            return; // a line with nothing at the device end
+        }
         var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Build, "DeviceStandIn.exe")}\" {protocol} {devicePath} {ImageFile} {string.Join(" ", options)}")
         {
             UseShellExecute = false,
@@ -45,7 +49,7 @@ public sealed class SerialLine : IDisposable
     public void Dispose()
     {
         Stop(_socat);
-        if (!_device.WaitForExit(5000))
+        if (_device != null && !_device.WaitForExit(5000))
         {
             Stop(_device);
         }
