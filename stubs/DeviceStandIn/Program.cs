@@ -15,6 +15,8 @@ namespace DeviceStandIn
         /// </summary>
         private static readonly Dictionary<string, Func<Device>> Protocols = new Dictionary<string, Func<Device>>
         {
+            { "sh2boot", () => new Sh2BootDevice() },
+            { "r8cboot", () => new R8cBootDevice() },
         };
 
         private static int Main(string[] args)

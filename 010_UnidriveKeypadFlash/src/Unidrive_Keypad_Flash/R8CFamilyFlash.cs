@@ -349,6 +349,7 @@ namespace R8CFamily_Flash
                         if((address % 256) != 0)
                         {
                             address = (address/256)*256;
+                            size += theFile.StartAddress - address;
                         }
                         var txBuffer = new byte[259];    // outgoing data buffer
                         byte[] dataBlock = null;

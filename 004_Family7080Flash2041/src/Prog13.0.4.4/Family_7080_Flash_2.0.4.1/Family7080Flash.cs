@@ -638,10 +638,11 @@ namespace Family7080_Flash
                             if ( startAddress % maxProgrammingChunkSize != 0)
                             {
                                 startAddress = (startAddress / maxProgrammingChunkSize) * maxProgrammingChunkSize;
+                                benchMarkLength += hexFile.StartAddress - startAddress;
                             }
 
 
-                            var writeBuffer = new byte[programmingData.SerialPort.WriteBufferSize];
+                            var writeBuffer = new byte[maxProgrammingChunkSize + 6];
 
                             var downloadStartTime = DateTime.Now;
                             
