@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace DeviceStandIn
 {
@@ -112,6 +113,41 @@ namespace DeviceStandIn
             for (int i = 0; i < count; i++)
             {
                 Flash[address + i] = data[offset + i];
+            }
+        }
+
+        /// <summary>
+        /// Receives the SPZ / H8 boot loaders' 259-byte page frames [address &gt;&gt; 14][(address &gt;&gt; 8) &amp; 0x3F][256 data][checksum]
+        /// (all bytes summing to 0), answering 0x01 (0x06 on a checksum error), until the frame of page 0xFF 0x00 that ends
+        /// the download; the pages are programmed when that frame arrives, a download cut short programs nothing.
+        /// The device end of a pty has no bit rate: each frame is answered no sooner than its 259 bytes take on the wire
+        /// at 115200 baud (the fastest rate the plug-ins offer), as on a real line
+        /// </summary>
+        protected void ReceivePages()
+        {
+            var pages = new List<byte[]>();
+            while (true)
+            {
+                var frame = ReadBytes(259);
+                Thread.Sleep(259 * 10 * 1000 / 115200);
+                byte sum = 0;
+                foreach (var b in frame)
+                {
+                    sum += b;
+                }
+                Write(sum == 0 ? (byte)0x01 : (byte)0x06);
+                if (sum == 0 && frame[0] == 0xFF && frame[1] == 0x00)
+                {
+                    break;
+                }
+                if (sum == 0)
+                {
+                    pages.Add(frame);
+                }
+            }
+            foreach (var frame in pages)
+            {
+                Program(((long)frame[0] << 14) | ((long)frame[1] << 8), frame, 2, 256);
             }
         }
 

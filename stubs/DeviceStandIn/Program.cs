@@ -15,6 +15,9 @@ namespace DeviceStandIn
         /// </summary>
         private static readonly Dictionary<string, Func<Device>> Protocols = new Dictionary<string, Func<Device>>
         {
+            { "family16x", () => new Family16xDevice() },
+            { "mentorpower", () => new MentorPowerDevice() },
+            { "tiny", () => new TinyDevice() },
             { "sh2boot", () => new Sh2BootDevice() },
             { "r8cboot", () => new R8cBootDevice() },
         };

@@ -417,7 +417,7 @@ namespace Tiny20MFamily_Flash
                                 throw new Exception(exception.Message);
                             }
 
-                            long totalDataLength = hexFile.DataLength();
+                            long totalDataLength = hexFile.DataLength() + hexFile.StartAddress % 256;
                             long done = 0;
                             double totalTimeOutMilliSeconds = (totalDataLength * 200000.0) / serialPort.BaudRate;
 
@@ -444,7 +444,7 @@ namespace Tiny20MFamily_Flash
                                 throw new Exception("Request to program target not acknowledged");
                             }
 
-                            long currentPage = hexFile.StartAddress;
+                            long currentPage = hexFile.StartAddress - hexFile.StartAddress % 256;
 
                             byte[] sendBuffer = new byte[serialPort.WriteBufferSize];
                             byte[] pageData = null;
@@ -453,7 +453,7 @@ namespace Tiny20MFamily_Flash
                             // Start programming process
                             //
                             DateTime downloadStartTime = DateTime.Now;
-                            while (TimeSpan.FromTicks(DateTime.Now.Subtract(downloadStartTime).Ticks).TotalMilliseconds < totalTimeOutMilliSeconds && done < (totalDataLength + 256))
+                            while ((TimeSpan.FromTicks(DateTime.Now.Subtract(downloadStartTime).Ticks).TotalMilliseconds < totalTimeOutMilliSeconds || done >= totalDataLength) && done < (totalDataLength + 256))
                             {
                                 if (backgroundWorker.CancellationPending)
                                 {

@@ -361,7 +361,7 @@ namespace Family16x_Flash
                                 throw new InvalidOperationException("Program file object is null");
                             }
                             programFile.Load(pd.FileName);
-                            var writeLength = programFile.DataLength();
+                            var writeLength = programFile.DataLength() + programFile.StartAddress % 256;
                             long bytesWritten = 0;
                             var timeout = (writeLength*200000d)/pd.SerialPort.BaudRate; // in milliseconds
                             pd.SerialPort.Close();
@@ -382,7 +382,7 @@ namespace Family16x_Flash
                             {
                                 throw new Exception("Request to program target not acknowledged");
                             }
-                            long address = programFile.StartAddress;
+                            long address = programFile.StartAddress - programFile.StartAddress % 256;
                             if (pd.ProgramRangeDefined)
                             {
                                 address = pd.ProgramStartAddress;
@@ -392,7 +392,7 @@ namespace Family16x_Flash
                             var packet = new byte[pd.SerialPort.WriteBufferSize];
                             byte[] blockData = null;
                             var downloadStart = DateTime.Now;
-                            while ((DateTime.Now.Subtract(downloadStart).TotalMilliseconds < timeout) && (bytesWritten < (writeLength + 256)))
+                            while (((DateTime.Now.Subtract(downloadStart).TotalMilliseconds < timeout) || (bytesWritten >= writeLength)) && (bytesWritten < (writeLength + 256)))
                             {
                                 if (from.CancellationPending)
                                 {

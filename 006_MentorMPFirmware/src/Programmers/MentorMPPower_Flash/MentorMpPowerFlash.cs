@@ -341,7 +341,7 @@ namespace MentorMPPower_Flash
                                 {
                                     throw new Exception(innerException.Message);
                                 }
-                                var dataLength = hexFile.DataLength();
+                                var dataLength = hexFile.DataLength() + hexFile.StartAddress % 256;
 
                                 long bytesSent = 0;
                                 var timeout = dataLength * 200000.0 / serialPort.BaudRate;
@@ -363,7 +363,7 @@ namespace MentorMPPower_Flash
                                     throw new Exception(@"Unable to start programming power stage processor");
                                 }
 
-                                var addr = hexFile.StartAddress;
+                                var addr = hexFile.StartAddress - hexFile.StartAddress % 256;
                                 var bytesBuffer = new byte[serialPort.WriteBufferSize];
                                 startTime = DateTime.Now;
                                 do
@@ -444,7 +444,7 @@ namespace MentorMPPower_Flash
 
                                     worker.ReportProgress((int)((bytesSent * 100) / dataLength), null);
                                 }
-                                while (DateTime.Now.Subtract(startTime).TotalMilliseconds < timeout && bytesSent < (dataLength + 256));
+                                while ((DateTime.Now.Subtract(startTime).TotalMilliseconds < timeout || bytesSent >= dataLength) && bytesSent < (dataLength + 256));
                                 if (bytesSent < dataLength)
                                 {
                                     throw new Exception($"Programming failed at address {addr:X8} - timeout");
