@@ -20,6 +20,7 @@ namespace DeviceStandIn
             { "tiny", () => new TinyDevice() },
             { "sh2boot", () => new Sh2BootDevice() },
             { "r8cboot", () => new R8cBootDevice() },
+            { "ecmp", () => new EcmpDevice() },
         };
 
         private static int Main(string[] args)

@@ -5,7 +5,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using System.Windows.Forms;
-using RatingTableUpdater.ECMP;
+using Code_Tables.ECMP;
 namespace RatingTableUpdater
 {
     public class RatingTableUpdater : SPFlashPlugIn.SpFlashPlugin
