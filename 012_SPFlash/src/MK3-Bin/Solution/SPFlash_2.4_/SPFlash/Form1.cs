@@ -150,7 +150,7 @@ namespace SPFlash
         {
             if (e.Error != null)
             {
-                AddMessage(PluginEventMessage.EventTypes.ErrorMessage, e.Error.Message);
+                AddMessage(PluginEventMessage.EventTypes.Error, e.Error.Message);
             }
             ProgrammingFinished();
         }
@@ -195,10 +195,10 @@ namespace SPFlash
                 var msg = e.UserState as PluginEventMessage;
                 if (Messages != null)
                 {
-                    if (msg.EventType == PluginEventMessage.EventTypes.TargetSearch)
+                    if (msg.EventType == PluginEventMessage.EventTypes.Start)
                     {
                         ClearMessages();
-                        AddMessage(PluginEventMessage.EventTypes.ProgrammingStarted,
+                        AddMessage(PluginEventMessage.EventTypes.Play,
                                    "Starting process to program " + Path.GetFileName(_fileName) + " to " +
                                    _selectedTargetName + " on " + _serialPort.PortName + " at " +
                                    BaudRateComboBox.SelectedItem.Text + " baud");
@@ -211,7 +211,7 @@ namespace SPFlash
             }
             else if (e.UserState is String)
             {
-                AddMessage(PluginEventMessage.EventTypes.Message, e.UserState.ToString());
+                AddMessage(PluginEventMessage.EventTypes.Note, e.UserState.ToString());
             }
         }
 
@@ -492,7 +492,7 @@ namespace SPFlash
 
             _availableComPorts = new List<String>();
 
-            var comRegex = new Regex(@"\ACOM[\d]{1,2}\z");
+            var comRegex = new Regex(@"\ACOM[\d]{1,2}\z|\A/dev/tty(S|USB|ACM)\d+\z");
             var names = SerialPort.GetPortNames();
             foreach (string n in names)
             {
@@ -566,7 +566,7 @@ namespace SPFlash
             ShowAvailableBaudRates(_selectedTargetName);
             BaudRateComboBox.Enabled = BaudRateComboBox.Items.Count > 0;
             performFullEraseToggleButton.Enabled = (GetTargetInfoFromPlugin(_selectedTargetName).EraseMethod !=
-                                                    ProgrammableTarget.EraseMethods.NoEraseRequired);
+                                                    ProgrammableTarget.EraseMethods.FullyErasedOnProgramming);
         }
 
         /// <summary>
@@ -673,7 +673,7 @@ namespace SPFlash
             OneShotProgramButton.Enabled = true;
             cyclicProgramRibbonButton.Enabled = !String.IsNullOrEmpty(_selectedTargetName) &&
                                                 GetTargetInfoFromPlugin(_selectedTargetName).ProgrammingMethod ==
-                                                ProgrammableTarget.ProgrammingMethods.FullyAutomatic;
+                                                ProgrammableTarget.ProgrammingMethods.CyclicProgramming;
 
 
             UpdateRecentlyUsedFileMenus();
@@ -765,7 +765,7 @@ namespace SPFlash
             {
                 string message = "Firmware file " + Path.GetFileName(e.OldFullPath) + " has been renamed to " +
                                  Path.GetFileName(e.FullPath) + ", to use this file please reselect it";
-                AddMessage(PluginEventMessage.EventTypes.Interrupt, message, true, 1);
+                AddMessage(PluginEventMessage.EventTypes.Stop, message, true, 1);
                 Invoke(new CloseFirmwareFileDelegate(CloseFirmwareFile));
             }
         }
@@ -806,7 +806,7 @@ namespace SPFlash
             {
                 message = "Firmware file " + Path.GetFileName(e.FullPath) +
                           " has been deleted, please select another firmware file";
-                eventType = PluginEventMessage.EventTypes.Interrupt;
+                eventType = PluginEventMessage.EventTypes.Stop;
                 Invoke(new CloseFirmwareFileDelegate(CloseFirmwareFile));
             }
             AddMessage(eventType, message, true, 1);
@@ -934,7 +934,7 @@ namespace SPFlash
                                                   var newItem = new RibbonGalleryItem(target.Key, image)
                                                                     {
                                                                         TextImageRelation =
-                                                                            TextImageRelation.ImageBeforeText,
+                                                                            C1.Win.C1Ribbon.TextImageRelation.ImageBeforeText,
                                                                         FontPadding = FontPadding.NoPadding,
                                                                         VerticalLayout = true
                                                                     };
@@ -1063,6 +1063,8 @@ namespace SPFlash
             {
                 StartCyclicProgrammingToolStripMenuItem.Enabled = cyclicProgramRibbonButton.Enabled;
                 StartProgrammingToolStripMenuItem.Enabled = OneShotProgramButton.Enabled;
+                ShowInTaskbar = false;
+                notifyIcon.Visible = true;
             }
             else
             {
@@ -1202,7 +1204,7 @@ namespace SPFlash
                 ToolTipIcon icon;
                 switch (Messages[Messages.Count - 1].EventType)
                 {
-                    case PluginEventMessage.EventTypes.ErrorMessage:
+                    case PluginEventMessage.EventTypes.Error:
                         icon = ToolTipIcon.Error;
                         notifyIcon.Icon = Resources.NI_Error;
                         break;
@@ -1210,27 +1212,27 @@ namespace SPFlash
                         icon = ToolTipIcon.Info;
                         notifyIcon.Icon = Resources.NI_Plain;
                         break;
-                    case PluginEventMessage.EventTypes.Interrupt:
+                    case PluginEventMessage.EventTypes.Stop:
                         icon = ToolTipIcon.Warning;
                         notifyIcon.Icon = Resources.NI_Warning;
                         break;
-                    case PluginEventMessage.EventTypes.ProgrammingStarted:
+                    case PluginEventMessage.EventTypes.Play:
                         icon = ToolTipIcon.None;
                         notifyIcon.Icon = Resources.NI_Play;
                         break;
-                    case PluginEventMessage.EventTypes.ProgrammingStopped:
+                    case PluginEventMessage.EventTypes.Pause:
                         icon = ToolTipIcon.None;
                         notifyIcon.Icon = Resources.NI_Pause;
                         break;
-                    case PluginEventMessage.EventTypes.Reset:
+                    case PluginEventMessage.EventTypes.Synchronise:
                         icon = ToolTipIcon.None;
                         notifyIcon.Icon = Resources.NI_Plain;
                         break;
-                    case PluginEventMessage.EventTypes.DeviceProgrammedSuccessfully:
+                    case PluginEventMessage.EventTypes.Complete:
                         icon = ToolTipIcon.None;
                         notifyIcon.Icon = Resources.NI_Tick;
                         break;
-                    case PluginEventMessage.EventTypes.Message:
+                    case PluginEventMessage.EventTypes.Note:
                         icon = ToolTipIcon.None;
                         notifyIcon.Icon = Resources.NI_Plain;
                         break;
@@ -1238,7 +1240,7 @@ namespace SPFlash
                         icon = ToolTipIcon.None;
                         notifyIcon.Icon = Resources.NI_Plain;
                         break;
-                    case PluginEventMessage.EventTypes.TargetSearch:
+                    case PluginEventMessage.EventTypes.Start:
                         icon = ToolTipIcon.None;
                         notifyIcon.Icon = Resources.NI_Plain;
                         break;
@@ -1319,7 +1321,7 @@ namespace SPFlash
         {
             // Don't close the port or list the ports if a programming action is in progress
             if ((_workerThread != null) ||
-                (_serialPort == null || _serialPort.IsOpen) ||
+                (_serialPort != null && _serialPort.IsOpen) ||
                 (_comPortComboBoxHasFocus || comPortComboBox.DroppedDown))
                 return;
             ShowAvailableComPorts();
@@ -1447,6 +1449,98 @@ namespace SPFlash
             {
                 ProgrammingFinished();
             }
+        }
+
+        /// <summary>
+        /// Start programming the selected target with the firmware file through the target's plugin,
+        /// on a background worker, with the port, baud rate and options chosen on the ribbon
+        /// </summary>
+        /// <param name="connectionTimeOut">Seconds to wait for the target to answer</param>
+        /// <param name="progressChanged">Handler for the plugin's progress and messages</param>
+        /// <param name="runWorkerCompleted">Handler for the end of programming</param>
+        /// <param name="cyclicProgramming">true to program one target after another until cancelled</param>
+        /// <returns>true if programming started, false (after adding an error message) otherwise</returns>
+        private bool StartProgrammingTarget(int connectionTimeOut, ProgressChangedEventHandler progressChanged,
+                                            RunWorkerCompletedEventHandler runWorkerCompleted, bool cyclicProgramming)
+        {
+            string error = null;
+            int baudRate = 0, startAddress = 0, endAddress = 0;
+            var rangeDefined = _showAllTargets && programRangeOnlyRibbonToggleButton.Pressed;
+            var portName = comPortComboBox.SelectedIndex < 0 ? null : comPortComboBox.SelectedItem.Text;
+            if (String.IsNullOrEmpty(_fileName) || !File.Exists(_fileName))
+                error = String.Format(Resources.TheFileWasNotFound, _fileName);
+            else if (String.IsNullOrEmpty(_selectedTargetName) || !_availableTargets.ContainsKey(_selectedTargetName))
+                error = "No target selected";
+            else if (portName == null || Array.IndexOf(SerialPort.GetPortNames(), portName) < 0)
+                error = String.Format("The serial port {0} was not found on the machine", portName);
+            else if (BaudRateComboBox.SelectedIndex < 0 || !Int32.TryParse(BaudRateComboBox.SelectedItem.Text, out baudRate))
+                error = "No baud rate selected";
+            else if (rangeDefined && (!TryParseHex(programStartAddressRibbonEditBox.Text, out startAddress) ||
+                                      !TryParseHex(programEndAddressRibbonEditBox.Text, out endAddress)))
+                error = "The programming range addresses must be hexadecimal numbers";
+            else if (rangeDefined && startAddress > endAddress)
+                error = "The end address specified is below the starting address for the specified programming range";
+            if (error != null)
+            {
+                AddMessage(PluginEventMessage.EventTypes.Error, error);
+                return false;
+            }
+
+            if (rangeDefined)
+            {
+                Settings.Default.ProgramStartAddress = programStartAddressRibbonEditBox.Text;
+                Settings.Default.ProgramEndAddress = programEndAddressRibbonEditBox.Text;
+                SaveUserSettings();
+            }
+
+            try
+            {
+                if (_serialPort != null) _serialPort.Dispose();
+                var serialPort = _serialPort = new SerialPort(portName);
+                _workerThread = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
+                _workerThread.RunWorkerCompleted += (sender, e) => serialPort.Dispose();
+                _workerThread.RunWorkerCompleted += runWorkerCompleted;
+                _workerThread.ProgressChanged += progressChanged;
+                _workerThread.DoWork += _availableTargets[_selectedTargetName].Program;
+                var target = GetTargetInfoFromPlugin(_selectedTargetName);
+                _workerThread.RunWorkerAsync(new ProgrammingData
+                                                 {
+                                                     SerialPort = _serialPort,
+                                                     ProgrammingBaudRate = baudRate,
+                                                     FileName = _fileName,
+                                                     ConnectionTimeOut = connectionTimeOut,
+                                                     UseVerboseMessaging = useVerboseMessagingToggleButton.Pressed,
+                                                     TargetName = _selectedTargetName,
+                                                     PerformFullErase = _showAllTargets && performFullEraseToggleButton.Pressed &&
+                                                                        target.EraseMethod != ProgrammableTarget.EraseMethods.FullyErasedOnProgramming,
+                                                     CyclicProgramming = cyclicProgramming,
+                                                     ProgramRangeDefined = rangeDefined,
+                                                     ProgramStartAddress = startAddress,
+                                                     ProgramEndAddress = endAddress
+                                                 });
+                return true;
+            }
+            catch (Exception ex)
+            {
+                AddMessage(PluginEventMessage.EventTypes.Error, ex.Message);
+                if (_serialPort != null) _serialPort.Dispose();
+                _workerThread = null;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Parse a hexadecimal address, with or without a leading 0x
+        /// </summary>
+        /// <param name="text">The text to parse</param>
+        /// <param name="value">The address</param>
+        /// <returns>true if the text is a hexadecimal number</returns>
+        private static bool TryParseHex(string text, out int value)
+        {
+            text = (text ?? String.Empty).Trim();
+            if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) text = text.Substring(2);
+            return Int32.TryParse(text, System.Globalization.NumberStyles.HexNumber,
+                                  System.Globalization.CultureInfo.InvariantCulture, out value);
         }
 
         private void NotifyIconMenuCancelClick(object sender, EventArgs e)
