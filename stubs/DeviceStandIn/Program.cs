@@ -21,6 +21,7 @@ namespace DeviceStandIn
             { "sh2boot", () => new Sh2BootDevice() },
             { "r8cboot", () => new R8cBootDevice() },
             { "ecmp", () => new EcmpDevice() },
+            { "stm32boot", () => new Stm32BootDevice() },
         };
 
         private static int Main(string[] args)

@@ -120,7 +120,7 @@ namespace STFamily_Flash
                 progData.SerialPort.Parity = Parity.Even;
                 progData.SerialPort.RtsEnable = true;
 
-                string cleanedComPortStr = progData.SerialPort.PortName.Substring(3, progData.SerialPort.PortName.Length - 3);
+                string cleanedComPortStr = progData.SerialPort.PortName.Substring(progData.SerialPort.PortName.TrimEnd("0123456789".ToCharArray()).Length);
                 byte binSuccess = (byte)STMWrapper.ERRORS.SUCCESS;
                 int progPct = 0;
                 int stepResult = 0;

@@ -49,7 +49,7 @@ namespace STM32Programmer
 
 			int iStatus = 0;
 
-			iStatus = STMWrapper.TARGET_SetComIntType((Int32)PortInt.UART);
+			iStatus = STMWrapper.TARGET_SetComIntType((Int32)STMWrapper.INTERFACE_TYPE.UART);
 			iStatus = STMWrapper.STBL_SetFlowControl(control);
 			iStatus = STMWrapper.SetCOMSettings(portName, baudRate, dataBits, parity, nbStopBit);
 			iStatus = STMWrapper.COM_Open();
@@ -61,13 +61,13 @@ namespace STM32Programmer
 			}
 
 
-			if (iStatus != (int)STMWrapper.ERRORS.STCOMIF_NOERROR)
+			if (iStatus != (int)STMWrapper.ERRORS.SUCCESS)
 			{
 				return iStatus;
 			}
 			iStatus = STMWrapper.SetTimeOut(timeout);
 
-			if (iStatus != (int)STMWrapper.ERRORS.STCOMIF_NOERROR)
+			if (iStatus != (int)STMWrapper.ERRORS.SUCCESS)
 			{
 				return iStatus;
 			}
@@ -93,7 +93,7 @@ namespace STM32Programmer
 			//get target ID
 			iStatus2 = STMWrapper.GetDevCmd(out dwDevID, out cmd);
 
-			if (iStatus2 != (int)STMWrapper.ERRORS.STBLINF_NOERROR)
+			if (iStatus2 != (int)STMWrapper.ERRORS.SUCCESS)
 			{
 				if (STMWrapper.COM_is_Open() == 1)
 				{
@@ -162,7 +162,7 @@ namespace STM32Programmer
 
 			mapping = (FilesWrapper.MAPPING)Marshal.PtrToStructure(pMapping, typeof(FilesWrapper.MAPPING));
 			sectors = new FilesWrapper.MAPPINGSECTOR[mapping.NbSectors];
-			int sectorsStruct = (int)mapping.pSectors;
+			IntPtr sectorsStruct = mapping.pSectors;
 			for (int i = 0; i < mapping.NbSectors; i++)
 			{
 				if (i == 0 && Path.GetExtension(pPathFile) == "bin")
@@ -170,7 +170,7 @@ namespace STM32Programmer
 					addressBin = (int)mapping.pSectors;
 				}
 					
-				IntPtr ptrSector = new IntPtr(sectorsStruct);
+				IntPtr ptrSector = sectorsStruct;
 				sectorsStruct = sectorsStruct + Marshal.SizeOf(typeof(FilesWrapper.MAPPINGSECTOR));
 				sectors[i] = (FilesWrapper.MAPPINGSECTOR)Marshal.PtrToStructure(ptrSector, typeof(FilesWrapper.MAPPINGSECTOR));
 			}
@@ -252,8 +252,8 @@ namespace STM32Programmer
 							element.Data = Marshal.AllocHGlobal((int)element.dwDataLength);
 							if (FilesWrapper.FILES_GetImageElement(Handle, i, ref element) == (uint)FilesWrapper.ERRORS.FILES_NOERROR)
 							{
-								byte[] dataToFlash = new byte[(int)(sectors[i].dwSectorSize)];
-								Marshal.Copy(element.Data, dataToFlash, 0, (int)(sectors[i].dwSectorSize));
+								byte[] dataToFlash = new byte[(int)(element.dwDataLength)];
+								Marshal.Copy(element.Data, dataToFlash, 0, (int)(element.dwDataLength));
 								Marshal.FreeHGlobal(element.Data);
 
 								iStatus = STMWrapper.STBL_DNLOAD(element.dwAddress, dataToFlash, element.dwDataLength, optimize);
@@ -320,8 +320,8 @@ namespace STM32Programmer
 					element.Data = Marshal.AllocHGlobal((int)element.dwDataLength);
 					if (FilesWrapper.FILES_GetImageElement(Handle, i, ref element) == (uint)FilesWrapper.ERRORS.FILES_NOERROR)
 					{
-						byte[] dataToVerify = new byte[(int)(sectors[i].dwSectorSize)];
-						Marshal.Copy(element.Data, dataToVerify, 0, (int)(sectors[i].dwSectorSize));
+						byte[] dataToVerify = new byte[(int)(element.dwDataLength)];
+						Marshal.Copy(element.Data, dataToVerify, 0, (int)(element.dwDataLength));
 						Marshal.FreeHGlobal(element.Data);
 
 						byte bToUpgrade = 1;
