@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Code_Tables.ECMP;
+using ICSharpCode.SharpZipLib.Zip;
+using SPFlashPlugIn;
+using Xunit;
+
+/// <summary>
+/// The ECMP targets, the LCD keypad script and the rating-table updater, through StandAloneProgrammer / ProgramTarget.exe
+/// and the ECMP stand-in on a serial line (ports 70-74); then the ECMP request/response rules they rest on
+/// </summary>
+public class EcmpTests : IDisposable
+{
+    private const string IndexError = "An error occurred locating the new rating data in the archive provided";
+    private static readonly string Targets = Path.Combine(SerialLine.Build, "Targets");
+    private static readonly string[] Drive = { "11.63=0", "11.71=2", "11.72=5400270", "11.33=400", "11.73=1020000", "98.61=7" };
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "spflash-ecmp-" + Guid.NewGuid().ToString("N"));
+    private readonly Dictionary<string, byte[]> _tables = new Dictionary<string, byte[]>
+    {
+        { "M600-03400078", Data(100, 1) }, { "M700-05400270", Data(700, 2) }
+    };
+
+    public EcmpTests()
+    {
+        Directory.CreateDirectory(_dir);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public void LcdKeypadScriptPutsEachFileAtItsPathAndRunsTheNestedPlugin()
+    {
+        var files = new[] { Write("lang.bin", Data(600, 3)), Write("menu.bin", Data(37, 4)), Write("after.bin", Data(256, 5)) };
+        string firmware = Write("keypad.mot", Encoding.ASCII.GetBytes("S1130100000102030405060708090A0B0C0D0E0F73\nS9030000FC\n"));
+        string script = Write("script.txt", Encoding.ASCII.GetBytes($"$ keypad update\n/fs/lang.bin, {files[0]}\n/fs/menu.bin, {files[1]}, 57600\n"
+            + $"/FW/APP, {firmware}, 9600, {Path.Combine(Targets, "R8CFamily_Flash.dll")}, Unidrive M600-M800 Standard Keypad\n/fs/after.bin, {files[2]}\n"));
+        using (var line = Line(70))
+        {
+            var messages = ProgramInProcess(line.Port, script);
+            foreach (var file in files)
+            {
+                Assert.Contains($"Downloading file {file} to keypad complete", messages);
+                Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Received(line, "/fs/" + Path.GetFileName(file))));
+            }
+            Assert.Contains(messages, m => m.StartsWith("Completed successfully"));
+            Assert.Equal("S31500000100000102030405060708090A0B0C0D0E0F71", File.ReadAllText(line.ImageFile).Trim());
+        }
+    }
+
+    [Fact]
+    public void LcdKeypadScriptWithAMissingFileEndsWithTheCodesMessage()
+    {
+        string first = Write("lang.bin", Data(10, 6));
+        string missing = Path.Combine(_dir, "missing.bin");
+        string script = Write("script.txt", Encoding.ASCII.GetBytes($"/fs/lang.bin, {first}\n/fs/missing.bin, {missing}\n/fs/after.bin, {first}\n"));
+        using (var line = Line(71))
+        {
+            Assert.Equal("File not found - " + missing, ProgramInProcess(line.Port, script).Last());
+            Assert.True(File.Exists(Received(line, "/fs/lang.bin")));
+            Assert.False(File.Exists(Received(line, "/fs/after.bin")));
+        }
+    }
+
+    [Fact]
+    public void RatingUpdateIdentifiesTheDriveOrAsksForTheModelAndDownloadsItsTables()
+    {
+        string archive = BuildArchive("ratings.zip", true);
+        using (var line = Line(72, Drive))
+        {
+            string output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive}",
+                "Drive Address", "Action Required");
+            Assert.Contains("Programming finished", output);
+            AssertTablesReceived(line, "M700-05400270");
+
+            // The selectable target lists the models; the first is selected
+            output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data (Selectable)\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive}",
+                "Drive Address", "Select Drive Model", "Action Required");
+            Assert.Contains("Programming finished", output);
+            AssertTablesReceived(line, "M600-03400078");
+        }
+    }
+
+    [Fact]
+    public void ProgramCodeTableUpdatesTheDriveAtTheGivenSlaveAddress()
+    {
+        string archive = BuildArchive("ratings.zip", true);
+        using (var line = Line(73, Drive.Concat(new[] { "address=5" }).ToArray()))
+        {
+            string output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive} /codetable:5,1",
+                "Action Required");
+            Assert.Contains("Rating data update completed successfully", output);
+            AssertTablesReceived(line, "M700-05400270");
+        }
+    }
+
+    [Fact]
+    public void RatingUpdateRefusesAnArchiveWithoutIndexAndADriveMatchingNoModel()
+    {
+        string withoutIndex = BuildArchive("tables.zip", false);
+        string archive = BuildArchive("ratings.zip", true);
+        using (var line = Line(74, Drive.Select(o => o.StartsWith("11.72=") ? "11.72=999" : o).ToArray()))
+        {
+            foreach (var file in new[] { withoutIndex, archive })
+            {
+                string output = SerialLine.Run("ProgramTarget.exe", $"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {file} /codetable:1,1");
+                Assert.Contains(IndexError, output);
+                Assert.Contains("Programming failed", output);
+            }
+            Assert.False(Directory.Exists(Path.ChangeExtension(line.ImageFile, null)));
+        }
+    }
+
+    [Fact]
+    public void EcmpCrcsAreModbusSentLowByteFirstAndStandardCrc32()
+    {
+        Assert.Equal(0x7417, Code_Tables.ECMP.CrcGenerator.ModbusRtuCRC(new byte[] { 0x01, 0x03, 0x00, 0x6B, 0x00, 0x03 }, 6));
+        uint crc = uint.MaxValue;
+        foreach (var b in Encoding.ASCII.GetBytes("123456789"))
+        {
+            Code_Tables.ECMP.CrcGenerator.CRC32Byte(ref crc, b);
+        }
+        Assert.Equal(0xCBF43926u, ~crc);
+    }
+
+    [Fact]
+    public void FileRepliesGiveSignedFileStatusesForTheirOwnRequestOnly()
+    {
+        var stream = new MemoryStream();
+        var close = ECmpRequest.Create(stream, ECmpRequest.AddressingScheme.Intercept, 0, ECmpRequest.AddressingScheme.Intercept, 0);
+        close.CreateFileCloseRequest(stream, 0x0102, 700, 0xCBF43926);
+        Assert.Equal(new byte[] { 1, 1, close.TransactionId, 0x01, 0x80, 0x23, 0, 0x01, 0x02, 0, 0, 0x02, 0xBC, 0xCB, 0xF4, 0x39, 0x26 }, stream.ToArray());
+        Assert.Equal(ECmpRequest.FileStatus.Ok, FileStatus(close, 0xA3, 0x01));
+        Assert.Equal(ECmpRequest.FileStatus.CrcError, FileStatus(close, 0xA3, 0xF3));
+        Assert.Equal(ECmpRequest.FileStatus.InvalidLength, FileStatus(close, 0xA3, 0xF2));
+        Assert.Throws<InvalidDataException>(() => FileStatus(close, 0xA2, 0x01));
+
+        var open = ECmpRequest.Create(stream, ECmpRequest.AddressingScheme.Intercept, 0, ECmpRequest.AddressingScheme.Intercept, 0);
+        open.CreateFileOpenRequest(stream, "/power/101", ECmpRequest.FileAccessMode.Read);
+        object reply;
+        open.ProcessResponse(new MemoryStream(new byte[] { 1, 1, 0, 0, 0, 0xA0, 0, 0xFB, 0, 0 }), out reply);
+        Assert.Equal(ECmpRequest.FileStatus.FileNotFound, ((ECmpFileResponseWith16BitData)reply).Status);
+    }
+
+    [Theory]
+    [InlineData(new byte[] { 1, 0, 1, 0xFF }, -1, 0)]
+    [InlineData(new byte[] { 1, 0, 4, 0xFF, 0xFE }, 65534, 0)]
+    [InlineData(new byte[] { 1, 0, 5, 0xFF, 0xFF, 0xFF, 0xFE }, -2, 0)]
+    [InlineData(new byte[] { 1, 0, 6, 0x00, 0x0F, 0x90, 0x60 }, 1020000, 0)]
+    [InlineData(new byte[] { 1, 0, 20, 0x3F, 0xC0, 0x00, 0x00 }, 1.5, 0)]
+    [InlineData(new byte[] { 1, 0xFC }, 0, -4)]
+    public void ReadReplyValueFollowsItsDataTypeAndStatus(byte[] payload, double value, int status)
+    {
+        var response = ECmpReadResponse.CreateFromStream(new MemoryStream(payload));
+        Assert.Equal(value, (double)response.Value);
+        Assert.Equal((ECmpRequest.ParameterAccessStatuses)status, response.Status);
+    }
+
+    private static ECmpRequest.FileStatus FileStatus(ECmpRequest request, byte code, byte status)
+    {
+        object reply;
+        request.ProcessResponse(new MemoryStream(new byte[] { 1, 1, 0, 0, 0, code, 0, status }), out reply);
+        return ((ECmpFileStatusResponse)reply).Status;
+    }
+
+    private static byte[] Data(int length, int seed)
+    {
+        return Enumerable.Range(0, length).Select(i => (byte)(i * 13 + seed)).ToArray();
+    }
+
+    private string Write(string name, byte[] bytes)
+    {
+        string path = Path.Combine(_dir, name);
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
+
+    /// <summary>The ECMP stand-in on line n, its folder of received files emptied</summary>
+    private static SerialLine Line(int number, params string[] options)
+    {
+        var line = new SerialLine(number, "ecmp", options);
+        if (Directory.Exists(Path.ChangeExtension(line.ImageFile, null)))
+        {
+            Directory.Delete(Path.ChangeExtension(line.ImageFile, null), true);
+        }
+        return line;
+    }
+
+    /// <summary>Where the stand-in keeps the file it received at an ECMP path</summary>
+    private static string Received(SerialLine line, string ecmpPath)
+    {
+        return Path.ChangeExtension(line.ImageFile, null) + ecmpPath;
+    }
+
+    private void AssertTablesReceived(SerialLine line, string model)
+    {
+        Assert.Equal(_tables[model], File.ReadAllBytes(Received(line, "/power/101")));
+        Assert.Equal(Enumerable.Reverse(_tables[model]).ToArray(), File.ReadAllBytes(Received(line, "/power/001")));
+    }
+
+    /// <summary>
+    /// A rating archive with password CTRatingData: the two models' Control tables and Power tables (the Control bytes reversed)
+    /// and, if asked, the Control and Power indexes
+    /// </summary>
+    private string BuildArchive(string name, bool withIndex)
+    {
+        string index = "<RatingTableArchive><DriveModels>"
+            + "<DriveModel fileName=\"M600-03400078\" version=\"1.0.0.0\"><Parameter name=\"Rating\" value=\"3400078\"/><Parameter name=\"Voltage\" value=\"400\"/></DriveModel>"
+            + "<DriveModel fileName=\"M700-05400270\" version=\"1.2.0.0\"><Parameter name=\"Rating\" value=\"5400270\"/><Parameter name=\"Voltage\" value=\"400\"/></DriveModel>"
+            + "</DriveModels><ParameterIndex><Parameter name=\"Rating\" menu=\"11\" param=\"72\"/><Parameter name=\"Voltage\" menu=\"11\" param=\"33\"/></ParameterIndex>"
+            + "<VersionNumberParameter menu=\"11\" param=\"73\"/></RatingTableArchive>";
+        var entries = _tables.SelectMany(t => new[] { Tuple.Create("Control/" + t.Key + ".bin", t.Value), Tuple.Create("Power/" + t.Key + ".bin", Enumerable.Reverse(t.Value).ToArray()) }).ToList();
+        if (withIndex)
+        {
+            entries.Add(Tuple.Create("Control/Rating Table Index.xml", Encoding.UTF8.GetBytes(index)));
+            entries.Add(Tuple.Create("Power/Rating Table Index.xml", Encoding.UTF8.GetBytes(index)));
+        }
+        string path = Path.Combine(_dir, name);
+        using (var zip = new ZipOutputStream(File.Create(path)) { Password = "CTRatingData" })
+        {
+            foreach (var entry in entries)
+            {
+                zip.PutNextEntry(new ZipEntry(entry.Item1));
+                zip.Write(entry.Item2, 0, entry.Item2.Length);
+            }
+        }
+        return path;
+    }
+
+    /// <summary>
+    /// Runs the LCD keypad target through StandAloneProgrammer in this process, its events raised in order on the worker
+    /// thread; returns every message, then the error's message if the run failed
+    /// </summary>
+    private static List<string> ProgramInProcess(string port, string script)
+    {
+        var messages = new List<string>();
+        var done = new ManualResetEventSlim();
+        Task.Run(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new InlineContext());
+            new StandAloneProgrammer(port, "115200", "GT8 and Olympian LCD Keypad", Path.Combine(Targets, "Lcd_Keypad.dll"), false, 0, 0, false)
+                .ProgramTarget(script, (s, e) => { if (e.UserState is PluginEventMessage m) messages.Add(m.Description); },
+                    (s, e) => { if (e.Error != null) messages.Add(e.Error.Message); done.Set(); }, null);
+        }).Wait();
+        Assert.True(done.Wait(60000));
+        return messages;
+    }
+
+    private sealed class InlineContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            d(state);
+        }
+    }
+
+    /// <summary>Runs ProgramTarget.exe as SerialLine.Run does, answering each of its dialogs named, in turn, with Return (xdotool)</summary>
+    private static string RunAnswering(string arguments, params string[] dialogs)
+    {
+        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(SerialLine.Build, "ProgramTarget.exe")}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true };
+        info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(SerialLine.Build, "libptyshim.so");
+        using (var process = Process.Start(info))
+        {
+            var output = process.StandardOutput.ReadToEndAsync();
+            foreach (var dialog in dialogs)
+            {
+                using (var answer = Process.Start(new ProcessStartInfo("xdotool", $"search --sync --onlyvisible --pid {process.Id} --name \"{dialog}\" key --window %1 Return")
+                    { UseShellExecute = false, RedirectStandardError = true }))
+                {
+                    if (!answer.WaitForExit(30000))
+                    {
+                        answer.Kill();
+                    }
+                }
+            }
+            if (!process.WaitForExit(60000))
+            {
+                process.Kill();
+            }
+            return output.Result;
+        }
+    }
+}
