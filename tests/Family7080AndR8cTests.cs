@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using SPFlashPlugIn;
 using Xunit;
 
@@ -151,15 +152,19 @@ public class Family7080AndR8cTests : IDisposable
     [Fact]
     public void R8cKeypadWithAnIdCodeIsNotProgrammedWithoutACode()
     {
+        // In process, with the completion event: in a console host StandAloneProgrammer's events run on the thread pool,
+        // so the message GetProgress (ProgramTarget.exe) ends with may be the plug-in's last progress message instead
         var file = WriteSRecords("keypad.mot", 0x8000, Data(0x100, 3));
-        string output;
+        Exception error = null;
         var line = new SerialLine(88, "r8cboot", "id=4B455950414453");
         using (line)
+        using (var completed = new ManualResetEvent(false))
         {
-            output = Program(line, 9600, "Unidrive M600-M800 Standard Keypad", R8c, file);
+            new StandAloneProgrammer(line.Port, "9600", "Unidrive M600-M800 Standard Keypad", R8c, false, 0, 0, false)
+                .ProgramTarget(file, (sender, e) => { }, (sender, e) => { error = e.Error; completed.Set(); }, null);
+            Assert.True(completed.WaitOne(10000));
         }
-        Assert.Contains("Operation cancelled - invalid ID code", output);
-        Assert.Contains("Programming failed", output);
+        Assert.Equal("Operation cancelled - invalid ID code", error.Message);
         Assert.Equal("", File.ReadAllText(line.ImageFile));
     }
 
