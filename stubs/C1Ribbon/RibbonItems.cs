@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace C1.Win.C1Ribbon
@@ -94,7 +93,7 @@ namespace C1.Win.C1Ribbon
             }
             if (Parts.Count == 0 || Parts[0] is ToolStripControlHost) return;
             var large = _largeImage != null && Parts[0].DisplayStyle != ToolStripItemDisplayStyle.Text;
-            Parts[0].Text = large && _text != null ? new Regex(" ").Replace(_text, "\n", 1) : _text;
+            Parts[0].Text = large ? TwoLines(_text) : _text;
             Parts[0].Image = _largeImage ?? _smallImage;
             Parts[0].ImageScaling = ToolStripItemImageScaling.None;
             Parts[0].TextImageRelation = large
@@ -105,17 +104,25 @@ namespace C1.Win.C1Ribbon
             if (Parts[0].Owner != null) Parts[0].Owner.PerformLayout();
         }
 
+        /// <summary>
+        /// Large buttons show their text on two lines, broken at the space nearest the middle
+        /// </summary>
+        private static string TwoLines(string text)
+        {
+            int split = -1;
+            for (int i = 0; text != null && i < text.Length; i++)
+                if (text[i] == ' ' && (split < 0 || Math.Abs(2 * i - text.Length) < Math.Abs(2 * split - text.Length)))
+                    split = i;
+            return split < 0 ? text : text.Substring(0, split) + "\n" + text.Substring(split + 1);
+        }
+
         internal void AddLabelled(Control field)
         {
             _labelControl = new Label { AutoSize = true, Location = new Point(0, 4) };
             Host = new FitPanel();
             Host.Controls.Add(_labelControl);
             Host.Controls.Add(field);
-            Host.Layout += (s, e) =>
-            {
-                field.Left = _labelControl.Right + 4 + _gap;
-                Host.Size = Host.GetPreferredSize(Size.Empty);
-            };
+            Host.Layout += (s, e) => field.Left = _labelControl.Right + 4 + _gap;
         }
 
         internal void SetLabel(string text, int gap)
@@ -574,6 +581,12 @@ namespace C1.Win.C1Ribbon
             foreach (Control control in Controls)
                 size = new Size(Math.Max(size.Width, control.Right), Math.Max(size.Height, control.Bottom));
             return size;
+        }
+
+        protected override void OnLayout(LayoutEventArgs levent)
+        {
+            base.OnLayout(levent);
+            if (!Fixed) Size = GetPreferredSize(Size.Empty);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace SPFlash
             Text = "About " + Resources.ApplicationName;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(300, 110);
             var okButton = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(213, 75) };
             Controls.Add(new Label

@@ -19,7 +19,7 @@ namespace SPFlash
             Text = "Firmware file CRC";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(260, 100);
             _crcTextBox = new TextBox
                               {

@@ -22,7 +22,7 @@ namespace SPFlash
             Text = "Security Code Required";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(330, 110);
             _codeTextBox = new TextBox
                                {
