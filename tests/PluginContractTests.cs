@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using SPFlashPlugIn;
 using Xunit;
 
@@ -11,6 +12,16 @@ using Xunit;
 public class PluginContractTests : ISPFlashPluginHost
 {
     private static readonly string Targets = Path.Combine(SerialLine.Build, "Targets");
+
+    static PluginContractTests()
+    {
+        // As SPFlash does, find a plug-in's own references in the Targets folder
+        AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+        {
+            var file = Path.Combine(Targets, new AssemblyName(args.Name).Name + ".dll");
+            return File.Exists(file) ? Assembly.LoadFile(file) : null;
+        };
+    }
 
     public bool Register(ISpFlashPlugin plugin)
     {
@@ -24,8 +35,8 @@ public class PluginContractTests : ISPFlashPluginHost
     [InlineData("R8CFamily_Flash", 3, "Unidrive M400 Keypad", "Keypad", ProgrammableTarget.EraseMethods.FullyErasedOnProgramming)]
     [InlineData("Tiny20MFamily_Flash", 7, "SM-I/O 32", "Solutions module", ProgrammableTarget.EraseMethods.FullyErasedOnProgramming)]
     [InlineData("Lcd_Keypad", 1, "GT8 and Olympian LCD Keypad", "Keypad", ProgrammableTarget.EraseMethods.FullyErasedOnProgramming)]
-    [InlineData("RatingTableUpdater", 2, "Unidrive M600-M800 Rating Data", null, ProgrammableTarget.EraseMethods.FullyErasedOnProgramming)]
-    [InlineData("STFamily_Flash", 7, "Unidrive M100 - M400 User", null, ProgrammableTarget.EraseMethods.FullyErasedOnProgramming)]
+    [InlineData("RatingTableUpdater", 2, "Unidrive M600-M800 Rating Data", "Rating Table", ProgrammableTarget.EraseMethods.FullyErasedOnProgramming)]
+    [InlineData("STFamily_Flash", 7, "STM32F1 (128Kb Med Density)", "Microcontroller", ProgrammableTarget.EraseMethods.FullyErasedOnProgramming)]
     public void EveryPluginLoadsWithItsTargets(string plugin, int targetCount, string target, string category, ProgrammableTarget.EraseMethods eraseMethod)
     {
         var path = Path.Combine(Targets, plugin + ".dll");
@@ -39,10 +50,7 @@ public class PluginContractTests : ISPFlashPluginHost
         var found = targets.Single(t => t.Name == target);
         Assert.Equal(eraseMethod, found.EraseMethod);
         Assert.Equal(plugin != "Lcd_Keypad", found.Image != null);
-        if (category != null)
-        {
-            Assert.Equal(category, found.Category);
-        }
+        Assert.Equal(category, found.Category);
         Assert.Contains(SpFlashPlugin.GetProgrammerInstance(this, path, target).ProgrammableTargets, t => t.Name == target);
     }
 
