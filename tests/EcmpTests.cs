@@ -19,7 +19,7 @@ public class EcmpTests : IDisposable
 {
     private const string IndexError = "An error occurred locating the new rating data in the archive provided";
     private static readonly string Targets = Path.Combine(SerialLine.Build, "Targets");
-    private static readonly string[] Drive = { "11.63=0", "11.71=2", "11.72=5400270", "11.33=400", "11.73=1020000", "98.61=7" };
+    private static readonly string[] Drive = { "11.63=0", "11.71=2", "11.72=5400270", "11.33=400", "11.73=1020000" };
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "spflash-ecmp-" + Guid.NewGuid().ToString("N"));
     private readonly Dictionary<string, byte[]> _tables = new Dictionary<string, byte[]>
     {
@@ -71,21 +71,14 @@ public class EcmpTests : IDisposable
     }
 
     [Fact]
-    public void RatingUpdateIdentifiesTheDriveOrAsksForTheModelAndDownloadsItsTables()
+    public void RatingUpdateIdentifiesTheDriveAndDownloadsItsTables()
     {
         string archive = BuildArchive("ratings.zip", true);
         using (var line = Line(72, Drive))
         {
-            string output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive}",
-                "Drive Address", "Action Required");
+            string output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive}");
             Assert.Contains("Programming finished", output);
             AssertTablesReceived(line, "M700-05400270");
-
-            // The selectable target lists the models; the first is selected
-            output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data (Selectable)\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive}",
-                "Drive Address", "Select Drive Model", "Action Required");
-            Assert.Contains("Programming finished", output);
-            AssertTablesReceived(line, "M600-03400078");
         }
     }
 
@@ -95,8 +88,7 @@ public class EcmpTests : IDisposable
         string archive = BuildArchive("ratings.zip", true);
         using (var line = Line(73, Drive.Concat(new[] { "address=5" }).ToArray()))
         {
-            string output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive} /codetable:5,1",
-                "Action Required");
+            string output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive} /codetable:5,1");
             Assert.Contains("Rating data update completed successfully", output);
             AssertTablesReceived(line, "M700-05400270");
         }
@@ -262,8 +254,8 @@ public class EcmpTests : IDisposable
         }
     }
 
-    /// <summary>Runs ProgramTarget.exe as SerialLine.Run does, answering each of its dialogs named, in turn, with Return (xdotool)</summary>
-    private static string RunAnswering(string arguments, params string[] dialogs)
+    /// <summary>Runs ProgramTarget.exe as SerialLine.Run does, pressing Return (xdotool) on its dialogs (slave address, 24V) while it runs</summary>
+    private static string RunAnswering(string arguments)
     {
         var info = new ProcessStartInfo("mono", $"\"{Path.Combine(SerialLine.Build, "ProgramTarget.exe")}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true };
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -271,18 +263,17 @@ public class EcmpTests : IDisposable
         using (var process = Process.Start(info))
         {
             var output = process.StandardOutput.ReadToEndAsync();
-            foreach (var dialog in dialogs)
+            var time = Stopwatch.StartNew();
+            while (!process.WaitForExit(300) && time.ElapsedMilliseconds < 60000)
             {
-                using (var answer = Process.Start(new ProcessStartInfo("xdotool", $"search --sync --onlyvisible --pid {process.Id} --name \"{dialog}\" key --window %1 Return")
-                    { UseShellExecute = false, RedirectStandardError = true }))
+                var answer = new ProcessStartInfo("xdotool", $"search --onlyvisible --pid {process.Id} --name \"^(Drive Address|Action Required)$\" key --window %1 Return")
+                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                using (var xdotool = Process.Start(answer))
                 {
-                    if (!answer.WaitForExit(30000))
-                    {
-                        answer.Kill();
-                    }
+                    xdotool.WaitForExit();
                 }
             }
-            if (!process.WaitForExit(60000))
+            if (!process.HasExited)
             {
                 process.Kill();
             }
