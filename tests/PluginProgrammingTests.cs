@@ -178,9 +178,8 @@ public class PluginProgrammingTests : IDisposable
     [Fact]
     public void ConnectionTimesOutWhenNoDeviceAnswers()
     {
-        // The Mentor stand-in waits for its control board's bridge frame, so nothing answers the H8 boot-mode poll
         var file = UnalignedAndShortFiles(false)[1];
-        using (var line = new SerialLine(84, "mentorpower"))
+        using (var line = new SerialLine(84, null))
         {
             var output = SerialLine.Run("ProgramTarget.exe", $"{line.Port} 9600 \"FXMP25 Power\" {Path.Combine(Targets, "Tiny20MFamily_Flash.dll")} {file}");
             Assert.Contains("Couldn't connect to target", output);
