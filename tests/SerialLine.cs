@@ -53,6 +53,7 @@ public sealed class SerialLine : IDisposable
         {
             Stop(_device);
         }
+        File.Delete(Port);
     }
 
     /// <summary>Runs a built program (build/name) under Mono as the README says, and returns its output</summary>
