@@ -61,7 +61,7 @@ namespace ProgramTarget
                 }
 
                 // Print each new message until the run ends
-                string lastMessage = null;
+                string lastMessage = string.Empty;
                 ProgrammingProgressInfo progress;
                 do
                 {
