@@ -40,6 +40,7 @@ namespace ProgramTarget
 
             try
             {
+                SynchronizationContext.SetSynchronizationContext(new InOrderContext());
                 var programmer = new StandAloneProgrammer(args[0], args[1], args[2], Path.GetFullPath(args[3]), erase, start, end, verbose);
                 if (codeTable != null)
                 {
@@ -81,6 +82,18 @@ namespace ProgramTarget
             {
                 Console.WriteLine(ex.Message);
                 return 1;
+            }
+        }
+
+        /// <summary>
+        /// Runs the programmer's progress and completion events in their order, on the thread that raises them
+        /// (a console host otherwise gets them on thread-pool threads, where the completion can overtake the last message)
+        /// </summary>
+        private sealed class InOrderContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                d(state);
             }
         }
     }
