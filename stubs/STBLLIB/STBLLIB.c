@@ -4,6 +4,7 @@
  * protocol (AN3155) on /dev/ttyS<n>, the port the plug-in numbers n.
  * Built with gcc into build/Targets/libSTBLLIB.so, which Mono loads for DllImport("STBLLIB.dll").
  */
+#include <errno.h>
 #include <fcntl.h>
 #include <poll.h>
 #include <stdbool.h>
@@ -124,7 +125,9 @@ static bool receive(BYTE *data, int count)
 	int got = 0, n;
 
 	while (got < count) {
-		if (poll(&p, 1, timeout_ms) <= 0 || (n = read(fd, data + got, count - got)) <= 0)
+		if ((n = poll(&p, 1, timeout_ms)) < 0 && errno == EINTR)
+			continue; /* a signal, such as Mono's garbage collector stopping the thread */
+		if (n <= 0 || (n = read(fd, data + got, count - got)) <= 0)
 			return false;
 		got += n;
 	}
