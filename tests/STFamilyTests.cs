@@ -71,7 +71,8 @@ public class STFamilyTests : IDisposable
             (s, e) => { lock (messages) messages.Add(((PluginEventMessage)e.UserState).Description); },
             (s, e) => { error = e.Error; done.Set(); }, null);
         Assert.True(done.Wait(60000), "the run did not end");
-        for (int i = 0; error == null && i < 100 && !messages.ToArray().Any(m => m != null && m.StartsWith("Completed successfully")); i++)
+        Func<bool> completed = () => { lock (messages) return messages.Any(m => m != null && m.StartsWith("Completed successfully")); };
+        for (int i = 0; error == null && i < 100 && !completed(); i++)
         {
             Thread.Sleep(20);
         }

@@ -171,10 +171,15 @@ public class WindowProgrammingTests : IDisposable, IClassFixture<WindowProgrammi
         }
     }
 
+    /// <summary>Runs xdotool; again when a window that closed during a search stopped it with an X error (BadWindow)</summary>
     private static string Xdotool(string arguments)
     {
-        using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-            return xdotool.StandardOutput.ReadToEnd().Trim();
+        for (int i = 0; ; i++)
+            using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string output = xdotool.StandardOutput.ReadToEnd().Trim();
+                if (i == 4 || !xdotool.StandardError.ReadToEnd().Contains("X Error")) return output;
+            }
     }
 
     private static byte[] Data(int length) => Enumerable.Range(0, length).Select(i => (byte)(i * 7 % 255)).ToArray();
