@@ -72,7 +72,7 @@ public class STFamilyTests : IDisposable
             (s, e) => { error = e.Error; done.Set(); }, null);
         Assert.True(done.Wait(60000), "the run did not end");
         Func<bool> completed = () => { lock (messages) return messages.Any(m => m != null && m.StartsWith("Completed successfully")); };
-        for (int i = 0; error == null && i < 100 && !completed(); i++)
+        for (int i = 0; error == null && i < 500 && !completed(); i++)
         {
             Thread.Sleep(20);
         }

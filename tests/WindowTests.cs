@@ -24,6 +24,7 @@ public class WindowTests : IDisposable, IClassFixture<WindowTests.TargetsFolder>
 
         public TargetsFolder()
         {
+            Settings.Reset(); // no recent file of a run that ended before cleaning up
             Directory.CreateDirectory(_folder);
             foreach (var file in Directory.GetFiles(Path.Combine(SerialLine.Build, "Targets")))
                 File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)), true);
