@@ -166,6 +166,7 @@ public class WindowProgrammingTests : IDisposable, IClassFixture<WindowProgrammi
         {
             Thread.Sleep(1000); // keys sent as a dialog opens are lost
             string window = Xdotool(search).Split('\n')[0];
+            if (window == "") break; // closed meanwhile: keys now would reach the next dialog
             Xdotool($"windowfocus {window} sleep 0.5");
             foreach (var command in commands) Xdotool(string.Format(command, window));
         }
@@ -263,8 +264,9 @@ public class WindowProgrammingTests : IDisposable, IClassFixture<WindowProgrammi
         {
             Choose(SRecords("keypad.mot", 0x8000, data), "Unidrive M400 Keypad", "9600", line.Port);
             Click(OneShot);
-            // Mono may give a dialog opened on the worker thread keys only once clicked: click as a user does
-            Answer("Security Code Required", "mousemove --window {0} 100 45 click 1", "type 4B455950414453", "key Return");
+            // Mono may give a dialog opened on the worker thread keys only once clicked: click as a user does; the field is
+            // cleared before each try (Mono sometimes takes the first key shifted, "$" for "4")
+            Answer("Security Code Required", "mousemove --window {0} 100 45 click 1", "key End shift+Home BackSpace", "type 4B455950414453", "key Return");
             AssertRunEnded("Completed successfully");
             Assert.Contains("ID check failed, device not blank", Messages);
 
