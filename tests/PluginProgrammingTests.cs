@@ -143,21 +143,25 @@ public class PluginProgrammingTests : IDisposable
     }
 
     [Fact]
-    public void Family16xProgramsOnlyTheRange()
+    public void Family16xRangeErasesAndProgramsOnlyTheBlocksInTheRange()
     {
-        var file = UnalignedAndShortFiles(true)[0];
+        // Then the range 0x4000-0x80FF: the 16 KB block at 0x4000 (two 8 KB sectors) is erased whole, the block at 0 is kept
+        var first = WriteFile("first", true, Tuple.Create(0, Data(256, 1)), Tuple.Create(0x6000, Data(256, 2)), Tuple.Create(0x8000, Data(256, 3)));
+        var second = WriteFile("second", true, Tuple.Create(0, Data(256, 4)), Tuple.Create(0x4000, Data(256, 5)), Tuple.Create(0x8000, Data(256, 6)));
         using (var line = new SerialLine(83, "family16x"))
         {
-            var output = SerialLine.Run("ProgramTarget.exe", $"{line.Port} 57600 \"M'Ax\" {Path.Combine(Targets, "Family16x_Flash.dll")} {file} /range:1100-11FF");
-            Assert.Contains("Completed successfully", output);
+            foreach (var options in new[] { $"{first}", $"{second} /range:4000-80FF" })
+                Assert.Contains("Completed successfully", SerialLine.Run("ProgramTarget.exe", $"{line.Port} 57600 \"SM-CAN\" {Path.Combine(Targets, "Family16x_Flash.dll")} {options}"));
             line.Dispose();
             var image = new MotorolaHexFile();
             image.Load(line.ImageFile);
-            Assert.Equal(0x1100, image.StartAddress);
-            Assert.Equal(0x100, image.DataLength());
-            byte[] programmed;
-            image.GetDataBlock(0x1100, 256, 0xFF, out programmed, false);
-            Assert.Equal(Data(0x220, 3).Skip(0xF0).Take(256), programmed);
+            Assert.Equal(0x8100, image.DataLength());
+            foreach (var region in new[] { Tuple.Create(0, Data(256, 1)), Tuple.Create(0x4000, Data(256, 5)), Tuple.Create(0x6000, Enumerable.Repeat((byte)0xFF, 256).ToArray()), Tuple.Create(0x8000, Data(256, 6)) })
+            {
+                byte[] programmed;
+                image.GetDataBlock(region.Item1, 256, 0xFF, out programmed, false);
+                Assert.Equal(region.Item2, programmed);
+            }
         }
     }
 

@@ -9,7 +9,7 @@ using Xunit;
 /// </summary>
 public class ToolAndReaderTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "spflash-tools-" + Guid.NewGuid().ToString("N"));
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "SPFlash-Tools-" + Guid.NewGuid().ToString("N"));
 
     public ToolAndReaderTests()
     {
@@ -96,7 +96,7 @@ public class ToolAndReaderTests : IDisposable
         var app = WriteFile("app.mot", "S1041000BB30\nS9030000FC\n");
         var packed = Path.Combine(_dir, "packed.mot");
 
-        SerialLine.Run("PackTargetHexFiles.exe", $"-boot {boot} -app {app} -out {packed}");
+        SerialLine.Run("PackTargetHexFiles.exe", $"-BOOT {boot} -app {app} -out {packed}");
         Assert.Equal(new[] { "--BootSectionStart--", "S1040000AA51", "--AppSectionStart--", "S1041000BB30", "S9030000FC" }, File.ReadAllLines(packed));
 
         SerialLine.Run("PackTargetHexFiles.exe", $"-boot {boot}.split -app {app}.split -in {packed}");

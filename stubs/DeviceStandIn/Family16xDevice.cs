@@ -45,12 +45,12 @@ namespace DeviceStandIn
         }
 
         /// <summary>
-        /// Erases the AMD boot-block sector whose address is code &lt;&lt; 14: 16 KB at 0, 8 KB at 0x4000, 32 KB at 0x8000, else 64 KB
+        /// Erases the AMD boot-block sector whose address is code &lt;&lt; 14: 16 KB at 0 and at 0x4000 (the two 8 KB sectors 0x4000 and 0x6000 share code 1), 32 KB at 0x8000, else 64 KB
         /// </summary>
         private void EraseBlock(byte code)
         {
             long address = (long)code << 14;
-            long size = code == 0 ? 0x4000 : code == 1 ? 0x2000 : code == 2 ? 0x8000 : 0x10000;
+            long size = code <= 1 ? 0x4000 : code == 2 ? 0x8000 : 0x10000;
             for (long a = address; a < address + size; a++)
             {
                 Flash.Remove(a);

@@ -313,7 +313,7 @@ namespace Family16x_Flash
                                     bool doErase;
                                     if (pd.ProgramRangeDefined)
                                     {
-                                        doErase = (pd.ProgramStartAddress >= blockAddress) ||
+                                        doErase = (pd.ProgramStartAddress < blockAddress + FlashBlockSizes[type, block] * 1024) &&
                                                   pd.ProgramEndAddress >= blockAddress;
                                     }
                                     else

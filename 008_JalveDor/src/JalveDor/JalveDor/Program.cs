@@ -19,12 +19,6 @@ namespace PackHexFiles
 
         static void Main(string[] args)
         {
-            for (int i = 0; i < args.Length; ++i)
-            {
-                // Normalize the string to lower case.
-                args[i] = args[i].ToLowerInvariant();
-            }
-
             if (args.Length != 6)
             {
                 Console.WriteLine(CommandLineFormatExample);
@@ -61,7 +55,7 @@ namespace PackHexFiles
             for (; i < args.Length; ++i)
             {
                 // The option is the arg name with a one-character prefix.
-                if (args[i].EndsWith(argName) && args[i].Length == argName.Length + 1)
+                if (args[i].ToLowerInvariant().EndsWith(argName) && args[i].Length == argName.Length + 1)
                 {
                     break;
                 }

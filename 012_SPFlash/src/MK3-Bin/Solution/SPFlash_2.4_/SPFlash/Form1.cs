@@ -1063,7 +1063,6 @@ namespace SPFlash
             {
                 StartCyclicProgrammingToolStripMenuItem.Enabled = cyclicProgramRibbonButton.Enabled;
                 StartProgrammingToolStripMenuItem.Enabled = OneShotProgramButton.Enabled;
-                ShowInTaskbar = false;
                 notifyIcon.Visible = true;
             }
             else

@@ -26,9 +26,7 @@ namespace SPFlash
         internal static Form1 CreateMainForm()
         {
             SplashScreen.ShowSplashScreen();
-            var form = new Form1();
-            form.Shown += delegate { SplashScreen.CloseForm(); };
-            return form;
+            return new Form1();
         }
     }
 }
