@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Code_Tables.ECMP;
-using ICSharpCode.SharpZipLib.Zip;
 using SPFlashPlugIn;
 using Xunit;
 
@@ -15,34 +13,19 @@ using Xunit;
 /// The ECMP targets, the LCD keypad script and the rating-table updater, through StandAloneProgrammer / ProgramTarget.exe
 /// and the ECMP stand-in on a serial line (ports 70-74); then the ECMP request/response rules they rest on
 /// </summary>
-public class EcmpTests : IDisposable
+public class EcmpTests : TestFiles
 {
     private const string IndexError = "An error occurred locating the new rating data in the archive provided";
     private static readonly string Targets = Path.Combine(SerialLine.Build, "Targets");
     private static readonly string[] Drive = { "11.63=0", "11.71=2", "11.72=5400270", "11.33=400", "11.73=1020000" };
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "spflash-ecmp-" + Guid.NewGuid().ToString("N"));
-    private readonly Dictionary<string, byte[]> _tables = new Dictionary<string, byte[]>
-    {
-        { "M600-03400078", Data(100, 1) }, { "M700-05400270", Data(700, 2) }
-    };
-
-    public EcmpTests()
-    {
-        Directory.CreateDirectory(_dir);
-    }
-
-    public void Dispose()
-    {
-        Directory.Delete(_dir, true);
-    }
 
     [Fact]
     public void LcdKeypadScriptPutsEachFileAtItsPathAndRunsTheNestedPlugin()
     {
         var files = new[] { Write("lang.bin", Data(600, 3)), Write("menu.bin", Data(37, 4)), Write("after.bin", Data(256, 5)) };
-        string firmware = Write("keypad.mot", Encoding.ASCII.GetBytes("S1130100000102030405060708090A0B0C0D0E0F73\nS9030000FC\n"));
-        string script = Write("script.txt", Encoding.ASCII.GetBytes($"$ keypad update\n/fs/lang.bin, {files[0]}\n/fs/menu.bin, {files[1]}, 57600\n"
-            + $"/FW/APP, {firmware}, 9600, {Path.Combine(Targets, "R8CFamily_Flash.dll")}, Unidrive M600-M800 Standard Keypad\n/fs/after.bin, {files[2]}\n"));
+        string firmware = Write("keypad.mot", "S1130100000102030405060708090A0B0C0D0E0F73\nS9030000FC\n");
+        string script = Write("script.txt", $"$ keypad update\n/fs/lang.bin, {files[0]}\n/fs/menu.bin, {files[1]}, 57600\n"
+            + $"/FW/APP, {firmware}, 9600, {Path.Combine(Targets, "R8CFamily_Flash.dll")}, Unidrive M600-M800 Standard Keypad\n/fs/after.bin, {files[2]}\n");
         using (var line = Line(70))
         {
             var messages = ProgramInProcess(line.Port, script);
@@ -60,8 +43,8 @@ public class EcmpTests : IDisposable
     public void LcdKeypadScriptWithAMissingFileEndsWithTheCodesMessage()
     {
         string first = Write("lang.bin", Data(10, 6));
-        string missing = Path.Combine(_dir, "missing.bin");
-        string script = Write("script.txt", Encoding.ASCII.GetBytes($"/fs/lang.bin, {first}\n/fs/missing.bin, {missing}\n/fs/after.bin, {first}\n"));
+        string missing = Path.Combine(Dir, "missing.bin");
+        string script = Write("script.txt", $"/fs/lang.bin, {first}\n/fs/missing.bin, {missing}\n/fs/after.bin, {first}\n");
         using (var line = Line(71))
         {
             Assert.Equal("File not found - " + missing, ProgramInProcess(line.Port, script).Last());
@@ -73,10 +56,11 @@ public class EcmpTests : IDisposable
     [Fact]
     public void RatingUpdateIdentifiesTheDriveAndDownloadsItsTables()
     {
-        string archive = BuildArchive("ratings.zip", true);
+        string archive = WriteRatingArchive("ratings.zip", true);
         using (var line = Line(72, Drive))
         {
-            string output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive}");
+            string output = SerialLine.Run("ProgramTarget.exe", $"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive}",
+                                           "Drive Address", "Action Required");
             Assert.Contains("Programming finished", output);
             AssertTablesReceived(line, "M700-05400270");
         }
@@ -85,10 +69,11 @@ public class EcmpTests : IDisposable
     [Fact]
     public void ProgramCodeTableUpdatesTheDriveAtTheGivenSlaveAddress()
     {
-        string archive = BuildArchive("ratings.zip", true);
+        string archive = WriteRatingArchive("ratings.zip", true);
         using (var line = Line(73, Drive.Concat(new[] { "address=5" }).ToArray()))
         {
-            string output = RunAnswering($"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive} /codetable:5,1");
+            string output = SerialLine.Run("ProgramTarget.exe", $"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {archive} /codetable:5,1",
+                                           "Action Required");
             Assert.Contains("Rating data update completed successfully", output);
             AssertTablesReceived(line, "M700-05400270");
         }
@@ -97,8 +82,8 @@ public class EcmpTests : IDisposable
     [Fact]
     public void RatingUpdateRefusesAnArchiveWithoutIndexAndADriveMatchingNoModel()
     {
-        string withoutIndex = BuildArchive("tables.zip", false);
-        string archive = BuildArchive("ratings.zip", true);
+        string withoutIndex = WriteRatingArchive("tables.zip", false);
+        string archive = WriteRatingArchive("ratings.zip", true);
         using (var line = Line(74, Drive.Select(o => o.StartsWith("11.72=") ? "11.72=999" : o).ToArray()))
         {
             foreach (var file in new[] { withoutIndex, archive })
@@ -163,18 +148,6 @@ public class EcmpTests : IDisposable
         return ((ECmpFileStatusResponse)reply).Status;
     }
 
-    private static byte[] Data(int length, int seed)
-    {
-        return Enumerable.Range(0, length).Select(i => (byte)(i * 13 + seed)).ToArray();
-    }
-
-    private string Write(string name, byte[] bytes)
-    {
-        string path = Path.Combine(_dir, name);
-        File.WriteAllBytes(path, bytes);
-        return path;
-    }
-
     /// <summary>The ECMP stand-in on line n, its folder of received files emptied</summary>
     private static SerialLine Line(int number, params string[] options)
     {
@@ -190,41 +163,6 @@ public class EcmpTests : IDisposable
     private static string Received(SerialLine line, string ecmpPath)
     {
         return Path.ChangeExtension(line.ImageFile, null) + ecmpPath;
-    }
-
-    private void AssertTablesReceived(SerialLine line, string model)
-    {
-        Assert.Equal(_tables[model], File.ReadAllBytes(Received(line, "/power/101")));
-        Assert.Equal(Enumerable.Reverse(_tables[model]).ToArray(), File.ReadAllBytes(Received(line, "/power/001")));
-    }
-
-    /// <summary>
-    /// A rating archive with password CTRatingData: the two models' Control tables and Power tables (the Control bytes reversed)
-    /// and, if asked, the Control and Power indexes
-    /// </summary>
-    private string BuildArchive(string name, bool withIndex)
-    {
-        string index = "<RatingTableArchive><DriveModels>"
-            + "<DriveModel fileName=\"M600-03400078\" version=\"1.0.0.0\"><Parameter name=\"Rating\" value=\"3400078\"/><Parameter name=\"Voltage\" value=\"400\"/></DriveModel>"
-            + "<DriveModel fileName=\"M700-05400270\" version=\"1.2.0.0\"><Parameter name=\"Rating\" value=\"5400270\"/><Parameter name=\"Voltage\" value=\"400\"/></DriveModel>"
-            + "</DriveModels><ParameterIndex><Parameter name=\"Rating\" menu=\"11\" param=\"72\"/><Parameter name=\"Voltage\" menu=\"11\" param=\"33\"/></ParameterIndex>"
-            + "<VersionNumberParameter menu=\"11\" param=\"73\"/></RatingTableArchive>";
-        var entries = _tables.SelectMany(t => new[] { Tuple.Create("Control/" + t.Key + ".bin", t.Value), Tuple.Create("Power/" + t.Key + ".bin", Enumerable.Reverse(t.Value).ToArray()) }).ToList();
-        if (withIndex)
-        {
-            entries.Add(Tuple.Create("Control/Rating Table Index.xml", Encoding.UTF8.GetBytes(index)));
-            entries.Add(Tuple.Create("Power/Rating Table Index.xml", Encoding.UTF8.GetBytes(index)));
-        }
-        string path = Path.Combine(_dir, name);
-        using (var zip = new ZipOutputStream(File.Create(path)) { Password = "CTRatingData" })
-        {
-            foreach (var entry in entries)
-            {
-                zip.PutNextEntry(new ZipEntry(entry.Item1));
-                zip.Write(entry.Item2, 0, entry.Item2.Length);
-            }
-        }
-        return path;
     }
 
     /// <summary>
@@ -251,33 +189,6 @@ public class EcmpTests : IDisposable
         public override void Post(SendOrPostCallback d, object state)
         {
             d(state);
-        }
-    }
-
-    /// <summary>Runs ProgramTarget.exe as SerialLine.Run does, pressing Return (xdotool) on its dialogs (slave address, 24V) while it runs</summary>
-    private static string RunAnswering(string arguments)
-    {
-        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(SerialLine.Build, "ProgramTarget.exe")}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true };
-        info.EnvironmentVariables["MONO_IOMAP"] = "all";
-        info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(SerialLine.Build, "libptyshim.so");
-        using (var process = Process.Start(info))
-        {
-            var output = process.StandardOutput.ReadToEndAsync();
-            var time = Stopwatch.StartNew();
-            while (!process.WaitForExit(300) && time.ElapsedMilliseconds < 60000)
-            {
-                var answer = new ProcessStartInfo("xdotool", $"search --onlyvisible --pid {process.Id} --name \"^(Drive Address|Action Required)$\" key --window %1 Return")
-                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-                using (var xdotool = Process.Start(answer))
-                {
-                    xdotool.WaitForExit();
-                }
-            }
-            if (!process.HasExited)
-            {
-                process.Kill();
-            }
-            return output.Result;
         }
     }
 }

@@ -7,27 +7,8 @@ using Xunit;
 /// <summary>
 /// BIN2MOT, MOT2BIN and PackTargetHexFiles run as a user runs them, and the hex-file readers they and the plug-ins rest on
 /// </summary>
-public class ToolAndReaderTests : IDisposable
+public class ToolAndReaderTests : TestFiles
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "SPFlash-Tools-" + Guid.NewGuid().ToString("N"));
-
-    public ToolAndReaderTests()
-    {
-        Directory.CreateDirectory(_dir);
-    }
-
-    public void Dispose()
-    {
-        Directory.Delete(_dir, true);
-    }
-
-    private string WriteFile(string name, string text)
-    {
-        var path = Path.Combine(_dir, name);
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     private static byte[] Block(MotorolaHexFile file, long address, int length)
     {
         byte[] block;
@@ -39,9 +20,8 @@ public class ToolAndReaderTests : IDisposable
     public void Bin2MotConvertsBinaryToSRecordsAtTheOutputBaseAddress()
     {
         var data = Enumerable.Range(0, 100).Select(i => (byte)(i * 7)).ToArray();
-        var input = Path.Combine(_dir, "fw.bin");
-        File.WriteAllBytes(input, data);
-        var output = Path.Combine(_dir, "out", "fw.mot");
+        var input = Write("fw.bin", data);
+        var output = Path.Combine(Dir, "out", "fw.mot");
 
         var text = SerialLine.Run("BIN2MOT.exe", $"{input} /iba:4 /oba:12000 /l:40 /o:{output} /s9:1234");
 
@@ -61,14 +41,14 @@ public class ToolAndReaderTests : IDisposable
     {
         Assert.Contains("Usage:", SerialLine.Run("BIN2MOT.exe", "/?"));
         Assert.Contains("/s9:", SerialLine.Run("BIN2MOT.exe", ""));
-        Assert.Contains("doesn't exist", SerialLine.Run("BIN2MOT.exe", Path.Combine(_dir, "missing.bin")));
+        Assert.Contains("doesn't exist", SerialLine.Run("BIN2MOT.exe", Path.Combine(Dir, "missing.bin")));
     }
 
     [Fact]
     public void Mot2BinWritesThePaddedBinaryAndPrintsItsCrc()
     {
-        var input = WriteFile("check.mot", "S0080000632E6D6F7416\nS10C000031323334353637383916\n");
-        var output = Path.Combine(_dir, "check.bin");
+        var input = Write("check.mot", "S0080000632E6D6F7416\nS10C000031323334353637383916\n");
+        var output = Path.Combine(Dir, "check.bin");
 
         var text = SerialLine.Run("MOT2BIN.exe", $"{input} {output}");
 
@@ -85,16 +65,16 @@ public class ToolAndReaderTests : IDisposable
     public void Mot2BinShowsHelpAndReportsBadArguments()
     {
         Assert.Contains("Syntax: MOT2BIN", SerialLine.Run("MOT2BIN.exe", "/?"));
-        Assert.Contains("Error: Invalid binary file length (/Ln)", SerialLine.Run("MOT2BIN.exe", "/Lx " + WriteFile("a.mot", "S1040000AA51\n")));
-        Assert.Contains("Error: Invalid mot file path", SerialLine.Run("MOT2BIN.exe", Path.Combine(_dir, "missing.mot")));
+        Assert.Contains("Error: Invalid binary file length (/Ln)", SerialLine.Run("MOT2BIN.exe", "/Lx " + Write("a.mot", "S1040000AA51\n")));
+        Assert.Contains("Error: Invalid mot file path", SerialLine.Run("MOT2BIN.exe", Path.Combine(Dir, "missing.mot")));
     }
 
     [Fact]
     public void PackTargetHexFilesMergesAndSplitsBootAndAppFiles()
     {
-        var boot = WriteFile("boot.mot", "S1040000AA51\n");
-        var app = WriteFile("app.mot", "S1041000BB30\nS9030000FC\n");
-        var packed = Path.Combine(_dir, "packed.mot");
+        var boot = Write("boot.mot", "S1040000AA51\n");
+        var app = Write("app.mot", "S1041000BB30\nS9030000FC\n");
+        var packed = Path.Combine(Dir, "packed.mot");
 
         SerialLine.Run("PackTargetHexFiles.exe", $"-BOOT {boot} -app {app} -out {packed}");
         Assert.Equal(new[] { "--BootSectionStart--", "S1040000AA51", "--AppSectionStart--", "S1041000BB30", "S9030000FC" }, File.ReadAllLines(packed));
@@ -109,7 +89,7 @@ public class ToolAndReaderTests : IDisposable
     public void MotorolaReaderFillsGapsAndRemovesUsedRecords()
     {
         var mot = new MotorolaHexFile();
-        mot.Load(WriteFile("gap.mot", "S0030000FC\nS1050010BBCC63\nS1040000AA51\nS207010000001122C4\n"));
+        mot.Load(Write("gap.mot", "S0030000FC\nS1050010BBCC63\nS1040000AA51\nS207010000001122C4\n"));
 
         Assert.Equal(0, mot.StartAddress);
         Assert.Equal(0x10003, mot.DataLength());
@@ -138,7 +118,7 @@ public class ToolAndReaderTests : IDisposable
     public void IntelReaderAppliesExtendedAddressesAndRejectsBadRecords()
     {
         var hex = new IntelHexFile();
-        hex.Load(WriteFile("a.hex", ":020000040800F2\n:0400100001020304E2\n:00000001FF\n"));
+        hex.Load(Write("a.hex", ":020000040800F2\n:0400100001020304E2\n:00000001FF\n"));
 
         Assert.Equal(0x08000010, hex.StartAddress);
         byte[] block;
@@ -147,6 +127,6 @@ public class ToolAndReaderTests : IDisposable
 
         Assert.Throws<FileLoadException>(() => hex.Parse(":0400100001020304E3\n"));
         Assert.Throws<InvalidDataException>(() => hex.Parse(":0400100001020304E\n"));
-        Assert.Throws<FileLoadException>(() => hex.Load(WriteFile("mixed.hex", ":020000021000EC\n:00000001FF\n")));
+        Assert.Throws<FileLoadException>(() => hex.Load(Write("mixed.hex", ":020000021000EC\n:00000001FF\n")));
     }
 }

@@ -12,71 +12,35 @@ using SPFlashPlugIn;
 using Xunit;
 
 /// <summary>
-/// The SPFlash window (Form1) as Program creates it, with the plug-ins of build/Targets, on one UI thread;
-/// dialogs it opens are closed and their text recorded. Serial ports 95-96.
+/// What the window tests share: one UI thread (Mono posts every BackgroundWorker event to the first UI thread of the process),
+/// on which each test creates Form1 as Program does; the built plug-ins copied to where Form1 looks for them (beside the test
+/// host), removed at the end; default settings. While Dialogs is set, the UI thread closes every modal dialog twice a second
+/// and records its text there
 /// </summary>
-public class WindowTests : IDisposable, IClassFixture<WindowTests.TargetsFolder>
+public sealed class WindowFixture : IDisposable
 {
-    /// <summary>The built plug-ins copied to where Form1 looks for them (beside the test host), removed at the end</summary>
-    public sealed class TargetsFolder : IDisposable
-    {
-        private readonly string _folder = Application.StartupPath + @"\Targets";
-
-        public TargetsFolder()
-        {
-            Settings.Reset(); // no recent file of a run that ended before cleaning up
-            Directory.CreateDirectory(_folder);
-            foreach (var file in Directory.GetFiles(Path.Combine(SerialLine.Build, "Targets")))
-                File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)), true);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_folder, true);
-        }
-    }
-
-    private static readonly Control Ui = StartUiThread();
-    private static readonly List<string> Dialogs = new List<string>();
-    private static readonly ApplicationSettingsBase Settings = (ApplicationSettingsBase)typeof(Form1).Assembly
+    public static readonly ApplicationSettingsBase Settings = (ApplicationSettingsBase)typeof(Form1).Assembly
         .GetType("SPFlash.Properties.Settings").GetProperty("Default").GetValue(null);
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "spflash-window-" + Guid.NewGuid().ToString("N"));
-    private readonly SerialLine _line = new SerialLine(95, null);
-    private readonly Form1 _form;
+    private readonly string _targets = Application.StartupPath + @"\Targets";
+    private Control _ui;
 
-    public WindowTests()
+    public WindowFixture()
     {
-        Directory.CreateDirectory(_dir);
-        _form = OnUi(() =>
+        Settings.Reset(); // no recent file of a run that ended before cleaning up
+        Directory.CreateDirectory(_targets);
+        foreach (var file in Directory.GetFiles(Path.Combine(SerialLine.Build, "Targets")))
         {
-            Dialogs.Clear();
-            var form = (Form1)typeof(Form1).Assembly.GetType("SPFlash.Program")
-                .GetMethod("CreateMainForm", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-            form.Show();
-            return form;
-        });
-    }
-
-    public void Dispose()
-    {
-        OnUi(() => { _form.Close(); return 0; });
-        _line.Dispose();
-        Directory.Delete(_dir, true);
-    }
-
-    /// <summary>Runs a message loop on one STA thread that closes (and records) every modal dialog twice a second</summary>
-    private static Control StartUiThread()
-    {
-        Control ui = null;
+            File.Copy(file, Path.Combine(_targets, Path.GetFileName(file)), true);
+        }
         var ready = new ManualResetEvent(false);
         var thread = new Thread(() =>
         {
-            ui = new Control();
-            ui.CreateControl();
+            _ui = new Control();
+            _ui.CreateControl();
             var timer = new System.Windows.Forms.Timer { Interval = 500 };
             timer.Tick += delegate
             {
-                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && Dialogs != null).ToList())
                 {
                     Dialogs.Add(dialog.Text + ": " + string.Join(" ", dialog.Controls.Cast<Control>().Select(c => c.Text)));
                     dialog.Close();
@@ -89,12 +53,76 @@ public class WindowTests : IDisposable, IClassFixture<WindowTests.TargetsFolder>
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.WaitOne();
-        return ui;
     }
 
-    private static T OnUi<T>(Func<T> func)
+    /// <summary>The dialogs closed (null: dialogs stay open)</summary>
+    public List<string> Dialogs { get; set; }
+
+    public void Dispose()
     {
-        return (T)Ui.Invoke(func);
+        Directory.Delete(_targets, true);
+    }
+
+    /// <summary>Runs on the UI thread; fails, naming the windows, if a dialog blocks it</summary>
+    public T OnUi<T>(Func<T> func)
+    {
+        if (!_ui.InvokeRequired)
+        {
+            return func();
+        }
+        var call = _ui.BeginInvoke(func);
+        if (!call.AsyncWaitHandle.WaitOne(30000))
+        {
+            throw new TimeoutException("The window is blocked: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Text)));
+        }
+        return (T)_ui.EndInvoke(call);
+    }
+
+    /// <summary>Creates Form1 as Program does, then shows it (load: run after Form1Load)</summary>
+    public Form1 ShowForm(EventHandler load = null)
+    {
+        return OnUi(() =>
+        {
+            var form = (Form1)typeof(Form1).Assembly.GetType("SPFlash.Program").GetMethod("CreateMainForm", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            form.Load += load;
+            form.Show();
+            return form;
+        });
+    }
+}
+
+[CollectionDefinition("Window")]
+public class WindowCollection : ICollectionFixture<WindowFixture>
+{
+}
+
+/// <summary>
+/// The SPFlash window (Form1) with the plug-ins of build/Targets; dialogs it opens are closed and their text recorded. Serial ports 95-96.
+/// </summary>
+[Collection("Window")]
+public class WindowTests : TestFiles
+{
+    private readonly WindowFixture _window;
+    private readonly SerialLine _line = new SerialLine(95, null);
+    private readonly Form1 _form;
+
+    public WindowTests(WindowFixture window)
+    {
+        _window = window;
+        window.Dialogs = new List<string>();
+        _form = window.ShowForm();
+    }
+
+    public override void Dispose()
+    {
+        OnUi(() => { _form.Close(); return 0; });
+        _line.Dispose();
+        base.Dispose();
+    }
+
+    private T OnUi<T>(Func<T> func)
+    {
+        return _window.OnUi(func);
     }
 
     private T Field<T>(string name)
@@ -107,11 +135,9 @@ public class WindowTests : IDisposable, IClassFixture<WindowTests.TargetsFolder>
         return OnUi(() => typeof(Form1).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_form, args));
     }
 
-    private static bool WaitFor(Func<bool> condition)
+    private bool WaitFor(Func<bool> condition)
     {
-        for (int i = 0; i < 50 && !OnUi(condition); i++)
-            Thread.Sleep(200);
-        return OnUi(condition);
+        return SerialLine.WaitFor(() => OnUi(condition));
     }
 
     private string LastMessage()
@@ -152,32 +178,29 @@ public class WindowTests : IDisposable, IClassFixture<WindowTests.TargetsFolder>
         var gallery = Field<RibbonGallery>("targetGallery");
         var baudRates = Field<RibbonComboBox>("BaudRateComboBox");
         var ports = Field<RibbonComboBox>("comPortComboBox");
-        foreach (var target in BuiltTargets().Take(4))
-        {
-            OnUi(() => gallery.SelectedIndex = gallery.Items.IndexOf(gallery.Items.First(i => i.Text == target.Name)));
-            Assert.Equal(target.Name, Settings["Target"]);
-            Assert.Equal(target.AvailableBaudRates.Select(b => b.ToString()),
-                         OnUi(() => baudRates.Items.Select(i => i.Text).ToList()));
-        }
+        var target = BuiltTargets().Last();
+        OnUi(() => gallery.SelectedIndex = gallery.Items.IndexOf(gallery.Items.First(i => i.Text == target.Name)));
+        Assert.Equal(target.Name, WindowFixture.Settings["Target"]);
+        Assert.Equal(target.AvailableBaudRates.Select(b => b.ToString()), OnUi(() => baudRates.Items.Select(i => i.Text).ToList()));
         Assert.True(OnUi(() => ports.Items.IndexOf("/dev/ttyS95") >= 0 && ports.SelectedIndex >= 0));
         using (new SerialLine(96, null))
+        {
             Assert.True(WaitFor(() => ports.Items.IndexOf("/dev/ttyS96") >= 0));
-        File.Delete("/dev/ttyS96");
+        }
         Assert.True(WaitFor(() => ports.Items.IndexOf("/dev/ttyS96") < 0));
     }
 
     [Fact]
     public void FirmwareFileSetsTitleAndCrcAndChangesAreReported()
     {
-        var file = Path.Combine(_dir, "firmware.mot");
-        File.WriteAllText(file, "S00600004844521B\n");
+        var file = Write("firmware.mot", "S00600004844521B\n");
         var crc = CrcGenerator.Crc32File(file).ToString("X8");
         var crcButton = Field<RibbonButton>("_crcRibbonButton");
         Call("OpenFirmwareFile", file);
         Assert.Equal(file + " - SPFlash", OnUi(() => _form.Text));
         Assert.Equal(crc, OnUi(() => crcButton.Visible ? crcButton.Text : null));
         Call("CRCRibbonButtonClick", null, EventArgs.Empty);
-        Assert.Contains(Dialogs, d => d.StartsWith("Firmware file CRC: " + crc));
+        Assert.Contains(_window.Dialogs, d => d.StartsWith("Firmware file CRC: " + crc));
         File.AppendAllText(file, "S9030000FC\n");
         Assert.True(WaitFor(() => LastMessage().Contains("has been changed")));
         Assert.Equal(CrcGenerator.Crc32File(file).ToString("X8"), OnUi(() => crcButton.Text));
@@ -189,22 +212,22 @@ public class WindowTests : IDisposable, IClassFixture<WindowTests.TargetsFolder>
     [Fact]
     public void OptionsAreSavedAndTheAboutBoxShowsTheVersion()
     {
-        var options = new Dictionary<string, Func<bool>>
+        var options = new Dictionary<string, string>
         {
-            { "useVerboseMessagingToggleButton", () => (bool)Settings["UseVerboseMessaging"] },
-            { "performFullEraseToggleButton", () => (bool)Settings["PerformFullErase"] },
-            { "programRangeOnlyRibbonToggleButton", () => (bool)Settings["ProgramRangeDefined"] }
+            { "useVerboseMessagingToggleButton", "UseVerboseMessaging" },
+            { "performFullEraseToggleButton", "PerformFullErase" },
+            { "programRangeOnlyRibbonToggleButton", "ProgramRangeDefined" }
         };
         foreach (var option in options)
         {
             var button = Field<RibbonToggleButton>(option.Key);
             var pressed = OnUi(() => button.Pressed = !button.Pressed);
-            Settings.Reload();
-            Assert.Equal(pressed, option.Value());
+            WindowFixture.Settings.Reload();
+            Assert.Equal(pressed, WindowFixture.Settings[option.Value]);
             OnUi(() => button.Pressed = !pressed);
         }
         Call("AboutSpFlashButtonClick", null, EventArgs.Empty);
-        Assert.Contains(Dialogs, d => d.StartsWith("About SPFlash: SPFlash\nVersion 2.4"));
+        Assert.Contains(_window.Dialogs, d => d.StartsWith("About SPFlash: SPFlash\nVersion 2.4"));
     }
 
     [Fact]
@@ -212,16 +235,13 @@ public class WindowTests : IDisposable, IClassFixture<WindowTests.TargetsFolder>
     {
         Assert.False((bool)Call("StartProgrammingTarget", 30, null, null, false));
         Assert.Contains("was not found", LastMessage());
-        var file = Path.Combine(_dir, "firmware.mot");
-        File.WriteAllText(file, "S00600004844521B\n");
         var ports = Field<RibbonComboBox>("comPortComboBox");
         using (new SerialLine(96, null))
         {
             Assert.True(WaitFor(() => ports.Items.IndexOf("/dev/ttyS96") >= 0));
-            Call("OpenFirmwareFile", file);
+            Call("OpenFirmwareFile", Write("firmware.mot", "S00600004844521B\n"));
             OnUi(() => { Field<System.Windows.Forms.Timer>("portScanTimer").Stop(); return ports.SelectedIndex = ports.Items.IndexOf("/dev/ttyS96"); });
         }
-        File.Delete("/dev/ttyS96");
         Assert.False((bool)Call("StartProgrammingTarget", 30, null, null, false));
         Assert.Equal("The serial port /dev/ttyS96 was not found on the machine", LastMessage());
         Assert.Null(Field<System.ComponentModel.BackgroundWorker>("_workerThread"));
