@@ -62,6 +62,27 @@ public class PluginProgrammingTests : TestFiles
     }
 
     [Fact]
+    public void APageAnsweredWithAnUnknownStatusFails()
+    {
+        // 0x02 is none of the boot loaders' answers: 0x01 programmed, 0x03-0x06 failures
+        var runs = new[]
+        {
+            Tuple.Create(80, "family16x", 57600, "SM-Profibus", "Family16x_Flash.dll", WriteHexFile("fw.hex", true, UnalignedAndShort[1])),
+            Tuple.Create(81, "mentorpower", 115200, "Mentor MP Power", "MentorMPPower_Flash.dll", WriteHexFile("fw.mot", false, UnalignedAndShort[1])),
+            Tuple.Create(82, "tiny", 38400, "SM-I/O 32", "Tiny20MFamily_Flash.dll", WriteHexFile("fw.mot", false, UnalignedAndShort[1]))
+        };
+        foreach (var run in runs)
+        {
+            using (var line = new SerialLine(run.Item1, run.Item2, "status=02"))
+            {
+                var output = SerialLine.Run("ProgramTarget.exe", $"{line.Port} {run.Item3} \"{run.Item4}\" {Path.Combine(Targets, run.Item5)} {run.Item6}",
+                                            run.Item2 == "mentorpower" ? new[] { "Action required" } : new string[0]);
+                Assert.Contains("Programming failed at address 0000C000 - invalid response", output);
+            }
+        }
+    }
+
+    [Fact]
     public void ConnectionTimesOutWhenNoDeviceAnswers()
     {
         using (var line = new SerialLine(84, null))

@@ -118,14 +118,16 @@ namespace DeviceStandIn
 
         /// <summary>
         /// Receives the SPZ / H8 boot loaders' 259-byte page frames [address &gt;&gt; 14][(address &gt;&gt; 8) &amp; 0x3F][256 data][checksum]
-        /// (all bytes summing to 0), answering 0x01 (0x06 on a checksum error), until the frame of page 0xFF 0x00 that ends
-        /// the download; the pages are programmed when that frame arrives, a download cut short programs nothing.
+        /// (all bytes summing to 0), answering 0x01 (0x06 on a checksum error; option status=&lt;hex&gt;: that byte instead of 0x01),
+        /// until the frame of page 0xFF 0x00 that ends the download; the pages are programmed when that frame arrives, a download
+        /// cut short programs nothing.
         /// The device end of a pty has no bit rate: each frame is answered no sooner than its 259 bytes take on the wire
         /// at 115200 baud (the fastest rate the plug-ins offer), as on a real line
         /// </summary>
         protected void ReceivePages()
         {
             var pages = new List<byte[]>();
+            string status = Array.Find(Options, o => o.StartsWith("status="));
             while (true)
             {
                 var frame = ReadBytes(259);
@@ -135,7 +137,7 @@ namespace DeviceStandIn
                 {
                     sum += b;
                 }
-                Write(sum == 0 ? (byte)0x01 : (byte)0x06);
+                Write(sum != 0 ? (byte)0x06 : status == null ? (byte)0x01 : Convert.ToByte(status.Substring(7), 16));
                 if (sum == 0 && frame[0] == 0xFF && frame[1] == 0x00)
                 {
                     break;

@@ -511,6 +511,9 @@ namespace Tiny20MFamily_Flash
 
                                     switch (responseByte)
                                     {
+                                        case 1:
+                                            break;
+
                                         case 3:
                                             throw new Exception(String.Format("Programming failed at address {0:X8} - programming voltage not present", currentPage));
 
@@ -522,6 +525,9 @@ namespace Tiny20MFamily_Flash
 
                                         case 6:
                                             throw new Exception(String.Format("Programming failed at address {0:X8} - Checksum error", currentPage));
+
+                                        default:
+                                            throw new Exception(String.Format("Programming failed at address {0:X8} - invalid response", currentPage));
                                     }
                                 }
 

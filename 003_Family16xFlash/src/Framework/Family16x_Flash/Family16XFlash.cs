@@ -465,6 +465,10 @@ namespace Family16x_Flash
                                             {
                                                 throw new Exception($"Programming failed at address {address:X8} - Checksum error");
                                             }
+                                            default:
+                                            {
+                                                throw new Exception($"Programming failed at address {address:X8} - invalid response");
+                                            }
                                         }
                                     }
                                 }

@@ -155,7 +155,7 @@ namespace MentorMPPower_Flash
                                             throw new Exception(@"Incorrect response from power stage processor encountered");
                                     }
                                 }
-                                catch
+                                catch (TimeoutException)
                                 {
                                     throw new Exception(@"Connection couldn't be verified - timeout occurred");
                                 }
@@ -318,7 +318,7 @@ namespace MentorMPPower_Flash
                                             throw new Exception(@"Boot loader responded incorrectly at new baud rate");
                                         }
                                     }
-                                    catch
+                                    catch (TimeoutException)
                                     {
                                         throw new Exception(@"Boot loader failed to respond at new baudrate");
                                     }
@@ -436,6 +436,8 @@ namespace MentorMPPower_Flash
                                                 throw new Exception($"Programming failed at address {addr:X8}");
                                             case 6:
                                                 throw new Exception($"Programming failed at address {addr:X8} - Checksum error");
+                                            default:
+                                                throw new Exception($"Programming failed at address {addr:X8} - invalid response");
                                         }
                                     }
                                     bytesSent += 256;
