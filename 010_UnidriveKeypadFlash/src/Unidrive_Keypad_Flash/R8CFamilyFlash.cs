@@ -341,7 +341,7 @@ namespace R8CFamily_Flash
                         var size = theFile.DataLength();
                         if(data.UseVerboseMessaging)
                         {
-                            workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Error, string.Format("About to program 0x{0:X8} bytes of data", size)));
+                            workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, string.Format("About to program 0x{0:X8} bytes of data", size)));
                         }
                         long length = 0;
                         var maxTime = (double)(size*100000)/data.SerialPort.BaudRate;     // time required to transfer the data at the current baudrate
