@@ -540,9 +540,9 @@ namespace Family7080_Flash
                                     PackHexFilesHelper.SplitFile(pmemTempFileName, dataTempFileName, programmingData.FileName);
 
                                     var pmemTempFileInfo = new FileInfo(pmemTempFileName);
-                                    if (pmemTempFileInfo.Length == 0) pmemTempFileName = null;
+                                    if (pmemTempFileInfo.Length == 0) { pmemTempFileInfo.Delete(); pmemTempFileName = null; }
                                     var dataTempFileInfo = new FileInfo(dataTempFileName);
-                                    if (dataTempFileInfo.Length == 0) dataTempFileName = null; 
+                                    if (dataTempFileInfo.Length == 0) { dataTempFileInfo.Delete(); dataTempFileName = null; }
                             
                                     programmingState = ProgrammingStates.DownloadingProgram;
                                     break;
@@ -803,6 +803,9 @@ namespace Family7080_Flash
             {
                 //Make sure to close the port
                 programmingData.SerialPort.Close();
+                // and delete the temporary files not downloaded
+                if (pmemTempFileName != null) File.Delete(pmemTempFileName);
+                if (dataTempFileName != null) File.Delete(dataTempFileName);
             }
         }
 
