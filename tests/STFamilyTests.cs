@@ -53,6 +53,17 @@ public class STFamilyTests : TestFiles
     }
 
     [Fact]
+    public void AFileLargerThanTheFlashIsNotProgrammed()
+    {
+        // M100 - M400 User: 256 KB of flash from 0x08000000; the data runs 0x100 bytes past its end
+        using (var line = new SerialLine(75, "stm32boot"))
+        {
+            Assert.Equal("An unexpected error occurred Programming flash failed",
+                Program(line.Port, "Unidrive M100 - M400 User", WriteHexFile("app.s19", false, Tuple.Create(0x0803FF00L, Data(0x200, 1))), new List<string>()));
+        }
+    }
+
+    [Fact]
     public void ASilentTargetEndsWithTheCodesMessage()
     {
         using (var line = new SerialLine(76, "stm32boot", "silent"))

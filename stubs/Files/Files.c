@@ -23,6 +23,7 @@ typedef int32_t BOOL;
 #define FILES_BADSUFFIX (FILES_ERROR_OFFSET + 2)
 #define FILES_UNABLETOOPENFILE (FILES_ERROR_OFFSET + 3)
 #define FILES_BADFORMAT (FILES_ERROR_OFFSET + 5)
+#define FILES_BADADDRESSRANGE (FILES_ERROR_OFFSET + 6)
 #define FILES_BADPARAMETER (FILES_ERROR_OFFSET + 8)
 #define BIT_READABLE 0x01
 
@@ -192,12 +193,13 @@ static int by_address(const void *a, const void *b)
 }
 
 /* Keeps the parts of the elements inside the map's readable sectors (the plug-in asks for
- * OPERATION_UPLOAD with no trimming of 0xFF), sorted by address, contiguous parts joined */
+ * OPERATION_UPLOAD with no trimming of 0xFF), sorted by address, contiguous parts joined;
+ * returns FILES_BADADDRESSRANGE when data lay outside them */
 DWORD FILES_FilterImageForOperation(IMAGE *Handle, MAPPING *pMapping, DWORD Operation, BOOL bTruncateLeadFFForUpgrade)
 {
 	IMAGEELEMENT *parts = malloc((Handle->NbElements * pMapping->NbSectors + 1) * sizeof *parts);
 	IMAGE filtered = { 0 };
-	DWORD count = 0, i, k;
+	DWORD count = 0, kept = 0, total = 0, i, k;
 
 	for (i = 0; i < Handle->NbElements; i++)
 		for (k = 0; k < pMapping->NbSectors; k++) {
@@ -208,19 +210,23 @@ DWORD FILES_FilterImageForOperation(IMAGE *Handle, MAPPING *pMapping, DWORD Oper
 
 			if (end > (uint64_t)s->dwStartAddress + s->dwSectorSize)
 				end = (uint64_t)s->dwStartAddress + s->dwSectorSize;
-			if ((s->bSectorType & BIT_READABLE) && start < end)
+			if ((s->bSectorType & BIT_READABLE) && start < end) {
 				parts[count++] = (IMAGEELEMENT){ start, end - start, e->Data + (start - e->dwAddress) };
+				kept += end - start;
+			}
 		}
 	qsort(parts, count, sizeof *parts, by_address);
 	for (i = 0; i < count; i++)
 		add_data(&filtered, parts[i].dwAddress, parts[i].Data, parts[i].dwDataLength);
-	for (i = 0; i < Handle->NbElements; i++)
+	for (i = 0; i < Handle->NbElements; i++) {
+		total += Handle->Elements[i].dwDataLength;
 		free(Handle->Elements[i].Data);
+	}
 	free(Handle->Elements);
 	free(parts);
 	Handle->NbElements = filtered.NbElements;
 	Handle->Elements = filtered.Elements;
-	return FILES_NOERROR;
+	return kept < total ? FILES_BADADDRESSRANGE : FILES_NOERROR;
 }
 
 /* Reads a map: its sector count, packet size and pages per sector, and, given a mapping whose

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace STM32Programmer
 {
@@ -120,7 +121,7 @@ namespace STM32Programmer
 		public static extern UInt32 FILES_GetImageNbElement(IntPtr Handle, out UInt32 pNbElements);
 
 		[DllImport("Files.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-		public static extern UInt32 FILES_GetImageName(IntPtr Handle, [MarshalAs(UnmanagedType.LPStr)] String Name);
+		public static extern UInt32 FILES_GetImageName(IntPtr Handle, [MarshalAs(UnmanagedType.LPStr)] StringBuilder Name);
 
 		[DllImport("Files.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern UInt32 FILES_SetImageName(IntPtr Handle, [MarshalAs(UnmanagedType.LPStr)] String Name);

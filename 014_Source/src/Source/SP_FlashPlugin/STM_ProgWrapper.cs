@@ -152,22 +152,23 @@ namespace STM32Programmer
 
 			iStatus = FilesWrapper.FILES_GetMemoryMapping(pPathFile, ref Size, ref MapName, ref PacketSize, IntPtr.Zero, ref PagesPerSector);
 
+			Marshal.FreeHGlobal(mapping.pSectors);
 			mapping.pSectors = Marshal.AllocHGlobal(Size * Marshal.SizeOf(typeof(FilesWrapper.MAPPINGSECTOR)));
 
 
 			IntPtr pMapping = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(FilesWrapper.MAPPING)));
 			Marshal.StructureToPtr(mapping, pMapping, true);
 
-			iStatus += FilesWrapper.FILES_GetMemoryMapping(pPathFile, ref Size, ref MapName, ref PacketSize, pMapping, ref PagesPerSector);
+			iStatus = FilesWrapper.FILES_GetMemoryMapping(pPathFile, ref Size, ref MapName, ref PacketSize, pMapping, ref PagesPerSector);
 
 			mapping = (FilesWrapper.MAPPING)Marshal.PtrToStructure(pMapping, typeof(FilesWrapper.MAPPING));
 			sectors = new FilesWrapper.MAPPINGSECTOR[mapping.NbSectors];
 			IntPtr sectorsStruct = mapping.pSectors;
 			for (int i = 0; i < mapping.NbSectors; i++)
 			{
-				if (i == 0 && Path.GetExtension(pPathFile) == "bin")
+				if (i == 0 && Path.GetExtension(pPathFile) == ".bin")
 				{
-					addressBin = (int)mapping.pSectors;
+					addressBin = (int)((FilesWrapper.MAPPINGSECTOR)Marshal.PtrToStructure(sectorsStruct, typeof(FilesWrapper.MAPPINGSECTOR))).dwStartAddress;
 				}
 					
 				IntPtr ptrSector = sectorsStruct;
@@ -218,7 +219,10 @@ namespace STM32Programmer
 
 					//second param is a structure that is returned when the file has been opened
 					iStatus2 = (int)FilesWrapper.FILES_FilterImageForOperation(Handle, ref mapping, (uint)FilesWrapper.FilesConstants.OPERATION_UPLOAD, optimize);
-					iStatus2 = (int)FilesWrapper.FILES_GetImageNbElement(Handle, out UNPROTECT_RETURN);
+					if (iStatus2 == (int)FilesWrapper.ERRORS.FILES_NOERROR)
+					{
+						iStatus2 = (int)FilesWrapper.FILES_GetImageNbElement(Handle, out UNPROTECT_RETURN);
+					}
 				}
 				else
 				{
@@ -283,6 +287,10 @@ namespace STM32Programmer
 								message2 = String.Format("Programmed page {1} ({2:X}), Status {0} ", iStatus, i, element.dwAddress);
 								worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.Note, UseVerboseMessaging ? message2 : null));
 							}
+							else
+							{
+								Marshal.FreeHGlobal(element.Data);
+							}
 						}
 					}
 					WorkerCnt = WorkerCnt + progressbarPercent;
@@ -305,7 +313,7 @@ namespace STM32Programmer
 		{
 			uint Status = 0;
 			int verifyProgress = 0;
-			for (uint i = 0; (int)i < (int)NbElements; ++i)
+			for (uint i = 0; (int)i < (int)NbElements && Status == 0; ++i)
 			{
 
 				FilesWrapper.IMAGEELEMENT element = new FilesWrapper.IMAGEELEMENT();
@@ -347,6 +355,10 @@ namespace STM32Programmer
 						{
 							worker.ReportProgress(WorkerCnt + verifyProgress, new PluginEventMessage(PluginEventMessage.EventTypes.Note, null));
 						}
+					}
+					else
+					{
+						Marshal.FreeHGlobal(element.Data);
 					}
 				}
 
