@@ -97,6 +97,17 @@ public class EcmpTests : TestFiles
     }
 
     [Fact]
+    public void ECmpFunctionsAwaitTheReplyOnAPortLeftWithItsInfiniteReadTimeout()
+    {
+        using (var line = Line(72, Drive))
+        using (var port = new System.IO.Ports.SerialPort(line.Port, 115200))
+        {
+            Assert.Equal(ECmpRequest.ParameterAccessStatuses.Ok, new ECmpFunctions(port) { SlaveAddress = 1 }.ReadParameter(11, 72, out decimal rating));
+            Assert.Equal(5400270m, rating);
+        }
+    }
+
+    [Fact]
     public void EcmpCrcsAreModbusSentLowByteFirstAndStandardCrc32()
     {
         Assert.Equal(0x7417, Code_Tables.ECMP.CrcGenerator.ModbusRtuCRC(new byte[] { 0x01, 0x03, 0x00, 0x6B, 0x00, 0x03 }, 6));
@@ -119,12 +130,24 @@ public class EcmpTests : TestFiles
         Assert.Equal(ECmpRequest.FileStatus.CrcError, FileStatus(close, 0xA3, 0xF3));
         Assert.Equal(ECmpRequest.FileStatus.InvalidLength, FileStatus(close, 0xA3, 0xF2));
         Assert.Throws<InvalidDataException>(() => FileStatus(close, 0xA2, 0x01));
+        object reply;
+        Assert.Equal(ECmpRequest.ResponseStatus.SlaveNotReady, close.ProcessResponse(new MemoryStream(new byte[] { 1, 1, close.TransactionId, 0xFF, 0 }), out reply));
 
         var open = ECmpRequest.Create(stream, ECmpRequest.AddressingScheme.Intercept, 0, ECmpRequest.AddressingScheme.Intercept, 0);
         open.CreateFileOpenRequest(stream, "/power/101", ECmpRequest.FileAccessMode.Read);
-        object reply;
-        open.ProcessResponse(new MemoryStream(new byte[] { 1, 1, 0, 0, 0, 0xA0, 0, 0xFB, 0, 0 }), out reply);
+        open.ProcessResponse(new MemoryStream(new byte[] { 1, 1, open.TransactionId, 0, 0, 0xA0, 0, 0xFB, 0, 0 }), out reply);
         Assert.Equal(ECmpRequest.FileStatus.FileNotFound, ((ECmpFileResponseWith16BitData)reply).Status);
+        var late = new MemoryStream(new byte[] { 1, 1, close.TransactionId, 0, 0, 0xA0, 0, 0x01, 0, 7 }); // an open's reply of the earlier transaction
+        Assert.Throws<InvalidDataException>(() => open.ProcessResponse(late, out reply));
+    }
+
+    [Fact]
+    public void FileDataArrivingInPiecesIsReadWholeAndIdentifyTextEndsAtItsZero()
+    {
+        var piecemeal = new OneByteAtATime(new byte[] { 0x03, 0x00, 0x04, 0x0A, 0x0B, 0x0C, 0x0D });
+        Assert.Equal(new byte[] { 0x0A, 0x0B, 0x0C, 0x0D }, ECmpFileResponseWithDataArray.CreateFromStream(piecemeal).Data);
+        var identify = ECmpIdentifyResponse.CreateFromStream(new MemoryStream(new byte[] { 0, 4, 1, 2, 0, 0, 3, 2, (byte)'M', (byte)'7', 0 }));
+        Assert.Equal("M7", identify.AttributeValue);
     }
 
     [Theory]
@@ -144,8 +167,21 @@ public class EcmpTests : TestFiles
     private static ECmpRequest.FileStatus FileStatus(ECmpRequest request, byte code, byte status)
     {
         object reply;
-        request.ProcessResponse(new MemoryStream(new byte[] { 1, 1, 0, 0, 0, code, 0, status }), out reply);
+        request.ProcessResponse(new MemoryStream(new byte[] { 1, 1, request.TransactionId, 0, 0, code, 0, status }), out reply);
         return ((ECmpFileStatusResponse)reply).Status;
+    }
+
+    /// <summary>A stream that hands out its bytes one a read, as a serial line may</summary>
+    private sealed class OneByteAtATime : MemoryStream
+    {
+        public OneByteAtATime(byte[] bytes) : base(bytes)
+        {
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            return base.Read(buffer, offset, Math.Min(count, 1));
+        }
     }
 
     /// <summary>The ECMP stand-in on line n, its folder of received files emptied</summary>

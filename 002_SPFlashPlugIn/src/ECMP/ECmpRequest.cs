@@ -525,7 +525,8 @@ namespace Code_Tables.ECMP
                 srcAddress = 0x00;
             int transactionId = stream.ReadByte();
             // and status byte
-            var status = (ResponseStatus)stream.ReadByte();
+            int statusByte = stream.ReadByte();
+            var status = (ResponseStatus)(sbyte)statusByte;
             int protocolByte = stream.ReadByte();
 
             // validate incoming data
@@ -534,7 +535,7 @@ namespace Code_Tables.ECMP
                 || destAddrScheme == -1
                 || srcAddress == -1
                 || srcAddrScheme == -1
-                || status == (ResponseStatus)(-1)
+                || statusByte == -1
                 || protocolByte == -1
                 )
                 throw new InvalidDataException("Response too short");
@@ -550,6 +551,9 @@ namespace Code_Tables.ECMP
 
             if (this.RequestSrcAddress != destAddress)
                 throw new InvalidDataException("Destination address mismatch in response");
+
+            if (this.TransactionId != transactionId)
+                throw new InvalidDataException("Transaction ID mismatch in response");
 
             // Only parse response data if status was ok
             if (status == ResponseStatus.Ok)

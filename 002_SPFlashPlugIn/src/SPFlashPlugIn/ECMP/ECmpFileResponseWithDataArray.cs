@@ -30,8 +30,13 @@ namespace Code_Tables.ECMP
             ushort length = (ushort)((BitConverter.GetBytes(high)[0] << 8) | BitConverter.GetBytes(low)[0]);
             byte[] data = new byte[length];
 
+            // the data may arrive in more than one read
+            int read = 0, chunk = 1;
+            while ((high != -1) && (low != -1) && (read < length) && (chunk > 0))
+                read += (chunk = stream.Read(data, read, length - read));
+
             if ((high == -1) || (low == -1) || (status == -1)
-                || (stream.Read(data, 0, length) < length))
+                || (read < length))
                 throw new InvalidOperationException("Response too short");
 
             return new ECmpFileResponseWithDataArray((byte)status, data, length);

@@ -48,7 +48,7 @@ namespace Code_Tables.ECMP
 
             PortName = port.PortName;
             BaudRate = port.BaudRate;
-            TimeoutTime = port.ReadTimeout;
+            TimeoutTime = port.ReadTimeout == SerialPort.InfiniteTimeout ? int.MaxValue : port.ReadTimeout;
             _port = port;
 
             if (!_port.IsOpen)
@@ -395,7 +395,7 @@ namespace Code_Tables.ECMP
                             // report back the percentage of the file transferred
                             if (worker.WorkerReportsProgress)
                             {
-                                worker.ReportProgress((int)((dataLength * 100) / fStream.Length), null);
+                                worker.ReportProgress(fStream.Length == 0 ? 100 : (int)((dataLength * 100L) / fStream.Length), null);
                             }
 
                             // if the background step has been cancelled then abort

@@ -70,7 +70,6 @@ namespace Code_Tables.ECMP
                 {
                     bytes.Add((byte) readByte);
                 }
-                bytes.Add(0);
 
                 if (bytes.Count > 0)
                 {
