@@ -497,7 +497,12 @@ namespace RatingTableUpdater.ECMP
                 throw new InvalidDataException("Destination address mismatch in response");
             }
 
-            var responseStatus = (ResponseStatus)statusCode;
+            if (TransactionId != transactionId)
+            {
+                throw new InvalidDataException("Transaction ID mismatch in response");
+            }
+
+            var responseStatus = (ResponseStatus)(sbyte)statusCode;
 
             // If status otherwise ok, need to process authored response
             if (responseStatus == ResponseStatus.Ok)

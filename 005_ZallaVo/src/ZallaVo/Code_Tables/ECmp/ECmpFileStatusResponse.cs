@@ -45,7 +45,14 @@ namespace Code_Tables.ECMP
             var length = (ushort)((BitConverter.GetBytes(lengthByte1)[0] << 8) | BitConverter.GetBytes(lengthByte2)[0]);
             var data = new byte[length];
 
-            if ((lengthByte1 == -1) || (lengthByte2 == -1) || (statusByte == -1) || (stream.Read(data, 0, length) < length))
+            // the data may arrive in more than one read
+            int read = 0, chunk = 1;
+            while ((lengthByte1 != -1) && (lengthByte2 != -1) && (read < length) && (chunk > 0))
+            {
+                read += (chunk = stream.Read(data, read, length - read));
+            }
+
+            if ((lengthByte1 == -1) || (lengthByte2 == -1) || (statusByte == -1) || (read < length))
             {
                 throw new InvalidOperationException("Response too short");
             }

@@ -50,7 +50,7 @@ namespace Code_Tables.ECMP
 
             var bytesReceived = SendData(data, numberOfBytes);
 
-            if (bytesReceived == 0)
+            if (bytesReceived <= 3)
                 return null;
 
             return new MemoryStream(data, 1, bytesReceived - 3);
@@ -76,7 +76,7 @@ namespace Code_Tables.ECMP
 
             this.PortName = port.PortName;
             this.BaudRate = port.BaudRate;
-            this.TimeoutTime = port.ReadTimeout;
+            this.TimeoutTime = port.ReadTimeout == SerialPort.InfiniteTimeout ? int.MaxValue : port.ReadTimeout;
             _port = port;
             if (!_port.IsOpen)
             {
@@ -296,7 +296,7 @@ namespace Code_Tables.ECMP
                             if (worker.WorkerReportsProgress)
                             {
                                 worker.ReportProgress(
-                                    (int)((((ulong) (byteWrittenTotal*100))/(ulong)fileStream.Length)));
+                                    fileStream.Length == 0 ? 100 : (int)((((ulong)byteWrittenTotal*100)/(ulong)fileStream.Length)));
                             }
 
                             if (worker.WorkerSupportsCancellation && worker.CancellationPending)

@@ -645,8 +645,12 @@ namespace Code_Tables.ECMP
             {
                 throw new InvalidDataException("Destination address mismatch in response");
             }
+            if (TransactionId != transactionId)
+            {
+                throw new InvalidDataException("Transaction ID mismatch in response");
+            }
 
-            ResponseStatus responseStatus = (ResponseStatus)status;
+            ResponseStatus responseStatus = (ResponseStatus)(sbyte)status;
             if (responseStatus == ResponseStatus.Ok)
             {
                 Int32 code = stream.ReadByte();
