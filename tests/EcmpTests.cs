@@ -80,15 +80,16 @@ public class EcmpTests : TestFiles
     }
 
     [Fact]
-    public void RatingUpdateRefusesAnArchiveWithoutIndexAndADriveMatchingNoModel()
+    public void RatingUpdateRefusesAnArchiveWithoutIndexOrWithABadIndexAndADriveMatchingNoModel()
     {
         string withoutIndex = WriteRatingArchive("tables.zip", false);
         string archive = WriteRatingArchive("ratings.zip", true);
+        string badIndex = WriteRatingArchive("badindex.zip", true, "x73");
         using (var line = Line(74, Drive.Select(o => o.StartsWith("11.72=") ? "11.72=999" : o).ToArray()))
         {
-            foreach (var file in new[] { withoutIndex, archive })
+            foreach (var run in new[] { Tuple.Create(withoutIndex, ""), Tuple.Create(archive, ""), Tuple.Create(badIndex, " (Selectable)") })
             {
-                string output = SerialLine.Run("ProgramTarget.exe", $"{line.Port} 115200 \"Unidrive M600-M800 Rating Data\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {file} /codetable:1,1");
+                string output = SerialLine.Run("ProgramTarget.exe", $"{line.Port} 115200 \"Unidrive M600-M800 Rating Data{run.Item2}\" {Path.Combine(Targets, "RatingTableUpdater.dll")} {run.Item1} /codetable:1,1");
                 Assert.Contains(IndexError, output);
                 Assert.Contains("Programming failed", output);
             }

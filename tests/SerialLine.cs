@@ -241,14 +241,14 @@ public abstract class TestFiles : IDisposable
 
     /// <summary>
     /// A rating archive with password CTRatingData: the models' Control and Power tables and, if asked, the Control and Power
-    /// indexes (a model is found by the drive's rating, 11.72, and voltage, 11.33)
+    /// indexes (a model is found by the drive's rating, 11.72, and voltage, 11.33; the version is in 11.(versionParam))
     /// </summary>
-    protected string WriteRatingArchive(string name, bool withIndex)
+    protected string WriteRatingArchive(string name, bool withIndex, string versionParam = "73")
     {
         string index = "<RatingTableArchive><DriveModels>" + string.Concat(RatingTables.Keys.Select(model => $"<DriveModel fileName=\"{model}\" "
             + $"version=\"1.2.0.0\"><Parameter name=\"Rating\" value=\"{model.Substring(6)}\"/><Parameter name=\"Voltage\" value=\"400\"/></DriveModel>"))
             + "</DriveModels><ParameterIndex><Parameter name=\"Rating\" menu=\"11\" param=\"72\"/><Parameter name=\"Voltage\" menu=\"11\" param=\"33\"/></ParameterIndex>"
-            + "<VersionNumberParameter menu=\"11\" param=\"73\"/></RatingTableArchive>";
+            + $"<VersionNumberParameter menu=\"11\" param=\"{versionParam}\"/></RatingTableArchive>";
         var entries = RatingTables.SelectMany(t => new[] { Tuple.Create("Control/" + t.Key + ".bin", t.Value), Tuple.Create("Power/" + t.Key + ".bin", Enumerable.Reverse(t.Value).ToArray()) }).ToList();
         if (withIndex)
         {

@@ -234,7 +234,7 @@ namespace RatingTableUpdater
         {
             if (_disposed)
             {
-                throw new ObjectDisposedException( "Object already disposed" );
+                return;
             }
 
             TidyUpTempFiles();
@@ -249,7 +249,14 @@ namespace RatingTableUpdater
         {
             if (!_disposed)
             {
-                Dispose();
+                try
+                {
+                    Dispose();
+                }
+                catch (Exception)
+                {
+                    // never throw on the finalizer thread: temporary files that cannot be deleted are left
+                }
             }
         }
     }

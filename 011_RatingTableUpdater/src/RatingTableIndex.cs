@@ -168,6 +168,7 @@ namespace RatingTableUpdater
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

@@ -197,7 +197,7 @@ namespace RatingTableUpdater
                                             new DriveModelSelectionForm(archive.Index, (int) value2);
                                         if (form.ShowDialog() == DialogResult.Cancel)
                                         {
-                                            throw new Exception("Update process terminated by user");
+                                            throw new OperationCanceledException("Update process terminated by user");
                                         }
 
                                         driveModel = form.SelectedEntry;
@@ -224,10 +224,10 @@ namespace RatingTableUpdater
 
                                     archive.GetRatingTableFiles(driveModel, eCmpFile, parameterFile);
                                 }
-                                catch (Exception)
+                                catch (Exception ex) when (!(ex is OperationCanceledException))
                                 {
                                     throw new Exception(
-                                        "An error occurred locating the new rating data in the archive provided");
+                                        "An error occurred locating the new rating data in the archive provided", ex);
                                 }
 
                                 if (MessageBox.Show(null,
