@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -245,5 +246,51 @@ public class WindowTests : TestFiles
         Assert.False((bool)Call("StartProgrammingTarget", 30, null, null, false));
         Assert.Equal("The serial port /dev/ttyS96 was not found on the machine", LastMessage());
         Assert.Null(Field<System.ComponentModel.BackgroundWorker>("_workerThread"));
+    }
+
+    [Fact]
+    public void RecentFileWhoseTargetIsGoneOpensAndAWindowWithoutPlugInsStarts()
+    {
+        var file = Write("firmware.mot", "S00600004844521B\n");
+        var target = OnUi(() => Field<string>("_selectedTargetName"));
+        var targets = Application.StartupPath + @"\Targets";
+        WindowFixture.Settings["RecentlyUsedFiles"] = new StringCollection { file };
+        WindowFixture.Settings["RecentlyUsedTargets"] = new StringCollection { "Removed target" };
+        WindowFixture.Settings["RecentlyUsedBaudRates"] = new StringCollection { "9600" };
+        try
+        {
+            Call("SelectRecentlyUsedFileButtonClick", new RibbonButton(file), EventArgs.Empty);
+            Assert.Equal(file + " - SPFlash", OnUi(() => _form.Text));
+            Assert.Equal(target, Field<string>("_selectedTargetName"));
+
+            Directory.Move(targets, targets + ".aside");
+            var form = _window.ShowForm();
+            Assert.Contains(_window.Dialogs, d => d.StartsWith("SPFlash: "));
+            Assert.Equal("SPFlash", OnUi(() => { form.Close(); return form.Text; }));
+        }
+        finally
+        {
+            if (Directory.Exists(targets + ".aside")) Directory.Move(targets + ".aside", targets);
+            WindowFixture.Settings["RecentlyUsedFiles"] = WindowFixture.Settings["RecentlyUsedTargets"] = WindowFixture.Settings["RecentlyUsedBaudRates"] = null;
+        }
+    }
+
+    [Fact]
+    public void IdCodeDialogTakesOnlyTheFullHexadecimalCode()
+    {
+        OnUi(() =>
+        {
+            using (var dialog = new GetIdCodeForm(7))
+            {
+                var code = dialog.Controls.OfType<TextBox>().Single();
+                var ok = dialog.Controls.OfType<Button>().Single(b => b.Text == "OK");
+                code.Text = "4B 45595041445";
+                Assert.False(ok.Enabled || dialog.CodeBytes != null);
+                code.Text = "4B455950414453";
+                Assert.True(ok.Enabled);
+                Assert.Equal(new byte[] { 0x4B, 0x45, 0x59, 0x50, 0x41, 0x44, 0x53 }, dialog.CodeBytes);
+            }
+            return 0;
+        });
     }
 }

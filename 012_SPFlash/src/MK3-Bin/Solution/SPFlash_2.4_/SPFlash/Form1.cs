@@ -244,13 +244,14 @@ namespace SPFlash
 
                     foreach (Type type in types)
                     {
-                        if (typeof (ISpFlashPlugin).IsAssignableFrom(type))
+                        if (typeof (ISpFlashPlugin).IsAssignableFrom(type) && !type.IsAbstract)
                         {
                             var target = (ISpFlashPlugin) Activator.CreateInstance(type);
 
                             foreach (ProgrammableTarget progTargets in target.ProgrammableTargets)
                             {
-                                _availableTargets.Add(progTargets.Name, target);
+                                if (!_availableTargets.ContainsKey(progTargets.Name))
+                                    _availableTargets.Add(progTargets.Name, target);
                             }
                             target.Host = this;
                             target.AssemblyPath = assemblyFile;
@@ -366,6 +367,7 @@ namespace SPFlash
                     }
                 }
                 Application.Restart();
+                return;
             }
             catch
             {
@@ -469,7 +471,7 @@ namespace SPFlash
         /// <param name="e">Not used</param>
         private void Form1_Shown(object sender, EventArgs e)
         {
-            if (Settings.Default.RecentlyUsedFiles != null &&
+            if (Messages != null && Settings.Default.RecentlyUsedFiles != null &&
                 Settings.Default.RecentlyUsedFiles.Count > 0 && File.Exists(Settings.Default.RecentlyUsedFiles[0]))
             {
                 _selectedTargetRibbonLabel.Text = "Opening last used file...";
@@ -530,7 +532,8 @@ namespace SPFlash
             comPortComboBox.Items.EndUpdate();
             // Reselect the previously selected port
 
-            SelectComPort(currentPort);
+            if (_availableComPorts.Count > 0)
+                SelectComPort(currentPort);
         }
 
         /// <summary>
@@ -690,7 +693,7 @@ namespace SPFlash
                 selectedTarget = Settings.Default.RecentlyUsedTargets[index];
                 selectedBaud = Settings.Default.RecentlyUsedBaudRates[index];
             }
-            if (!String.IsNullOrEmpty(selectedTarget))
+            if (!String.IsNullOrEmpty(selectedTarget) && _availableTargets.ContainsKey(selectedTarget))
             {
                 ChangeTarget(selectedTarget);
             }
@@ -765,7 +768,7 @@ namespace SPFlash
             {
                 string message = "Firmware file " + Path.GetFileName(e.OldFullPath) + " has been renamed to " +
                                  Path.GetFileName(e.FullPath) + ", to use this file please reselect it";
-                AddMessage(PluginEventMessage.EventTypes.Stop, message, true, 1);
+                Invoke(new Action(() => AddMessage(PluginEventMessage.EventTypes.Stop, message, true, 1)));
                 Invoke(new CloseFirmwareFileDelegate(CloseFirmwareFile));
             }
         }
@@ -781,6 +784,7 @@ namespace SPFlash
                 _firmwareFileWatcher.Changed -= FirmwareFileWatcherChanged;
                 _firmwareFileWatcher.Renamed -= FirmwareFileWatcherRenamed;
                 _firmwareFileWatcher.Deleted -= FirmwareFileWatcherChanged;
+                _firmwareFileWatcher.Dispose();
                 _firmwareFileWatcher = null;
             }
         }
@@ -809,7 +813,7 @@ namespace SPFlash
                 eventType = PluginEventMessage.EventTypes.Stop;
                 Invoke(new CloseFirmwareFileDelegate(CloseFirmwareFile));
             }
-            AddMessage(eventType, message, true, 1);
+            Invoke(new Action(() => AddMessage(eventType, message, true, 1)));
         }
 
         /// <summary>

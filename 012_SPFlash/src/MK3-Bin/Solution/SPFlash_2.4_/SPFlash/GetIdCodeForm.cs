@@ -59,7 +59,7 @@ namespace SPFlash
                 if (text.Length != _codeTextBox.MaxLength) return null;
                 var code = new byte[text.Length / 2];
                 for (int i = 0; i < code.Length; i++)
-                    if (!Byte.TryParse(text.Substring(i * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code[i]))
+                    if (!Byte.TryParse(text.Substring(i * 2, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out code[i]))
                         return null;
                 return code;
             }
