@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using SPFlashPlugIn;
 using Xunit;
 
@@ -79,5 +81,46 @@ public class PluginContractTests : ISPFlashPluginHost
             File.Delete(file);
             Assert.Equal($"The file {file} was not found", refusal(line.Port, "Renesas R8C Series", plugin));
         }
+    }
+
+    [Fact]
+    public void APluginWithAnAbstractBaseLoadsAndARefusedCodeTableLeavesTheNextRangeAlone()
+    {
+        var plugin = typeof(RecordingPlugin).Assembly.Location;
+        Assert.Equal("Recorder", SpFlashPlugin.GetProgrammerInstance(this, plugin, "Recorder").ProgrammableTargets.Single().Name);
+
+        var file = Path.GetTempFileName();
+        var programmer = new StandAloneProgrammer("/dev/ttyS60", "9600", "Recorder", plugin, false, 0x1000, 0x2000, false);
+        Assert.Equal("The serial port /dev/ttyS60 was not found on the machine",
+            Assert.Throws<InvalidOperationException>(() => programmer.ProgramCodeTable(file, 1, 2, null, null)).Message);
+        using (new SerialLine(60, null))
+        {
+            ProgrammingData data = null;
+            var done = new ManualResetEvent(false);
+            programmer.ProgramTarget(file, null, (sender, e) => { data = (ProgrammingData)e.Result; done.Set(); }, null);
+            Assert.True(done.WaitOne(10000));
+            Assert.Equal(new[] { 0x1000, 0x2000 }, new[] { data.ProgramStartAddress, data.ProgramEndAddress });
+        }
+        File.Delete(file);
+    }
+}
+
+/// <summary>A plug-in file's own abstract base of its programmers</summary>
+public abstract class RecordingPluginBase : SpFlashPlugin
+{
+}
+
+/// <summary>A programmer whose run ends with the programming data it was given</summary>
+public class RecordingPlugin : RecordingPluginBase
+{
+    public override List<ProgrammableTarget> ProgrammableTargets => new List<ProgrammableTarget>
+    {
+        new ProgrammableTarget("Recorder", "Test", null, new[] { 9600 }, ProgrammableTarget.ProgrammingMethods.SingleCycleOnly,
+                               ProgrammableTarget.EraseMethods.FullyErasedOnProgramming, true)
+    };
+
+    public override void Program(object sender, DoWorkEventArgs e)
+    {
+        e.Result = e.Argument;
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.ComponentModel;
 
 namespace SPFlashPlugIn
@@ -21,7 +22,7 @@ namespace SPFlashPlugIn
         {
             if (ReferenceEquals(null, other)) return false;
             if (ReferenceEquals(this, other)) return true;
-            return Equals(other.SecurityCode, SecurityCode) && other.MaximumLength == MaximumLength;
+            return StructuralComparisons.StructuralEqualityComparer.Equals(other.SecurityCode, SecurityCode) && other.MaximumLength == MaximumLength;
         }
 
         public override bool Equals(object obj)
@@ -34,7 +35,7 @@ namespace SPFlashPlugIn
 
         public override int GetHashCode()
         {
-            return ((SecurityCode != null ? SecurityCode.GetHashCode() : 0) * 397) ^ MaximumLength;
+            return (StructuralComparisons.StructuralEqualityComparer.GetHashCode(SecurityCode) * 397) ^ MaximumLength;
         }
     }
 }

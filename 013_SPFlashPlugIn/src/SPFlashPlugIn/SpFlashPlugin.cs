@@ -106,7 +106,7 @@ namespace SPFlashPlugIn
 				foreach (Type t in types)
 				{
 					var baseType = typeof(ISpFlashPlugin);
-					if (baseType.IsAssignableFrom(t))
+					if (baseType.IsAssignableFrom(t) && !t.IsAbstract)
 					{
                         //This checks to see if SPFlashPlugin is asssignable from the current Type
 						ISpFlashPlugin p = (ISpFlashPlugin)Activator.CreateInstance(t);
@@ -159,7 +159,8 @@ namespace SPFlashPlugIn
 			{
 				foreach (ProgrammableTarget t in p.ProgrammableTargets)
 				{
-					targets.Add(t.Name, p);
+					if (!targets.ContainsKey(t.Name))
+						targets.Add(t.Name, p);
 				}
 			}
 

@@ -169,6 +169,8 @@ namespace SPFlashPlugIn
                                        EventHandler<SecurityCodeEventArgs> securityCodeRequiredHandler)
         {
             Trace.WriteLine("SPFlash : ProgramTarget root");
+            var codeTableProgramming = _codeTableProgramming;
+            _codeTableProgramming = false;
             if (!File.Exists(_pathToPlugin))
             {
                 Trace.WriteLine("SPFlash : ProgramTarget root - plugin not found");
@@ -185,14 +187,15 @@ namespace SPFlashPlugIn
                 foreach (Type t in types)
                 {
                     var baseType = typeof(ISpFlashPlugin);
-                    if (baseType.IsAssignableFrom(t))
+                    if (baseType.IsAssignableFrom(t) && !t.IsAbstract)
                     {
                         //This checks to see if SPFlashPlugin is asssignable from the current Type
                         var p = (ISpFlashPlugin)Activator.CreateInstance(t);
 
                         foreach (ProgrammableTarget pt in p.ProgrammableTargets)
                         {
-                            targAssys.Add(pt.Name, p);
+                            if (!targAssys.ContainsKey(pt.Name))
+                                targAssys.Add(pt.Name, p);
                         }
                        
                         p.Host = this;
@@ -244,7 +247,7 @@ namespace SPFlashPlugIn
                 throw new InvalidOperationException(string.Format("The serial port {0} was not found on the machine", _comPortName));
             }
             
-            _serialPort = new SerialPort(_comPortName);
+            var serialPort = _serialPort = new SerialPort(_comPortName);
 
             var bw = new BackgroundWorker
                          {
@@ -261,6 +264,7 @@ namespace SPFlashPlugIn
             {
                 bw.ProgressChanged += progressChangedEventHandler;
             }
+            bw.RunWorkerCompleted += (sender, e) => serialPort.Dispose();
 
             var pd = new ProgrammingData
                          {
@@ -273,11 +277,10 @@ namespace SPFlashPlugIn
                              ProgramRangeDefined = (_startAddress != _endAddress)
                          };
 
-            if (_codeTableProgramming)
+            if (codeTableProgramming)
             {
                 pd.ProgramStartAddress = _slaveAddress;
                 pd.ProgramEndAddress = _moduleNumber;
-                _codeTableProgramming = false;
             }
             else
             {
@@ -408,7 +411,6 @@ namespace SPFlashPlugIn
                 _programmingProgressInfo.ErrorOccurred = true;
             }
 
-            _serialPort.Dispose();
             _fileName = string.Empty;
         }
 
