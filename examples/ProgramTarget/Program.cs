@@ -31,8 +31,12 @@ namespace ProgramTarget
                 else if (option.StartsWith("/range:"))
                 {
                     string[] range = option.Substring(7).Split('-');
-                    start = int.Parse(range[0], NumberStyles.HexNumber);
-                    end = int.Parse(range[1], NumberStyles.HexNumber);
+                    if (range.Length != 2 || !int.TryParse(range[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out start)
+                        || !int.TryParse(range[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out end))
+                    {
+                        Console.WriteLine("The range must be two hexadecimal addresses: /range:start-end");
+                        return 1;
+                    }
                 }
                 else if (option.StartsWith("/code:")) code = option.Substring(6);
                 else if (option.StartsWith("/codetable:")) codeTable = option.Substring(11);
