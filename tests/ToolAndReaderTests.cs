@@ -89,7 +89,7 @@ public class ToolAndReaderTests : TestFiles
     public void MotorolaReaderFillsGapsAndRemovesUsedRecords()
     {
         var mot = new MotorolaHexFile();
-        mot.Load(Write("gap.mot", "S0030000FC\nS1050010BBCC63\nS1040000AA51\nS207010000001122C4\n"));
+        mot.Load(Write("gap.mot", "S0030000FC\nS1050010BBCC63\nS1040000AA51\nS1040030DDEE\nS207010000001122C4\n"));
 
         Assert.Equal(0, mot.StartAddress);
         Assert.Equal(0x10003, mot.DataLength());
@@ -99,9 +99,17 @@ public class ToolAndReaderTests : TestFiles
         byte[] block;
         Assert.False(mot.GetDataBlock(0x20, 16, 0x00, out block, true));
         Assert.Equal(new byte[16], block);
+        // a block removes the records it used up: not the one before it, and every one it passed
+        Assert.True(mot.GetDataBlock(0x10, 4, 0x00, out block, true));
+        Assert.Equal(new byte[] { 0xBB, 0xCC, 0x00, 0x00 }, block);
+        Assert.Equal(new byte[] { 0xAA }.Concat(Enumerable.Repeat((byte)0xFF, 0x13)), Block(mot, 0, 0x14));
+        Assert.True(mot.GetDataBlock(0, 0x40, 0xFF, out block, true));
+        Assert.False(mot.GetDataBlock(0, 0x40, 0xFF, out block, false));
         Assert.True(mot.GetDataBlock(0x10000, 4, 0xFF, out block, true));
         Assert.Equal(new byte[] { 0x00, 0x11, 0x22, 0xFF }, block);
-        Assert.False(mot.GetDataBlock(0, 4, 0xFF, out block, false));
+
+        mot.Parse("S3097FFFFFF0010203047F\n");
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }.Concat(Enumerable.Repeat((byte)0xFF, 12)), Block(mot, 0x7FFFFFF0, 16));
     }
 
     [Theory]
@@ -124,6 +132,9 @@ public class ToolAndReaderTests : TestFiles
         byte[] block;
         Assert.True(hex.GetDataBlock(0x0800000E, 4, 0xFF, out block, false));
         Assert.Equal(new byte[] { 0xFF, 0xFF, 1, 2 }, block);
+        hex.Parse(":020000047FFF7C\n:04FFF0000102030403\n:00000001FF\n");
+        Assert.True(hex.GetDataBlock(0x7FFFFFF0, 16, 0xFF, out block, false));
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }.Concat(Enumerable.Repeat((byte)0xFF, 12)), block);
 
         Assert.Throws<FileLoadException>(() => hex.Parse(":0400100001020304E3\n"));
         Assert.Throws<InvalidDataException>(() => hex.Parse(":0400100001020304E\n"));

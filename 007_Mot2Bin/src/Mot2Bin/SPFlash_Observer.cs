@@ -166,7 +166,7 @@ namespace SPFlashPlugIn
                 MotorolaHexRecord record = _records[i];
                 if (record.IsDataRecord && firstRecord == -1)
                 {
-                    if (startingAddress >= record.Address || startingAddress < record.Address + record.DataLength)
+                    if (startingAddress < record.Address + record.DataLength)
                     {
                         firstRecord = i;
                         break;
@@ -222,7 +222,7 @@ namespace SPFlashPlugIn
                         else
                         {
                             // No more data, fill with empty values;
-                            currentRecordAddress = int.MaxValue;
+                            currentRecordAddress = long.MaxValue;
                             continue;
                         }
                     }
@@ -244,7 +244,7 @@ namespace SPFlashPlugIn
             // Remove used records if required
             if (removeUsedRecords && lastRecordProcessed != -1)
             {
-                _records.RemoveRange(firstRecord, lastRecordProcessed);
+                _records.RemoveRange(firstRecord, lastRecordProcessed - firstRecord + 1);
             }
 
             return loaded;

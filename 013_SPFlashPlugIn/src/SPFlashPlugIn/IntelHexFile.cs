@@ -167,10 +167,9 @@ namespace SPFlashPlugIn
                 IntelHexRecord record = _records[i];
                 if (record.IsDataRecord == true && startRecordIndex == -1)
                 {
-                    // If the starting pointer is at or after the start of the record, or before its end,
+                    // If the starting pointer is before the end of the record (in it, or in the gap before it),
                     // then use it as the starting index
-                    if (startingAddress >= record.Address ||
-                        startingAddress < (record.Address + record.DataLength))
+                    if (startingAddress < (record.Address + record.DataLength))
                     {
                         startRecordIndex = i;
                         break;
@@ -230,9 +229,7 @@ namespace SPFlashPlugIn
                     else
                     {
                         // Last record, so set the data address to a high, out of range number, so all the remaining data is marked as emplty
-                        // Note: There's a possibility that this will read a higher address, but this method should only be used where 
-                        // the addresses within a file have been validfied, such as in a PDA.
-                        currentRecordStartAddress = 0x7fffffff;
+                        currentRecordStartAddress = long.MaxValue;
                         continue;
                     }
                 }
@@ -243,7 +240,7 @@ namespace SPFlashPlugIn
             // Check if the records are to be removed
             if (removeUsedRecords == true && removeEndIndex != -1)
             {
-                _records.RemoveRange(startRecordIndex, removeEndIndex);
+                _records.RemoveRange(startRecordIndex, removeEndIndex - startRecordIndex + 1);
             }
             return dataBlockPopulated;
         }
