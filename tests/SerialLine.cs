@@ -68,6 +68,12 @@ public sealed class SerialLine : IDisposable
     /// </summary>
     public static string Run(string name, string arguments, params string[] dialogs)
     {
+        return Run(name, arguments, out _, dialogs);
+    }
+
+    /// <summary>Runs a built program as Run above does, and gives its exit code too</summary>
+    public static string Run(string name, string arguments, out int exitCode, params string[] dialogs)
+    {
         var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Build, name)}\" {arguments}")
         {
             UseShellExecute = false,
@@ -86,6 +92,7 @@ public sealed class SerialLine : IDisposable
                 process.Kill();
             }
             answers.Wait();
+            exitCode = process.ExitCode;
             return output.Result;
         }
     }

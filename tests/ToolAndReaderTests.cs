@@ -59,6 +59,10 @@ public class ToolAndReaderTests : TestFiles
         text = SerialLine.Run("MOT2BIN.exe", $"/L16 /P0 /Q {input} {output}");
         Assert.Equal("Binary file created successfully.", text.Trim());
         Assert.Equal(Enumerable.Range('1', 9).Select(i => (byte)i).Concat(new byte[7]), File.ReadAllBytes(output));
+
+        text = SerialLine.Run("MOT2BIN.exe", $"{Write("UPPER.MOT", File.ReadAllText(input))} {Path.Combine(Dir, "UPPER.BIN")}");
+        Assert.Contains("CRC        : 0xCBF43926", text);
+        Assert.Equal("123456789", File.ReadAllText(Path.Combine(Dir, "UPPER.BIN")));
     }
 
     [Fact]
@@ -66,7 +70,8 @@ public class ToolAndReaderTests : TestFiles
     {
         Assert.Contains("Syntax: MOT2BIN", SerialLine.Run("MOT2BIN.exe", "/?"));
         Assert.Contains("Error: Invalid binary file length (/Ln)", SerialLine.Run("MOT2BIN.exe", "/Lx " + Write("a.mot", "S1040000AA51\n")));
-        Assert.Contains("Error: Invalid mot file path", SerialLine.Run("MOT2BIN.exe", Path.Combine(Dir, "missing.mot")));
+        Assert.Contains("Error: Invalid mot file path", SerialLine.Run("MOT2BIN.exe", Path.Combine(Dir, "missing.mot"), out int exitCode));
+        Assert.Equal(1, exitCode);
     }
 
     [Fact]

@@ -54,6 +54,7 @@ namespace SPFlash
             catch (Exception err)
             {
                 System.Console.WriteLine("Error: " + err.Message);
+                System.Environment.ExitCode = 1;
             }
         }    
 
@@ -120,7 +121,7 @@ namespace SPFlash
                     {
                         if (args[i] != "")
                         {
-                            if (Path.GetExtension(args[i]) == ".mot")
+                            if (Path.GetExtension(args[i]).ToLower() == ".mot")
                             {
                                 Assembly app = Assembly.GetEntryAssembly();
                                 string workingDir = Path.GetDirectoryName(app.Location);
@@ -136,7 +137,7 @@ namespace SPFlash
                                     throw new Exception("Invalid mot file path");
                                 }
                             }
-                            else if (Path.GetExtension(args[i]) == ".bin")
+                            else if (Path.GetExtension(args[i]).ToLower() == ".bin")
                             {
                                 OutputBinPath = Path.GetDirectoryName(Path.GetFullPath(args[i])) + "\\" + Path.GetFileName(args[i]);
 
@@ -179,9 +180,6 @@ namespace SPFlash
         {
             try
             {
-                FileStream bin = File.Create(OutputBinPath, 256, FileOptions.None);
-                BinaryWriter binWriter = new BinaryWriter(bin);
-
                 MotorolaHexFile motHexFile = new MotorolaHexFile();
                 motHexFile.Load(InputMotPath);
 
@@ -237,6 +235,8 @@ namespace SPFlash
                 }
                 
                 // Write the bin file
+                FileStream bin = File.Create(OutputBinPath, 256, FileOptions.None);
+                BinaryWriter binWriter = new BinaryWriter(bin);
                 binWriter.Write(binFileContents);
                 binWriter.Close();
                 bin.Close();
