@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using SPFlashPlugIn;
@@ -34,6 +35,17 @@ public class ToolAndReaderTests : TestFiles
         Assert.Equal(0x12000, mot.StartAddress);
         Assert.Equal(0x40, mot.DataLength());
         Assert.Equal(data.Skip(4).Take(0x40), Block(mot, 0x12000, 0x40));
+
+        File.SetAttributes(input, FileAttributes.ReadOnly);
+        Process.Start("chattr", "+i " + input).WaitForExit(); // read-only for root too
+        try
+        {
+            Assert.Contains("Completed OK", SerialLine.Run("BIN2MOT.exe", $"{input} /o:{output}"));
+        }
+        finally
+        {
+            Process.Start("chattr", "-i " + input).WaitForExit();
+        }
     }
 
     [Fact]

@@ -52,7 +52,7 @@ namespace BIN2MOT
                 else
                 {
                     outputFileName = ".\\" +
-                                     Path.GetFileNameWithoutExtension(inputFileName) + ".mot";
+                                     Path.ChangeExtension(inputFileName, ".mot");
                 }
 
                 //Now check for overriding arguments
@@ -62,7 +62,7 @@ namespace BIN2MOT
                 {
                     //Make sure we create the output folder if necessary
                     var dirName = Path.GetDirectoryName(outputFileArgumentValue);
-                    if (dirName != null && !Directory.Exists(dirName))
+                    if (!string.IsNullOrEmpty(dirName) && !Directory.Exists(dirName))
                     {
                         Directory.CreateDirectory(dirName);
                     }
@@ -118,18 +118,18 @@ namespace BIN2MOT
 
 
             //Open our input file then
-            using (var inputFileStream = new FileStream(inputFileName, FileMode.Open))
+            using (var inputFileStream = new FileStream(inputFileName, FileMode.Open, FileAccess.Read))
             {
+                if (inputFileStream.Length <= inputBaseAddress)
+                {
+                    OutputError("Input file is too short for supplied input base address value");
+                    return;
+                }
 
                 using (var sw = new StreamWriter(outputFileName))
                 {
                     //First output our S0 Header record
                     sw.WriteLine(CreateS0Record(Path.GetFileName(outputFileName)));
-
-                    if (inputFileStream.Length <= inputBaseAddress)
-                    {
-                        throw new InvalidDataException("Input file is too short for supplied input base address value");
-                    }
 
                     //Move the stream along to the base address
                     inputFileStream.Seek(inputBaseAddress, SeekOrigin.Begin);
@@ -359,7 +359,7 @@ namespace BIN2MOT
             var theArgument = args[i];
             var theArgumentUpper = theArgument.Trim(new[] { ' ', seperator }).ToUpperInvariant();
 
-            if (theArgumentUpper == upperArgument)
+            if (theArgumentUpper == upperArgument.Trim(new[] { ' ', seperator }))
             {
                 //Handle the exception that the arg's value is in the next array pos
                 if (i >= args.Length - 1)
