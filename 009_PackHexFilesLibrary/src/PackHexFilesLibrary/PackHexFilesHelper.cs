@@ -68,6 +68,11 @@ namespace PackHexFiles
                 }
                 finally
                 {
+                    if (writer != null)
+                    {
+                        writer.Close();
+                    }
+
                     if (!hasParsedAnyContent)
                     {
                         // We didn't have any existing boot/app markers, which means
@@ -78,11 +83,6 @@ namespace PackHexFiles
                         }
 
                         File.Copy(inputFile, appFile);
-                    }
-
-                    if (writer != null)
-                    {
-                        writer.Close();
                     }
                 }
             }
@@ -96,28 +96,28 @@ namespace PackHexFiles
         /// <param name="appFile">Input app section file.</param>
         public static void MergeFiles(string outputFile, string bootFile, string appFile)
         {
+            if (String.IsNullOrEmpty(bootFile))
+            {
+                Console.WriteLine("Boot file not specified - section will remain empty");
+            }
+            else if (!File.Exists(bootFile))
+            {
+                Console.WriteLine("Boot file not found - unable to continue with merge");
+                return;
+            }
+
+            if (String.IsNullOrEmpty(appFile))
+            {
+                Console.WriteLine("Application file not specified - section will remain empty");
+            }
+            else if (!File.Exists(appFile))
+            {
+                Console.WriteLine("Application file not found - unable to continue with merge");
+                return;
+            }
+
             using (var writer = new StreamWriter(outputFile))
             {
-                if (String.IsNullOrEmpty(bootFile))
-                {
-                    Console.WriteLine("Boot file not specified - section will remain empty");
-                }
-                else if (!File.Exists(bootFile))
-                {
-                    Console.WriteLine("Boot file not found - unable to continue with merge");
-                    return;
-                }
-
-                if (String.IsNullOrEmpty(appFile))
-                {
-                    Console.WriteLine("Application file not specified - section will remain empty");
-                }
-                else if (!File.Exists(appFile))
-                {
-                    Console.WriteLine("Application file not found - unable to continue with merge");
-                    return;
-                }
-
                 bool writtenBootSection = false;
                 if (!String.IsNullOrEmpty(bootFile))
                 {
