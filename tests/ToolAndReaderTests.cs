@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using SPFlashPlugIn;
@@ -34,6 +35,17 @@ public class ToolAndReaderTests : TestFiles
         Assert.Equal(0x12000, mot.StartAddress);
         Assert.Equal(0x40, mot.DataLength());
         Assert.Equal(data.Skip(4).Take(0x40), Block(mot, 0x12000, 0x40));
+
+        File.SetAttributes(input, FileAttributes.ReadOnly);
+        Process.Start("chattr", "+i " + input).WaitForExit(); // read-only for root too
+        try
+        {
+            Assert.Contains("Completed OK", SerialLine.Run("BIN2MOT.exe", $"{input} /o:{output}"));
+        }
+        finally
+        {
+            Process.Start("chattr", "-i " + input).WaitForExit();
+        }
     }
 
     [Fact]
@@ -59,6 +71,10 @@ public class ToolAndReaderTests : TestFiles
         text = SerialLine.Run("MOT2BIN.exe", $"/L16 /P0 /Q {input} {output}");
         Assert.Equal("Binary file created successfully.", text.Trim());
         Assert.Equal(Enumerable.Range('1', 9).Select(i => (byte)i).Concat(new byte[7]), File.ReadAllBytes(output));
+
+        text = SerialLine.Run("MOT2BIN.exe", $"{Write("UPPER.MOT", File.ReadAllText(input))} {Path.Combine(Dir, "UPPER.BIN")}");
+        Assert.Contains("CRC        : 0xCBF43926", text);
+        Assert.Equal("123456789", File.ReadAllText(Path.Combine(Dir, "UPPER.BIN")));
     }
 
     [Fact]
@@ -66,7 +82,8 @@ public class ToolAndReaderTests : TestFiles
     {
         Assert.Contains("Syntax: MOT2BIN", SerialLine.Run("MOT2BIN.exe", "/?"));
         Assert.Contains("Error: Invalid binary file length (/Ln)", SerialLine.Run("MOT2BIN.exe", "/Lx " + Write("a.mot", "S1040000AA51\n")));
-        Assert.Contains("Error: Invalid mot file path", SerialLine.Run("MOT2BIN.exe", Path.Combine(Dir, "missing.mot")));
+        Assert.Contains("Error: Invalid mot file path", SerialLine.Run("MOT2BIN.exe", Path.Combine(Dir, "missing.mot"), out int exitCode));
+        Assert.Equal(1, exitCode);
     }
 
     [Fact]
@@ -89,7 +106,7 @@ public class ToolAndReaderTests : TestFiles
     public void MotorolaReaderFillsGapsAndRemovesUsedRecords()
     {
         var mot = new MotorolaHexFile();
-        mot.Load(Write("gap.mot", "S0030000FC\nS1050010BBCC63\nS1040000AA51\nS207010000001122C4\n"));
+        mot.Load(Write("gap.mot", "S0030000FC\nS1050010BBCC63\nS1040000AA51\nS1040030DDEE\nS207010000001122C4\n"));
 
         Assert.Equal(0, mot.StartAddress);
         Assert.Equal(0x10003, mot.DataLength());
@@ -99,9 +116,17 @@ public class ToolAndReaderTests : TestFiles
         byte[] block;
         Assert.False(mot.GetDataBlock(0x20, 16, 0x00, out block, true));
         Assert.Equal(new byte[16], block);
+        // a block removes the records it used up: not the one before it, and every one it passed
+        Assert.True(mot.GetDataBlock(0x10, 4, 0x00, out block, true));
+        Assert.Equal(new byte[] { 0xBB, 0xCC, 0x00, 0x00 }, block);
+        Assert.Equal(new byte[] { 0xAA }.Concat(Enumerable.Repeat((byte)0xFF, 0x13)), Block(mot, 0, 0x14));
+        Assert.True(mot.GetDataBlock(0, 0x40, 0xFF, out block, true));
+        Assert.False(mot.GetDataBlock(0, 0x40, 0xFF, out block, false));
         Assert.True(mot.GetDataBlock(0x10000, 4, 0xFF, out block, true));
         Assert.Equal(new byte[] { 0x00, 0x11, 0x22, 0xFF }, block);
-        Assert.False(mot.GetDataBlock(0, 4, 0xFF, out block, false));
+
+        mot.Parse("S3097FFFFFF0010203047F\n");
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }.Concat(Enumerable.Repeat((byte)0xFF, 12)), Block(mot, 0x7FFFFFF0, 16));
     }
 
     [Theory]
@@ -124,6 +149,9 @@ public class ToolAndReaderTests : TestFiles
         byte[] block;
         Assert.True(hex.GetDataBlock(0x0800000E, 4, 0xFF, out block, false));
         Assert.Equal(new byte[] { 0xFF, 0xFF, 1, 2 }, block);
+        hex.Parse(":020000047FFF7C\n:04FFF0000102030403\n:00000001FF\n");
+        Assert.True(hex.GetDataBlock(0x7FFFFFF0, 16, 0xFF, out block, false));
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }.Concat(Enumerable.Repeat((byte)0xFF, 12)), block);
 
         Assert.Throws<FileLoadException>(() => hex.Parse(":0400100001020304E3\n"));
         Assert.Throws<InvalidDataException>(() => hex.Parse(":0400100001020304E\n"));
