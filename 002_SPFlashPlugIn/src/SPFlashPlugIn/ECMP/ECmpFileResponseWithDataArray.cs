@@ -31,9 +31,9 @@ namespace Code_Tables.ECMP
             byte[] data = new byte[length];
 
             // the data may arrive in more than one read
-            int read = 0, chunk = 1;
-            while ((high != -1) && (low != -1) && (read < length) && (chunk > 0))
-                read += (chunk = stream.Read(data, read, length - read));
+            int read = 0, chunk;
+            while ((read < length) && ((chunk = stream.Read(data, read, length - read)) > 0))
+                read += chunk;
 
             if ((high == -1) || (low == -1) || (status == -1)
                 || (read < length))

@@ -46,10 +46,10 @@ namespace Code_Tables.ECMP
             var data = new byte[length];
 
             // the data may arrive in more than one read
-            int read = 0, chunk = 1;
-            while ((lengthByte1 != -1) && (lengthByte2 != -1) && (read < length) && (chunk > 0))
+            int read = 0, chunk;
+            while ((read < length) && ((chunk = stream.Read(data, read, length - read)) > 0))
             {
-                read += (chunk = stream.Read(data, read, length - read));
+                read += chunk;
             }
 
             if ((lengthByte1 == -1) || (lengthByte2 == -1) || (statusByte == -1) || (read < length))
