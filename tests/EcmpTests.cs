@@ -103,7 +103,10 @@ public class EcmpTests : TestFiles
         using (var line = Line(72, Drive))
         using (var port = new System.IO.Ports.SerialPort(line.Port, 115200))
         {
-            Assert.Equal(ECmpRequest.ParameterAccessStatuses.Ok, new ECmpFunctions(port) { SlaveAddress = 1 }.ReadParameter(11, 72, out decimal rating));
+            decimal rating = 0;
+            var read = Task.Run(() => new ECmpFunctions(port) { SlaveAddress = 1 }.ReadParameter(11, 72, out rating));
+            Assert.True(read.Wait(60000), "no reply");
+            Assert.Equal(ECmpRequest.ParameterAccessStatuses.Ok, read.Result);
             Assert.Equal(5400270m, rating);
         }
     }

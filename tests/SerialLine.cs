@@ -10,6 +10,9 @@ using ICSharpCode.SharpZipLib.Zip;
 using SPFlashPlugIn;
 using Xunit;
 
+// The programs' dialogs are answered with keys sent to the focused window: test classes running at once would take it from each other
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Test helper: a serial line with a device stand-in on it, started and closed as README tells users
 /// (stubs/SerialLine/start-line.sh and its pid file), and the built programs run as a user runs them
@@ -54,9 +57,14 @@ public sealed class SerialLine : IDisposable
         processes[0]?.Kill();
         foreach (var process in processes.Where(p => p != null))
         {
-            for (int i = 0; i < 50 && File.Exists($"/proc/{process.Id}/stat") && !File.ReadAllText($"/proc/{process.Id}/stat").Contains(") Z "); i++)
+            Func<bool> running = () => { try { return !File.ReadAllText($"/proc/{process.Id}/stat").Contains(") Z "); } catch (IOException) { return false; } };
+            for (int i = 0; i < 50 && running(); i++)
             {
                 Thread.Sleep(100);
+            }
+            if (running())
+            {
+                process.Kill(); // a stand-in left running would keep the test run from ending
             }
         }
         File.Delete(Port);
@@ -90,6 +98,7 @@ public sealed class SerialLine : IDisposable
             if (!process.WaitForExit(120000))
             {
                 process.Kill();
+                process.WaitForExit();
             }
             answers.Wait();
             exitCode = process.ExitCode;
@@ -98,25 +107,27 @@ public sealed class SerialLine : IDisposable
     }
 
     /// <summary>
-    /// Waits for a dialog of the process, focuses it and runs the xdotool commands ({0}: the dialog; none: press Return) while
-    /// it stays open. Not chained to the search: keys chained to a window are synthetic events, which Mono's dialogs ignore
+    /// Waits for a dialog of the process, focuses it and runs the xdotool commands ({0}: the dialog; none: press Return) until
+    /// that window closes. Not chained to the search: keys chained to a window are synthetic events, which Mono's dialogs ignore
     /// </summary>
     public static void Answer(int pid, string dialog, params string[] commands)
     {
         string search = $"search --onlyvisible --pid {pid} --name \"{dialog}\"";
-        Assert.True(WaitFor(() => Xdotool(search) != ""), dialog + " not shown");
-        for (int i = 0; i < 5 && Xdotool(search) != ""; i++)
+        Func<string[]> shown = () => Xdotool(search).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        Assert.True(WaitFor(() => shown().Any()), dialog + " not shown");
+        string window = shown()[0];
+        for (int i = 0; i < 5 && shown().Contains(window); i++)
         {
             Thread.Sleep(1000); // keys sent as a dialog opens are lost
-            string window = Xdotool(search).Split('\n')[0];
-            if (window == "")
-            {
-                break; // closed meanwhile: keys now would reach the next dialog
-            }
             Xdotool($"windowfocus {window} sleep 0.5");
             foreach (var command in commands.DefaultIfEmpty("key Return"))
             {
                 Xdotool(string.Format(command, window));
+            }
+            // a slow dialog is waited for: keys sent again after it closed would reach the next dialog
+            for (int wait = 0; wait < 100 && shown().Contains(window); wait++)
+            {
+                Thread.Sleep(100);
             }
         }
     }
