@@ -124,11 +124,7 @@ public sealed class SerialLine : IDisposable
             {
                 Xdotool(string.Format(command, window));
             }
-            // a slow dialog is waited for: keys sent again after it closed would reach the next dialog
-            for (int wait = 0; wait < 100 && shown().Contains(window); wait++)
-            {
-                Thread.Sleep(100);
-            }
+            WaitFor(() => !shown().Contains(window)); // a slow dialog is waited for: keys sent again after it closed would reach the next dialog
         }
     }
 
