@@ -184,14 +184,14 @@ namespace SPFlash
                 motHexFile.Load(InputMotPath);
 
                 long motStartAddress = Convert.ToInt32(motHexFile.StartAddress);
-                long motEndAddress = motHexFile.DataLength();
-                long motDataLength = motHexFile.StartAddress;
+                long motDataLength = motHexFile.DataLength();
+                long motDataStart = motHexFile.StartAddress;
                 long bytesRead = 0;
 
                 // Determine the data file length (max of MaskLength and data length)
-                if (motDataLength + motEndAddress + Offset > MaskLength)
+                if (motDataStart + motDataLength + Offset > MaskLength)
                 {
-                    BinaryFileLength = motDataLength + motEndAddress + Offset;
+                    BinaryFileLength = motDataStart + motDataLength + Offset;
                 }
                 else
                 {
@@ -210,7 +210,7 @@ namespace SPFlash
                     }
                 }
 
-                while (bytesRead < motEndAddress)
+                while (bytesRead < motDataLength)
                 {
                     byte[] chunk;
                     motHexFile.GetDataBlock(motStartAddress, 256, Padding, out chunk, true, MaskLength - motStartAddress - Offset);
