@@ -369,8 +369,7 @@ namespace BIN2MOT
                 return args[i + 1];
             }
             //Extract the value manually
-            var result = args[i].Substring(args[i].IndexOf(seperator) + 1);
-            return result;
+            return args[i].Substring(args[i].IndexOf(seperator) + 1);
         }
     }
 }
