@@ -446,7 +446,7 @@ namespace Code_Tables.ECMP
 
             stream.WriteByte((byte)RequestCode.Identify);           // request code
             stream.WriteByte(0x00);                                 // reserved bits
-            stream.WriteByte((byte)0x01);                           // DATA Length
+            stream.WriteByte(0x01);                                 // DATA Length
             stream.WriteByte((byte)attribiute);                     // protocol bits
         }
 
@@ -558,13 +558,13 @@ namespace Code_Tables.ECMP
             // Only parse response data if status was ok
             if (status == ResponseStatus.Ok)
             {
-                int transactionIdCode = stream.ReadByte();
+                int responseCode = stream.ReadByte();
                 int dataLength = stream.ReadByte();
 
-                if (transactionIdCode == -1 || dataLength == -1)
+                if (responseCode == -1 || dataLength == -1)
                     throw new InvalidDataException("Response too short");
 
-                if ((transactionIdCode - 128) != (int)Code)
+                if ((responseCode - ResponseCodeOffset) != (int)Code)
                     throw new InvalidDataException("Unexpected response code for transaction");
 
                 responseData = CreateResponseObject(stream, this.Code);
