@@ -79,14 +79,14 @@ namespace Code_Tables.ECMP
             stream.WriteByte((byte)(crc >> 8));
             stream.WriteByte((byte)crc);
             stream.Seek(0, System.IO.SeekOrigin.Begin);
-            int responseLength = stream.Read(rxBuf, 0, (int)BufferData.Size);
+            int requestLength = stream.Read(rxBuf, 0, (int)BufferData.Size);
             stream.Close();
 
-            int respLng = SendData(rxBuf, responseLength);
+            int responseLength = SendData(rxBuf, requestLength);
 
-            if (respLng > 3)
+            if (responseLength > 3)
             {
-                return new MemoryStream(rxBuf, 1, respLng - 3);
+                return new MemoryStream(rxBuf, 1, responseLength - 3);
             }
 
             return null;
@@ -133,7 +133,7 @@ namespace Code_Tables.ECMP
                 // this needs to be generous to allow for checksum enqueueing
                 int prevBytes = 0;
                 int currBytes = 1;
-                while ((prevBytes != currBytes) && (currBytes < 2000))
+                while ((prevBytes != currBytes) && (currBytes < (int)BufferData.Size))
                 {
                     prevBytes = _port.BytesToRead;
 
@@ -162,9 +162,9 @@ namespace Code_Tables.ECMP
                 if (currBytes > 2)
                 {
                     int crc = CrcGenerator.ModbusRtuCRC(data, currBytes - 2);
-                    int crc2 =
+                    int receivedCrc =
                         (data[currBytes - 2] << 8) + data[currBytes - 1];
-                    if (crc != crc2)
+                    if (crc != receivedCrc)
                     {
                         sb.Append(" [CRC fail]");
                         currBytes = 0;
@@ -278,13 +278,13 @@ namespace Code_Tables.ECMP
                         throw new InvalidOperationException(
                             "Invalid repsonse when opening file on drive - unexpected function code");
 
-                    object obj;
-                    ECmpRequest.ResponseStatus result = ecmpRequest.ProcessResponse(response, out obj);
+                    object processResult;
+                    ECmpRequest.ResponseStatus result = ecmpRequest.ProcessResponse(response, out processResult);
 
                     if (result != ECmpRequest.ResponseStatus.Ok)
                         throw new InvalidOperationException("Invalid repsonse when opening file on drive");
 
-                    ECmpFileResponseWith16BitData openResponse = (ECmpFileResponseWith16BitData)obj;
+                    ECmpFileResponseWith16BitData openResponse = (ECmpFileResponseWith16BitData)processResult;
                     response.Close();
 
                     fileHandle = openResponse.Data;
