@@ -17,7 +17,7 @@ namespace Code_Tables.ECMP
         public static ECmpReadResponse CreateFromStream(Stream stream)
         {
             int paramCount = stream.ReadByte();
-            decimal value = new decimal(0);
+            decimal value = 0;
 
             if (paramCount == -1)
                 throw new InvalidOperationException("Response to read request is too short");
