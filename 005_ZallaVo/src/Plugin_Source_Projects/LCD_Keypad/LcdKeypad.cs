@@ -281,7 +281,7 @@ namespace Lcd_Keypad
                                                     }
                                                     else
                                                     {
-                                                        worker.ReportProgress((int)(100.0),
+                                                        worker.ReportProgress(100,
                                                                 new PluginEventMessage(PluginEventMessage.EventTypes.Complete,
                                                                     string.Format("Downloading file {0} to keypad complete", subInstructions[1])));
                                                     }
@@ -347,7 +347,7 @@ namespace Lcd_Keypad
             int bytesReceived = SendData(port, buffer, 8);
 
 
-            if ((bytesReceived != 9) || (buffer[1] != 3))
+            if ((bytesReceived != 9) || (buffer[1] != readRegistersFunctionCode))
             {
                 throw new Exception("Invalid response from drive");
             }
