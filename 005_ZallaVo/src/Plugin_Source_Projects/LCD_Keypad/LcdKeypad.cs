@@ -394,13 +394,13 @@ namespace Lcd_Keypad
 
             if (port.BytesToRead != 0)      // start of message received
             {
-                int bytesReceived = 0;
-                int oldBytesReceived = 1;
-                while ((bytesReceived != oldBytesReceived) && (oldBytesReceived < 32))      // while new data being received & not exceeded expected size
+                int previousBytesReceived = 0;
+                int bytesReceived = 1;
+                while ((previousBytesReceived != bytesReceived) && (bytesReceived < 32))      // while new data being received & not exceeded expected size
                 {
 
                     // Delay to allow more data to arrive - 140 ms max
-                    bytesReceived = port.BytesToRead;
+                    previousBytesReceived = port.BytesToRead;
                     start = DateTime.Now;
                     do
                     {
@@ -408,23 +408,23 @@ namespace Lcd_Keypad
                     }
                     while ( delay.TotalMilliseconds < (140));   // 140ms max - page 24
 
-                    oldBytesReceived = port.BytesToRead;
+                    bytesReceived = port.BytesToRead;
                 }
 
                 port.Read(data, 0, 32);
 
-                if (oldBytesReceived > 2)
+                if (bytesReceived > 2)
                 {
-                    int calculatedCRC = Code_Tables.ECMP.CrcGenerator.ModbusRtuCRC(data, oldBytesReceived - 2);
-                    int receivedCRC = (data[oldBytesReceived - 2] << 8) + data[oldBytesReceived - 1];
+                    int calculatedCRC = Code_Tables.ECMP.CrcGenerator.ModbusRtuCRC(data, bytesReceived - 2);
+                    int receivedCRC = (data[bytesReceived - 2] << 8) + data[bytesReceived - 1];
 
                     if (calculatedCRC != receivedCRC)
                     {
-                        oldBytesReceived = 0;
+                        bytesReceived = 0;
                     }
                 }
 
-                return oldBytesReceived;
+                return bytesReceived;
             }
             else
             {
