@@ -601,8 +601,8 @@ namespace Code_Tables.ECMP
         public ResponseStatus ProcessResponse(Stream stream, out ECmpFileStatusResponse responseData)
         {
             Int32 srcAddr, destAddr;
-            Int32 srcAddrScheme = stream.ReadByte();
-            if (srcAddrScheme == 2 || srcAddrScheme == 3)
+            Int32 destAddrScheme = stream.ReadByte();
+            if (destAddrScheme == 2 || destAddrScheme == 3)
             {
                 destAddr = stream.ReadByte();
             }
@@ -610,8 +610,8 @@ namespace Code_Tables.ECMP
             {
                 destAddr = 0;
             }
-            Int32 destAddrScheme = stream.ReadByte();
-            if (destAddrScheme == 2 || destAddrScheme == 3)
+            Int32 srcAddrScheme = stream.ReadByte();
+            if (srcAddrScheme == 2 || srcAddrScheme == 3)
             {
                 srcAddr = stream.ReadByte();
             }
@@ -623,7 +623,7 @@ namespace Code_Tables.ECMP
             Int32 status = stream.ReadByte();
             Int32 bufferSize = stream.ReadByte();
 
-            if (transactionId == -1 || destAddr == -1 || srcAddrScheme == -1 || srcAddr == -1 || destAddrScheme == -1 || status == -1
+            if (transactionId == -1 || destAddr == -1 || destAddrScheme == -1 || srcAddr == -1 || srcAddrScheme == -1 || status == -1
                 || bufferSize == -1)
             {
                 throw new InvalidDataException("Response too short");
@@ -633,11 +633,11 @@ namespace Code_Tables.ECMP
             {
                 throw new InvalidDataException("Source address mismatch in response");
             }
-            if ((Int32)RequestDestAddrScheme != destAddrScheme)
+            if ((Int32)RequestDestAddrScheme != srcAddrScheme)
             {
                 throw new InvalidDataException("Source address scheme mismatch in response");
             }
-            if ((Int32)RequestSrcAddrScheme != srcAddrScheme)
+            if ((Int32)RequestSrcAddrScheme != destAddrScheme)
             {
                 throw new InvalidDataException("Destination address scheme mismatch in response");
             }
