@@ -582,14 +582,13 @@ namespace Code_Tables.ECMP
             stream.WriteByte((Byte)(MaximumResponseLength >> 8));
             stream.WriteByte((Byte)(MaximumResponseLength & 0xff));
 
-            ECmpRequest request = new ECmpRequest(_lastTransactionId)
+            return new ECmpRequest(_lastTransactionId)
                 {
                     RequestDestAddress = destAddress,
                     RequestDestAddrScheme = destAddrScheme,
                     RequestSrcAddress = srcAddress,
                     RequestSrcAddrScheme = srcAddrScheme
                 };
-            return request;
         }
 
         /// <summary>
