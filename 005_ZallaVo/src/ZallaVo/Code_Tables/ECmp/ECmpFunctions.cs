@@ -174,7 +174,7 @@ namespace Code_Tables.ECMP
             if (stream != null && stream.ReadByte() == ECmpModbusFunctionCode)
             {
                 ECmpFileStatusResponse fileStatusResponse;
-                if (ecmpRequest.ProcessResponse(stream, out fileStatusResponse) == ECmpRequest.EcmpMessageStatus.Ok)
+                if (ecmpRequest.ProcessResponse(stream, out fileStatusResponse) == ECmpRequest.ResponseStatus.Ok)
                 {
                     stream.Close();
                     return fileStatusResponse.Status;
@@ -205,7 +205,7 @@ namespace Code_Tables.ECMP
                     }
 
                     ECmpFileStatusResponse response;
-                    if (ecmpRequest.ProcessResponse(responseStream, out response) != ECmpRequest.EcmpMessageStatus.Ok)
+                    if (ecmpRequest.ProcessResponse(responseStream, out response) != ECmpRequest.ResponseStatus.Ok)
                     {
                         throw new InvalidOperationException("Invalid repsonse when opening file on drive");
                     }
@@ -277,7 +277,7 @@ namespace Code_Tables.ECMP
                             }
 
                             ECmpFileStatusResponse response;
-                            if ((ecmpRequest.ProcessResponse(stream, out response) != ECmpRequest.EcmpMessageStatus.Ok) || (response == null))
+                            if ((ecmpRequest.ProcessResponse(stream, out response) != ECmpRequest.ResponseStatus.Ok) || (response == null))
                             {
                                 throw new InvalidOperationException("Write to file failed - invalid response from drive");
                             }
@@ -393,7 +393,7 @@ namespace Code_Tables.ECMP
                         }
 
                         ECmpFileStatusResponse response;
-                        if ((ecmpRequest.ProcessResponse(stream, out response) != ECmpRequest.EcmpMessageStatus.Ok) || (response == null))
+                        if ((ecmpRequest.ProcessResponse(stream, out response) != ECmpRequest.ResponseStatus.Ok) || (response == null))
                         {
                             throw new InvalidOperationException("Read file failed - invalid respose from drive");
                         }
@@ -565,7 +565,7 @@ namespace Code_Tables.ECMP
                         }
 
                         ECmpFileStatusResponse fileStatusResponse;
-                        if (ecmpRequest.ProcessResponse(responseStream, out fileStatusResponse) != ECmpRequest.EcmpMessageStatus.Ok)
+                        if (ecmpRequest.ProcessResponse(responseStream, out fileStatusResponse) != ECmpRequest.ResponseStatus.Ok)
                         {
                             throw new InvalidOperationException("Invalid response when deleting file on drive");
                         }
