@@ -86,7 +86,7 @@ namespace Code_Tables.ECMP
         private int SendData(byte[] data, int bytesToSend)
         {
             var time = DateTime.Now;
-            do {} while (((TimeSpan)(DateTime.Now - time)).TotalMilliseconds < 10);
+            do {} while ((DateTime.Now - time).TotalMilliseconds < 10);
 
             _port.DiscardInBuffer();
             _port.DiscardOutBuffer();
@@ -104,7 +104,7 @@ namespace Code_Tables.ECMP
                     bytesSentStr.AppendLine().Append("\t");
             }
             time = DateTime.Now;
-            do {} while (_port.BytesToRead <= 0 && ((TimeSpan)(DateTime.Now - time)).TotalMilliseconds < TimeoutTime);
+            do {} while (_port.BytesToRead <= 0 && (DateTime.Now - time).TotalMilliseconds < TimeoutTime);
 
             if (_port.BytesToRead > 0)
             {
@@ -114,7 +114,7 @@ namespace Code_Tables.ECMP
                 {
                     numOfBytesToRead = _port.BytesToRead;
                     time = DateTime.Now;
-                    do {} while (((TimeSpan)(DateTime.Now - time)).TotalMilliseconds < 140);
+                    do {} while ((DateTime.Now - time).TotalMilliseconds < 140);
                     oldNumOfBytesToRead = _port.BytesToRead;
                 }
 
