@@ -108,14 +108,14 @@ namespace Code_Tables.ECMP
 
             if (_port.BytesToRead > 0)
             {
-                int numOfBytesToRead = 0;
-                int oldNumOfBytesToRead = 1;
-                while ((numOfBytesToRead != oldNumOfBytesToRead) && (oldNumOfBytesToRead < (int)BufferData.Size))
+                int prevBytes = 0;
+                int currBytes = 1;
+                while ((prevBytes != currBytes) && (currBytes < (int)BufferData.Size))
                 {
-                    numOfBytesToRead = _port.BytesToRead;
+                    prevBytes = _port.BytesToRead;
                     time = DateTime.Now;
                     do {} while ((DateTime.Now - time).TotalMilliseconds < 140);
-                    oldNumOfBytesToRead = _port.BytesToRead;
+                    currBytes = _port.BytesToRead;
                 }
 
                 _port.Read(data, 0, (int)BufferData.Size);
@@ -123,25 +123,25 @@ namespace Code_Tables.ECMP
                 bytesSentStr.Remove(0, bytesSentStr.Length);
                 bytesSentStr.Append("\r\nIn:\t");
 
-                for (int i = 0; i < oldNumOfBytesToRead; i++)
+                for (int i = 0; i < currBytes; i++)
                 {
                     bytesSentStr.Append(data[i].ToString("X2")).Append(" ");
                     if (i > 0 && i % 16 == 0)
                         bytesSentStr.AppendLine().Append("\t");
                 }
-                if (oldNumOfBytesToRead > 2)
+                if (currBytes > 2)
                 {
-                    var crc = CrcGenerator.ModbusRtuCRC(data, oldNumOfBytesToRead - 2);
-                    var packetCrc = (data[oldNumOfBytesToRead - 2] << 8) + data[oldNumOfBytesToRead - 1];
+                    var crc = CrcGenerator.ModbusRtuCRC(data, currBytes - 2);
+                    var packetCrc = (data[currBytes - 2] << 8) + data[currBytes - 1];
 
                     if (crc != packetCrc)
                     {
                         bytesSentStr.Append(" [CRC fail]");
-                        oldNumOfBytesToRead = 0;
+                        currBytes = 0;
                     }
                 }
 
-                return oldNumOfBytesToRead;
+                return currBytes;
             }
             return 0;
         }
