@@ -375,7 +375,7 @@ namespace Code_Tables.ECMP
                 uint byteReadTotal = 0;
                 uint crc = 0xFFFFFFFF;
 
-                using (var filePath = File.Create(fileName))
+                using (var fileStream = File.Create(fileName))
                 {
                     var obfuscationByte = useObfuscation ? (byte)0x55 : (byte)0x00;
 
@@ -415,10 +415,10 @@ namespace Code_Tables.ECMP
                             CrcGenerator.CRC32Byte(ref crc, data[i]);
                         }
 
-                        filePath.Write(data, 0, fileResponseWithData.Length);
+                        fileStream.Write(data, 0, fileResponseWithData.Length);
                     } while (fileResponseWithData.Status != ECmpRequest.FileStatus.OkEof);
 
-                    filePath.Close();
+                    fileStream.Close();
                 }
 
                 if ((status = CloseFile(fileHandle, byteReadTotal, ~crc)) != ECmpRequest.FileStatus.Ok)
@@ -490,10 +490,10 @@ namespace Code_Tables.ECMP
                 content[i] ^= obfuscationByte;
             }
 
-            using (var filePath = File.Create(fileName))
+            using (var fileStream = File.Create(fileName))
             {
-                filePath.Write(content, 0, content.Length);
-                filePath.Close();
+                fileStream.Write(content, 0, content.Length);
+                fileStream.Close();
             }
         }
         public int CompareFileWithDrive(string fileName, string eCmpFilePath)
@@ -508,29 +508,29 @@ namespace Code_Tables.ECMP
             {
                 UploadFileFromTarget(temporaryFile, eCmpFilePath, false);
 
-                using (var filePath = File.OpenRead(fileName))
+                using (var fileStream = File.OpenRead(fileName))
                 {
-                    using (var temporaryFilePath = File.OpenRead(temporaryFile))
+                    using (var temporaryFileStream = File.OpenRead(temporaryFile))
                     {
-                        if (filePath.Length != temporaryFilePath.Length)
+                        if (fileStream.Length != temporaryFileStream.Length)
                         {
-                            return (filePath.Length < temporaryFilePath.Length) ? -1 : 1;
+                            return (fileStream.Length < temporaryFileStream.Length) ? -1 : 1;
                         }
 
                         int currentByte;
-                        while ((currentByte = filePath.ReadByte()) != -1)
+                        while ((currentByte = fileStream.ReadByte()) != -1)
                         {
-                            int temporaryByte = temporaryFilePath.ReadByte();
+                            int temporaryByte = temporaryFileStream.ReadByte();
                             if (currentByte != temporaryByte)
                             {
                                 return (currentByte < temporaryByte) ? -1 : 1;
                             }
                         }
 
-                        temporaryFilePath.Close();
+                        temporaryFileStream.Close();
                     }
 
-                    filePath.Close();
+                    fileStream.Close();
                 }
             }
             finally
