@@ -9,7 +9,7 @@ namespace Code_Tables.ECMP
 
         public ECmpFileStatusResponse(byte status)
         {
-            Status = (ECmpRequest.FileStatus)((int)(status << 24) >> 24);
+            Status = (ECmpRequest.FileStatus)((status << 24) >> 24);
         }
 
         public static ECmpFileStatusResponse CreateFromStream(Stream stream)
