@@ -74,17 +74,17 @@ namespace Code_Tables.ECMP
         public new static ECmpFileResponseWith16BitData CreateFromStream(Stream stream)
         {
             var statusByte = stream.ReadByte();
-            var lengthByte1 = stream.ReadByte();
-            var lengthByte2 = stream.ReadByte();
+            var high = stream.ReadByte();
+            var low = stream.ReadByte();
 
-            var length = (ushort)((BitConverter.GetBytes(lengthByte1)[0] << 8) | BitConverter.GetBytes(lengthByte2)[0]);
+            var value = (ushort)((BitConverter.GetBytes(high)[0] << 8) | BitConverter.GetBytes(low)[0]);
 
-            if ((lengthByte1 == -1) || (lengthByte2 == -1) || (statusByte == -1))
+            if ((high == -1) || (low == -1) || (statusByte == -1))
             {
                 throw new InvalidOperationException("Response too short");
             }
 
-            return new ECmpFileResponseWith16BitData((byte)statusByte, length);
+            return new ECmpFileResponseWith16BitData((byte)statusByte, value);
         }
     }
 }
