@@ -86,7 +86,7 @@ namespace Code_Tables.ECMP
         private int SendData(byte[] data, int bytesToSend)
         {
             var time = DateTime.Now;
-            do {} while (((TimeSpan)(DateTime.Now - time)).TotalMilliseconds < 10);
+            do {} while ((DateTime.Now - time).TotalMilliseconds < 10);
 
             _port.DiscardInBuffer();
             _port.DiscardOutBuffer();
@@ -104,18 +104,18 @@ namespace Code_Tables.ECMP
                     bytesSentStr.AppendLine().Append("\t");
             }
             time = DateTime.Now;
-            do {} while (_port.BytesToRead <= 0 && ((TimeSpan)(DateTime.Now - time)).TotalMilliseconds < TimeoutTime);
+            do {} while (_port.BytesToRead <= 0 && (DateTime.Now - time).TotalMilliseconds < TimeoutTime);
 
             if (_port.BytesToRead > 0)
             {
-                int numOfBytesToRead = 0;
-                int oldNumOfBytesToRead = 1;
-                while ((numOfBytesToRead != oldNumOfBytesToRead) && (oldNumOfBytesToRead < (int)BufferData.Size))
+                int prevBytes = 0;
+                int currBytes = 1;
+                while ((prevBytes != currBytes) && (currBytes < (int)BufferData.Size))
                 {
-                    numOfBytesToRead = _port.BytesToRead;
+                    prevBytes = _port.BytesToRead;
                     time = DateTime.Now;
-                    do {} while (((TimeSpan)(DateTime.Now - time)).TotalMilliseconds < 140);
-                    oldNumOfBytesToRead = _port.BytesToRead;
+                    do {} while ((DateTime.Now - time).TotalMilliseconds < 140);
+                    currBytes = _port.BytesToRead;
                 }
 
                 _port.Read(data, 0, (int)BufferData.Size);
@@ -123,25 +123,25 @@ namespace Code_Tables.ECMP
                 bytesSentStr.Remove(0, bytesSentStr.Length);
                 bytesSentStr.Append("\r\nIn:\t");
 
-                for (int i = 0; i < oldNumOfBytesToRead; i++)
+                for (int i = 0; i < currBytes; i++)
                 {
                     bytesSentStr.Append(data[i].ToString("X2")).Append(" ");
                     if (i > 0 && i % 16 == 0)
                         bytesSentStr.AppendLine().Append("\t");
                 }
-                if (oldNumOfBytesToRead > 2)
+                if (currBytes > 2)
                 {
-                    var crc = CrcGenerator.ModbusRtuCRC(data, oldNumOfBytesToRead - 2);
-                    var packetCrc = (data[oldNumOfBytesToRead - 2] << 8) + data[oldNumOfBytesToRead - 1];
+                    var crc = CrcGenerator.ModbusRtuCRC(data, currBytes - 2);
+                    var packetCrc = (data[currBytes - 2] << 8) + data[currBytes - 1];
 
                     if (crc != packetCrc)
                     {
                         bytesSentStr.Append(" [CRC fail]");
-                        oldNumOfBytesToRead = 0;
+                        currBytes = 0;
                     }
                 }
 
-                return oldNumOfBytesToRead;
+                return currBytes;
             }
             return 0;
         }
@@ -174,7 +174,7 @@ namespace Code_Tables.ECMP
             if (stream != null && stream.ReadByte() == ECmpModbusFunctionCode)
             {
                 ECmpFileStatusResponse fileStatusResponse;
-                if (ecmpRequest.ProcessResponse(stream, out fileStatusResponse) == ECmpRequest.EcmpMessageStatus.Ok)
+                if (ecmpRequest.ProcessResponse(stream, out fileStatusResponse) == ECmpRequest.ResponseStatus.Ok)
                 {
                     stream.Close();
                     return fileStatusResponse.Status;
@@ -205,7 +205,7 @@ namespace Code_Tables.ECMP
                     }
 
                     ECmpFileStatusResponse response;
-                    if (ecmpRequest.ProcessResponse(responseStream, out response) != ECmpRequest.EcmpMessageStatus.Ok)
+                    if (ecmpRequest.ProcessResponse(responseStream, out response) != ECmpRequest.ResponseStatus.Ok)
                     {
                         throw new InvalidOperationException("Invalid repsonse when opening file on drive");
                     }
@@ -277,7 +277,7 @@ namespace Code_Tables.ECMP
                             }
 
                             ECmpFileStatusResponse response;
-                            if ((ecmpRequest.ProcessResponse(stream, out response) != ECmpRequest.EcmpMessageStatus.Ok) || (response == null))
+                            if ((ecmpRequest.ProcessResponse(stream, out response) != ECmpRequest.ResponseStatus.Ok) || (response == null))
                             {
                                 throw new InvalidOperationException("Write to file failed - invalid response from drive");
                             }
@@ -375,7 +375,7 @@ namespace Code_Tables.ECMP
                 uint byteReadTotal = 0;
                 uint crc = 0xFFFFFFFF;
 
-                using (var filePath = File.Create(fileName))
+                using (var fileStream = File.Create(fileName))
                 {
                     var obfuscationByte = useObfuscation ? (byte)0x55 : (byte)0x00;
 
@@ -393,7 +393,7 @@ namespace Code_Tables.ECMP
                         }
 
                         ECmpFileStatusResponse response;
-                        if ((ecmpRequest.ProcessResponse(stream, out response) != ECmpRequest.EcmpMessageStatus.Ok) || (response == null))
+                        if ((ecmpRequest.ProcessResponse(stream, out response) != ECmpRequest.ResponseStatus.Ok) || (response == null))
                         {
                             throw new InvalidOperationException("Read file failed - invalid respose from drive");
                         }
@@ -415,10 +415,10 @@ namespace Code_Tables.ECMP
                             CrcGenerator.CRC32Byte(ref crc, data[i]);
                         }
 
-                        filePath.Write(data, 0, fileResponseWithData.Length);
+                        fileStream.Write(data, 0, fileResponseWithData.Length);
                     } while (fileResponseWithData.Status != ECmpRequest.FileStatus.OkEof);
 
-                    filePath.Close();
+                    fileStream.Close();
                 }
 
                 if ((status = CloseFile(fileHandle, byteReadTotal, ~crc)) != ECmpRequest.FileStatus.Ok)
@@ -490,10 +490,10 @@ namespace Code_Tables.ECMP
                 content[i] ^= obfuscationByte;
             }
 
-            using (var filePath = File.Create(fileName))
+            using (var fileStream = File.Create(fileName))
             {
-                filePath.Write(content, 0, content.Length);
-                filePath.Close();
+                fileStream.Write(content, 0, content.Length);
+                fileStream.Close();
             }
         }
         public int CompareFileWithDrive(string fileName, string eCmpFilePath)
@@ -508,29 +508,29 @@ namespace Code_Tables.ECMP
             {
                 UploadFileFromTarget(temporaryFile, eCmpFilePath, false);
 
-                using (var filePath = File.OpenRead(fileName))
+                using (var fileStream = File.OpenRead(fileName))
                 {
-                    using (var temporaryFilePath = File.OpenRead(temporaryFile))
+                    using (var temporaryFileStream = File.OpenRead(temporaryFile))
                     {
-                        if (filePath.Length != temporaryFilePath.Length)
+                        if (fileStream.Length != temporaryFileStream.Length)
                         {
-                            return (filePath.Length < temporaryFilePath.Length) ? -1 : 1;
+                            return (fileStream.Length < temporaryFileStream.Length) ? -1 : 1;
                         }
 
                         int currentByte;
-                        while ((currentByte = filePath.ReadByte()) != -1)
+                        while ((currentByte = fileStream.ReadByte()) != -1)
                         {
-                            int temporaryByte = temporaryFilePath.ReadByte();
+                            int temporaryByte = temporaryFileStream.ReadByte();
                             if (currentByte != temporaryByte)
                             {
                                 return (currentByte < temporaryByte) ? -1 : 1;
                             }
                         }
 
-                        temporaryFilePath.Close();
+                        temporaryFileStream.Close();
                     }
 
-                    filePath.Close();
+                    fileStream.Close();
                 }
             }
             finally
@@ -565,7 +565,7 @@ namespace Code_Tables.ECMP
                         }
 
                         ECmpFileStatusResponse fileStatusResponse;
-                        if (ecmpRequest.ProcessResponse(responseStream, out fileStatusResponse) != ECmpRequest.EcmpMessageStatus.Ok)
+                        if (ecmpRequest.ProcessResponse(responseStream, out fileStatusResponse) != ECmpRequest.ResponseStatus.Ok)
                         {
                             throw new InvalidOperationException("Invalid response when deleting file on drive");
                         }
