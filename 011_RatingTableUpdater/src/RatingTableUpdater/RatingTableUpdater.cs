@@ -115,7 +115,7 @@ namespace RatingTableUpdater
                                 data.SerialPort.Close();
                             }
 
-                            data.SerialPort.BaudRate = (int) data.ProgrammingBaudRate;
+                            data.SerialPort.BaudRate = data.ProgrammingBaudRate;
                             data.SerialPort.Open();
                             data.SerialPort.DiscardInBuffer();
                             nextState = ProgrammingStates.Processing;
@@ -330,7 +330,7 @@ namespace RatingTableUpdater
             buffer[7] = (byte) crc;
 
             var count = SendData(port, buffer, 8);
-            if (count != 9 || (int) buffer[1] != 3)
+            if (count != 9 || buffer[1] != 3)
             {
                 throw new Exception("Invalid response from drive");
             }
