@@ -189,12 +189,12 @@ namespace RatingTableUpdater
                                     var archive = new RatingTableArchive(data.FileName, "CTRatingData");
                                     archive.Open();
                                     DriveModelEntry driveModel = new DriveModelEntry();
-                                    decimal value2;
+                                    decimal parameterValue;
                                     if (data.TargetName == SelectableRatingTargetName)
                                     {
-                                        eCmp.ReadParameter(98, 61, out value2);
+                                        eCmp.ReadParameter(98, 61, out parameterValue);
                                         var form =
-                                            new DriveModelSelectionForm(archive.Index, (int) value2);
+                                            new DriveModelSelectionForm(archive.Index, (int) parameterValue);
                                         if (form.ShowDialog() == DialogResult.Cancel)
                                         {
                                             throw new OperationCanceledException("Update process terminated by user");
@@ -207,19 +207,19 @@ namespace RatingTableUpdater
                                         foreach (var parameter in archive.Index.ParameterMap)
                                         {
                                             if (eCmp.ReadParameter((ushort) parameter.Menu,
-                                                    (ushort) parameter.Parameter, out value2) ==
+                                                    (ushort) parameter.Parameter, out parameterValue) ==
                                                 ECmpRequest.ParameterAccessStatuses.DoesNotExist)
                                             {
-                                                value2 = 0;
+                                                parameterValue = 0;
                                             }
 
-                                            driveModel.SetParameterValue(parameter.Name, (int) value2, true);
+                                            driveModel.SetParameterValue(parameter.Name, (int) parameterValue, true);
                                         }
 
                                         eCmp.ReadParameter((ushort) archive.Index.VersionNumberParameter.Menu,
                                             (ushort) archive.Index.VersionNumberParameter.Parameter,
-                                            out value2);
-                                        driveModel.VersionNumber = ConvertDriveVersionNumber((uint) value2);
+                                            out parameterValue);
+                                        driveModel.VersionNumber = ConvertDriveVersionNumber((uint) parameterValue);
                                     }
 
                                     archive.GetRatingTableFiles(driveModel, eCmpFile, parameterFile);
