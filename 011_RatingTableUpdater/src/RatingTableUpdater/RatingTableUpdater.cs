@@ -126,8 +126,8 @@ namespace RatingTableUpdater
                                 SPFlashPlugIn.PluginEventMessage.EventTypes.Note, "Connecting to drive"));
 
                             data.SerialPort.ReadTimeout = 10000;
-                            var eCmpFile = Path.GetTempFileName();
-                            var parameterFile = Path.GetTempFileName();
+                            var controlTableFile = Path.GetTempFileName();
+                            var powerTableFile = Path.GetTempFileName();
 
                             try
                             {
@@ -222,7 +222,7 @@ namespace RatingTableUpdater
                                         driveModel.VersionNumber = ConvertDriveVersionNumber((uint) parameterValue);
                                     }
 
-                                    archive.GetRatingTableFiles(driveModel, eCmpFile, parameterFile);
+                                    archive.GetRatingTableFiles(driveModel, controlTableFile, powerTableFile);
                                 }
                                 catch (Exception ex) when (!(ex is OperationCanceledException))
                                 {
@@ -245,7 +245,7 @@ namespace RatingTableUpdater
                                     SPFlashPlugIn.PluginEventMessage.EventTypes.Note,
                                     "Downloading rating data"));
 
-                                if (!eCmp.DownloadFileToTarget(worker, eCmpFile, downloadPath, false))
+                                if (!eCmp.DownloadFileToTarget(worker, controlTableFile, downloadPath, false))
                                 {
                                     throw new Exception("Rating data update failed");
                                 }
@@ -258,7 +258,7 @@ namespace RatingTableUpdater
                                 downloadPath = string.Format(_eCmpFilePaths[(int) RatingTablePath.Power],
                                     "01");
 
-                                if (!eCmp.DownloadFileToTarget(worker, parameterFile, downloadPath, false))
+                                if (!eCmp.DownloadFileToTarget(worker, powerTableFile, downloadPath, false))
                                 {
                                     throw new Exception("Secondary rating data update failed");
                                 }
@@ -275,8 +275,8 @@ namespace RatingTableUpdater
                             }
                             finally
                             {
-                                if (File.Exists(eCmpFile)) File.Delete(eCmpFile);
-                                if (File.Exists(parameterFile)) File.Delete(parameterFile);
+                                if (File.Exists(controlTableFile)) File.Delete(controlTableFile);
+                                if (File.Exists(powerTableFile)) File.Delete(powerTableFile);
                             }
 
                             break;
