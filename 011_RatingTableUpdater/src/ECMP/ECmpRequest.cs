@@ -103,7 +103,7 @@ namespace RatingTableUpdater.ECMP
         {
             Code = RequestCode.Reset;
 
-            stream.WriteByte(3);
+            stream.WriteByte((byte)RequestCode.Reset);
             stream.WriteByte(0x00);
             stream.WriteByte(resetType);
         }
@@ -364,7 +364,7 @@ namespace RatingTableUpdater.ECMP
 
             Code = RequestCode.Identify;
 
-            stream.WriteByte(0);
+            stream.WriteByte((byte)RequestCode.Identify);
             stream.WriteByte(0);
             stream.WriteByte(1);
             stream.WriteByte((byte)attribiute);
