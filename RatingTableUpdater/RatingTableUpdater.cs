@@ -115,7 +115,7 @@ namespace RatingTableUpdater
                                 data.SerialPort.Close();
                             }
 
-                            data.SerialPort.BaudRate = (int) data.ProgrammingBaudRate;
+                            data.SerialPort.BaudRate = data.ProgrammingBaudRate;
                             data.SerialPort.Open();
                             data.SerialPort.DiscardInBuffer();
                             nextState = ProgrammingStates.Processing;
@@ -126,8 +126,8 @@ namespace RatingTableUpdater
                                 SPFlashPlugIn.PluginEventMessage.EventTypes.Note, "Connecting to drive"));
 
                             data.SerialPort.ReadTimeout = 10000;
-                            var eCmpFile = Path.GetTempFileName();
-                            var parameterFile = Path.GetTempFileName();
+                            var controlTableFile = Path.GetTempFileName();
+                            var powerTableFile = Path.GetTempFileName();
 
                             try
                             {
@@ -189,12 +189,12 @@ namespace RatingTableUpdater
                                     var archive = new RatingTableArchive(data.FileName, "CTRatingData");
                                     archive.Open();
                                     DriveModelEntry driveModel = new DriveModelEntry();
-                                    decimal value2;
+                                    decimal parameterValue;
                                     if (data.TargetName == SelectableRatingTargetName)
                                     {
-                                        eCmp.ReadParameter(98, 61, out value2);
+                                        eCmp.ReadParameter(98, 61, out parameterValue);
                                         var form =
-                                            new DriveModelSelectionForm(archive.Index, (int) value2);
+                                            new DriveModelSelectionForm(archive.Index, (int) parameterValue);
                                         if (form.ShowDialog() == DialogResult.Cancel)
                                         {
                                             throw new OperationCanceledException("Update process terminated by user");
@@ -207,22 +207,22 @@ namespace RatingTableUpdater
                                         foreach (var parameter in archive.Index.ParameterMap)
                                         {
                                             if (eCmp.ReadParameter((ushort) parameter.Menu,
-                                                    (ushort) parameter.Parameter, out value2) ==
+                                                    (ushort) parameter.Parameter, out parameterValue) ==
                                                 ECmpRequest.ParameterAccessStatuses.DoesNotExist)
                                             {
-                                                value2 = 0;
+                                                parameterValue = 0;
                                             }
 
-                                            driveModel.SetParameterValue(parameter.Name, (int) value2, true);
+                                            driveModel.SetParameterValue(parameter.Name, (int) parameterValue, true);
                                         }
 
                                         eCmp.ReadParameter((ushort) archive.Index.VersionNumberParameter.Menu,
                                             (ushort) archive.Index.VersionNumberParameter.Parameter,
-                                            out value2);
-                                        driveModel.VersionNumber = ConvertDriveVersionNumber((uint) value2);
+                                            out parameterValue);
+                                        driveModel.VersionNumber = ConvertDriveVersionNumber((uint) parameterValue);
                                     }
 
-                                    archive.GetRatingTableFiles(driveModel, eCmpFile, parameterFile);
+                                    archive.GetRatingTableFiles(driveModel, controlTableFile, powerTableFile);
                                 }
                                 catch (Exception ex) when (!(ex is OperationCanceledException))
                                 {
@@ -245,7 +245,7 @@ namespace RatingTableUpdater
                                     SPFlashPlugIn.PluginEventMessage.EventTypes.Note,
                                     "Downloading rating data"));
 
-                                if (!eCmp.DownloadFileToTarget(worker, eCmpFile, downloadPath, false))
+                                if (!eCmp.DownloadFileToTarget(worker, controlTableFile, downloadPath, false))
                                 {
                                     throw new Exception("Rating data update failed");
                                 }
@@ -258,7 +258,7 @@ namespace RatingTableUpdater
                                 downloadPath = string.Format(_eCmpFilePaths[(int) RatingTablePath.Power],
                                     "01");
 
-                                if (!eCmp.DownloadFileToTarget(worker, parameterFile, downloadPath, false))
+                                if (!eCmp.DownloadFileToTarget(worker, powerTableFile, downloadPath, false))
                                 {
                                     throw new Exception("Secondary rating data update failed");
                                 }
@@ -275,8 +275,8 @@ namespace RatingTableUpdater
                             }
                             finally
                             {
-                                if (File.Exists(eCmpFile)) File.Delete(eCmpFile);
-                                if (File.Exists(parameterFile)) File.Delete(parameterFile);
+                                if (File.Exists(controlTableFile)) File.Delete(controlTableFile);
+                                if (File.Exists(powerTableFile)) File.Delete(powerTableFile);
                             }
 
                             break;
@@ -330,7 +330,7 @@ namespace RatingTableUpdater
             buffer[7] = (byte) crc;
 
             var count = SendData(port, buffer, 8);
-            if (count != 9 || (int) buffer[1] != 3)
+            if (count != 9 || buffer[1] != 3)
             {
                 throw new Exception("Invalid response from drive");
             }
