@@ -224,7 +224,7 @@ namespace MentorMPPower_Flash
                                 serialPort.Write(flash_buffer, 0, bootLoaderSize);
                                 while (serialPort.BytesToWrite > 0 && !worker.CancellationPending)
                                 {
-                                    worker.ReportProgress((int)(((bootLoaderSize - serialPort.BytesToWrite) * 100) / (bootLoaderSize)), null);
+                                    worker.ReportProgress(((bootLoaderSize - serialPort.BytesToWrite) * 100) / bootLoaderSize, null);
                                 }
                                 if (serialPort.BytesToWrite > 0) throw new Exception(@"Cancelled by user");
 
@@ -381,28 +381,28 @@ namespace MentorMPPower_Flash
                                         {
                                             var block = addr / 256;
                                             bytesBuffer[0] = (byte)(block / 64);
-                                            transmissionChecksum = (byte)(transmissionChecksum - bytesBuffer[0]);
+                                            transmissionChecksum -= bytesBuffer[0];
                                             bytesBuffer[1] = (byte)(block & 0x3F);
-                                            transmissionChecksum = (byte)(transmissionChecksum - bytesBuffer[1]);
+                                            transmissionChecksum -= bytesBuffer[1];
 
                                             for (var i = 0; i < flash_buffer.Length; i++)
                                             {
                                                 bytesBuffer[i + 2] = flash_buffer[i];
-                                                transmissionChecksum = (byte)(transmissionChecksum - flash_buffer[i]);
+                                                transmissionChecksum -= flash_buffer[i];
                                             }
                                         }
                                     }
                                     else
                                     {
                                         bytesBuffer[0] = 0xFF;
-                                        transmissionChecksum = (byte)(transmissionChecksum - bytesBuffer[0]);
+                                        transmissionChecksum -= bytesBuffer[0];
                                         bytesBuffer[1] = 0x00;
-                                        transmissionChecksum = (byte)(transmissionChecksum - bytesBuffer[1]);
+                                        transmissionChecksum -= bytesBuffer[1];
 
                                         for (var i = 0; i < 256; i++)
                                         {
                                             bytesBuffer[i + 2] = 0xFF;
-                                            transmissionChecksum = (byte)(transmissionChecksum - 0xFF);
+                                            transmissionChecksum -= 0xFF;
                                         }
                                         validData = true;
                                     }
