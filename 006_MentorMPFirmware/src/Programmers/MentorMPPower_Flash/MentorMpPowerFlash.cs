@@ -307,7 +307,7 @@ namespace MentorMPPower_Flash
                                     do { } while (serialPort.BytesToWrite > 0 && !worker.CancellationPending);
                                     if (serialPort.BytesToWrite > 0) throw new Exception(@"Cancelled by user");
                                     serialPort.Close();
-                                    serialPort.BaudRate = 9600;
+                                    serialPort.BaudRate = FixedProgrammingBaudRate;
                                     serialPort.Open();
                                     serialPort.Write(new byte[] { 0 }, 0, 1);
                                     try
