@@ -88,7 +88,7 @@ namespace MentorMPPower_Flash
                             // Set timeout for connecting
                             serialPort.ReadTimeout = connectionDelayLength;
 
-                            var firstSingleShot = true;
+                            var skipFirstReply = true;
                             do
                             {
                                 serialPort.Write(new byte[] { 0 }, 0, 1);
@@ -100,10 +100,10 @@ namespace MentorMPPower_Flash
 
                                     if (connectionByte == 0x00)
                                     {
-                                        if (firstSingleShot && programmingData.CyclicProgramming)
+                                        if (skipFirstReply && programmingData.CyclicProgramming)
                                         {
                                             Thread.Sleep(delayLength);
-                                            firstSingleShot = false;
+                                            skipFirstReply = false;
                                             continue;
                                         }
                                         startProgrammingTime = DateTime.Now;
