@@ -65,7 +65,7 @@ namespace Tiny20MFamily_Flash
                             {
                                 DateTime connectionAttemptStartTime = DateTime.Now;
                                 serialPort.ReadTimeout = 200;
-                                bool cyclicProgramming = true;
+                                bool skipFirstReply = true;
 
                                 while (TimeSpan.FromTicks(DateTime.Now.Subtract(connectionAttemptStartTime).Ticks).TotalSeconds < programmingData.ConnectionTimeOut || programmingData.CyclicProgramming)
                                 {
@@ -78,10 +78,10 @@ namespace Tiny20MFamily_Flash
 
                                         if (data[0] == 0)
                                         {
-                                            if (cyclicProgramming && programmingData.CyclicProgramming)
+                                            if (skipFirstReply && programmingData.CyclicProgramming)
                                             {
                                                 Thread.Sleep(1000);
-                                                cyclicProgramming = false;
+                                                skipFirstReply = false;
                                                 continue;
                                             }
                                             programmingStartTime = DateTime.Now;
