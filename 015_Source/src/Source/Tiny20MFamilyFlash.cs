@@ -67,7 +67,7 @@ namespace Tiny20MFamily_Flash
                                 serialPort.ReadTimeout = 200;
                                 bool skipFirstReply = true;
 
-                                while (TimeSpan.FromTicks(DateTime.Now.Subtract(connectionAttemptStartTime).Ticks).TotalSeconds < programmingData.ConnectionTimeOut || programmingData.CyclicProgramming)
+                                while (DateTime.Now.Subtract(connectionAttemptStartTime).TotalSeconds < programmingData.ConnectionTimeOut || programmingData.CyclicProgramming)
                                 {
                                     serialPort.Write(new byte[1] { 0 }, 0, 1);
 
@@ -188,7 +188,7 @@ namespace Tiny20MFamily_Flash
                                 int bytesAvailable = 0;
 
                                 DateTime bootLoaderLengthTransmitStartTime = DateTime.Now;
-                                while (TimeSpan.FromTicks(DateTime.Now.Subtract(bootLoaderLengthTransmitStartTime).Ticks).TotalSeconds < 1.0 && bytesAvailable < 2)
+                                while (DateTime.Now.Subtract(bootLoaderLengthTransmitStartTime).TotalSeconds < 1.0 && bytesAvailable < 2)
                                 {
                                     if (backgroundWorker.CancellationPending)
                                     {
@@ -262,8 +262,7 @@ namespace Tiny20MFamily_Flash
                                 // Get response back from target to see if code was downloaded successfully
                                 //
                                 DateTime bootLoaderDownloadResponseStartTime = DateTime.Now;
-                                while (TimeSpan.FromTicks(
-                                    DateTime.Now.Subtract(bootLoaderDownloadResponseStartTime).Ticks).TotalMilliseconds < timeOutMilliSeconds && bytesAvailable < (bootLoaderLength + 1))
+                                while (DateTime.Now.Subtract(bootLoaderDownloadResponseStartTime).TotalMilliseconds < timeOutMilliSeconds && bytesAvailable < (bootLoaderLength + 1))
                                 {
                                     try
                                     {
@@ -453,7 +452,7 @@ namespace Tiny20MFamily_Flash
                             // Start programming process
                             //
                             DateTime downloadStartTime = DateTime.Now;
-                            while ((TimeSpan.FromTicks(DateTime.Now.Subtract(downloadStartTime).Ticks).TotalMilliseconds < totalTimeOutMilliSeconds || done >= totalDataLength) && done < (totalDataLength + 256))
+                            while ((DateTime.Now.Subtract(downloadStartTime).TotalMilliseconds < totalTimeOutMilliSeconds || done >= totalDataLength) && done < (totalDataLength + 256))
                             {
                                 if (backgroundWorker.CancellationPending)
                                 {
