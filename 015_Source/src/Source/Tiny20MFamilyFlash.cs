@@ -464,7 +464,7 @@ namespace Tiny20MFamily_Flash
 
                                 if (done < totalDataLength)
                                 {
-                                    sendPage = hexFile.GetDataBlock(currentPage, 256L, Convert.ToByte(255), out pageData, true);
+                                    sendPage = hexFile.GetDataBlock(currentPage, 256, 0xFF, out pageData, true);
                                     if (sendPage)
                                     {
                                         long pageNumber = currentPage / 256;
