@@ -134,8 +134,8 @@ namespace Family7080_Flash
                                     {
                                         int progress = (int)((1.0 - DateTime.Now.Subtract(connectStartTime).TotalSeconds /
                                                               programmingData.ConnectionTimeOut)* 100);
-                                        int progress2 = (int)((100 - retries * 100 / 30));
-                                        backgroundWorker.ReportProgress(Math.Min(progress,progress2), null);
+                                        int retryProgress = 100 - retries * 100 / 30;
+                                        backgroundWorker.ReportProgress(Math.Min(progress,retryProgress), null);
                                     }
                                     // Allow the user to cancel
                                     if (backgroundWorker.CancellationPending)
