@@ -173,7 +173,7 @@ namespace Family7080_Flash
 
                             // Must have a read timeout here or the read method can hang indefinitely
                             programmingData.SerialPort.ReadTimeout = 500;
-                            var checkCommandFormat = new byte[] { 85 };
+                            var checkCommandFormat = new byte[] { 0x55 };
                             programmingData.SerialPort.Write(checkCommandFormat, 0, 1);
                             int inputCharacter;
                             try
