@@ -92,7 +92,7 @@ namespace R8CFamily_Flash
             }
             var state = ProgrammingStates.Idle;
             var startTime = DateTime.Now;
-            var useDefaultIdCode = false;
+            var nonDefaultIdCodeUsed = false;
 
             while(state != ProgrammingStates.Done)
             {
@@ -254,7 +254,7 @@ namespace R8CFamily_Flash
                         for(var i = 0; i < 7; i++)
                         {
                             tmpBuffer[i + 5] = _idCodeBytes[i];
-                            useDefaultIdCode |= (_idCodeBytes[i] != 0xFF);
+                            nonDefaultIdCodeUsed |= (_idCodeBytes[i] != 0xFF);
                         }
 
                         data.SerialPort.Write(tmpBuffer, 0, 12);
@@ -279,8 +279,8 @@ namespace R8CFamily_Flash
                             // if the default ID code has been used and the check passes
                             // then there is no need to erase the device, so jump straight to programming
                             // otherwise force a erase/program cycle 
-                            state = useDefaultIdCode ? ProgrammingStates.EraseDevice : ProgrammingStates.DownloadingProgram;
-                            useDefaultIdCode = false;
+                            state = nonDefaultIdCodeUsed ? ProgrammingStates.EraseDevice : ProgrammingStates.DownloadingProgram;
+                            nonDefaultIdCodeUsed = false;
                         }
                         break;
 
