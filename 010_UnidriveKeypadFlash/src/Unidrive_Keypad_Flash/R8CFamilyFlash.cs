@@ -166,31 +166,31 @@ namespace R8CFamily_Flash
 
                         workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Changing baud rate"));
 
-                        byte btmp;
+                        byte baudRateCommand;
                         switch(data.ProgrammingBaudRate)
                         {
                             case 9600:
-                                btmp = 0xB0;
+                                baudRateCommand = 0xB0;
                                 break;
                             case 19200:
-                                btmp = 0xB1;
+                                baudRateCommand = 0xB1;
                                 break;
                             case 38400:
-                                btmp = 0xB2;
+                                baudRateCommand = 0xB2;
                                 break;
                             case 57600:
-                                btmp = 0xB3;
+                                baudRateCommand = 0xB3;
                                 break;
                             case 115200:
-                                btmp = 0xB4;
+                                baudRateCommand = 0xB4;
                                 break;
                             default:
                                 data.ProgrammingBaudRate = 9600;
-                                btmp = 0xB0;
+                                baudRateCommand = 0xB0;
                                 break;
                         }
 
-                        data.SerialPort.Write(new[] {btmp}, 0, 1);
+                        data.SerialPort.Write(new[] {baudRateCommand}, 0, 1);
 
                         // wait for device to acknowledge
                         data.SerialPort.ReadTimeout = 200;
@@ -204,7 +204,7 @@ namespace R8CFamily_Flash
                             throw new Exception("Timeout occurred whilst setting the bit rate of target");
                         }
 
-                        if(rx != btmp)
+                        if(rx != baudRateCommand)
                         {
                             throw new Exception("Select bit rate command not acknowledged");
                         }
@@ -212,7 +212,7 @@ namespace R8CFamily_Flash
                         data.SerialPort.BaudRate = data.ProgrammingBaudRate;
                         data.SerialPort.DiscardInBuffer();
                         data.SerialPort.DiscardOutBuffer();
-                        data.SerialPort.Write(new[] {btmp}, 0, 1);
+                        data.SerialPort.Write(new[] {baudRateCommand}, 0, 1);
                         try
                         {
                             rx = data.SerialPort.ReadByte();
@@ -221,7 +221,7 @@ namespace R8CFamily_Flash
                         {
                             throw new Exception("Timeout occurred whilst verifying the bit rate of target");
                         }
-                        if(rx != btmp)
+                        if(rx != baudRateCommand)
                         {
                             throw new Exception("Communications with target failed at new baudrate");
                         }
