@@ -438,11 +438,11 @@ namespace R8CFamily_Flash
                             data.SerialPort.Write(new byte[] { 0x70 }, 0, 1);
                             try
                             {
-                                var status = 0;
+                                var bytesRead = 0;
                                 var temp = new byte[2];
-                                while(status < 2 && !workerThread.CancellationPending)
+                                while(bytesRead < 2 && !workerThread.CancellationPending)
                                 {
-                                    temp[status++] = (byte)data.SerialPort.ReadByte();
+                                    temp[bytesRead++] = (byte)data.SerialPort.ReadByte();
                                 }
                             }
                             catch
