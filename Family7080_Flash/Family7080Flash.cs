@@ -95,7 +95,7 @@ namespace Family7080_Flash
 
                             int retries = 0;
 
-                            bool cyclicProgramming = true;
+                            bool firstResponse = true;
                             while (DateTime.Now.Subtract(connectStartTime).TotalSeconds < programmingData.ConnectionTimeOut && retries < 30 && programmingState == ProgrammingStates.Connecting || programmingData.CyclicProgramming)
                             {
                                 retries++;
@@ -110,11 +110,11 @@ namespace Family7080_Flash
 
                                     if (readBuffer[0] == 0)
                                     {
-                                        if (cyclicProgramming == true && programmingData.CyclicProgramming == true)
+                                        if (firstResponse == true && programmingData.CyclicProgramming == true)
                                         {
                                             //handles a VERIFY error problem in CYCLIC PROGRAMMING
                                             Thread.Sleep(1000);
-                                            cyclicProgramming = false;
+                                            firstResponse = false;
                                         }
                                         else
                                         {
@@ -134,8 +134,8 @@ namespace Family7080_Flash
                                     {
                                         int progress = (int)((1.0 - DateTime.Now.Subtract(connectStartTime).TotalSeconds /
                                                               programmingData.ConnectionTimeOut)* 100);
-                                        int progress2 = (int)((100 - retries * 100 / 30));
-                                        backgroundWorker.ReportProgress(Math.Min(progress,progress2), null);
+                                        int retryProgress = 100 - retries * 100 / 30;
+                                        backgroundWorker.ReportProgress(Math.Min(progress,retryProgress), null);
                                     }
                                     // Allow the user to cancel
                                     if (backgroundWorker.CancellationPending)
@@ -173,7 +173,7 @@ namespace Family7080_Flash
 
                             // Must have a read timeout here or the read method can hang indefinitely
                             programmingData.SerialPort.ReadTimeout = 500;
-                            var checkCommandFormat = new byte[] { 85 };
+                            var checkCommandFormat = new byte[] { 0x55 };
                             programmingData.SerialPort.Write(checkCommandFormat, 0, 1);
                             int inputCharacter;
                             try

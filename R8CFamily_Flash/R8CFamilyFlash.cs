@@ -92,7 +92,7 @@ namespace R8CFamily_Flash
             }
             var state = ProgrammingStates.Idle;
             var startTime = DateTime.Now;
-            var useDefaultIdCode = false;
+            var nonDefaultIdCodeUsed = false;
 
             while(state != ProgrammingStates.Done)
             {
@@ -166,31 +166,31 @@ namespace R8CFamily_Flash
 
                         workerThread.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Changing baud rate"));
 
-                        byte btmp;
+                        byte baudRateCommand;
                         switch(data.ProgrammingBaudRate)
                         {
                             case 9600:
-                                btmp = 0xB0;
+                                baudRateCommand = 0xB0;
                                 break;
                             case 19200:
-                                btmp = 0xB1;
+                                baudRateCommand = 0xB1;
                                 break;
                             case 38400:
-                                btmp = 0xB2;
+                                baudRateCommand = 0xB2;
                                 break;
                             case 57600:
-                                btmp = 0xB3;
+                                baudRateCommand = 0xB3;
                                 break;
                             case 115200:
-                                btmp = 0xB4;
+                                baudRateCommand = 0xB4;
                                 break;
                             default:
                                 data.ProgrammingBaudRate = 9600;
-                                btmp = 0xB0;
+                                baudRateCommand = 0xB0;
                                 break;
                         }
 
-                        data.SerialPort.Write(new[] {btmp}, 0, 1);
+                        data.SerialPort.Write(new[] {baudRateCommand}, 0, 1);
 
                         // wait for device to acknowledge
                         data.SerialPort.ReadTimeout = 200;
@@ -204,7 +204,7 @@ namespace R8CFamily_Flash
                             throw new Exception("Timeout occurred whilst setting the bit rate of target");
                         }
 
-                        if(rx != btmp)
+                        if(rx != baudRateCommand)
                         {
                             throw new Exception("Select bit rate command not acknowledged");
                         }
@@ -212,7 +212,7 @@ namespace R8CFamily_Flash
                         data.SerialPort.BaudRate = data.ProgrammingBaudRate;
                         data.SerialPort.DiscardInBuffer();
                         data.SerialPort.DiscardOutBuffer();
-                        data.SerialPort.Write(new[] {btmp}, 0, 1);
+                        data.SerialPort.Write(new[] {baudRateCommand}, 0, 1);
                         try
                         {
                             rx = data.SerialPort.ReadByte();
@@ -221,7 +221,7 @@ namespace R8CFamily_Flash
                         {
                             throw new Exception("Timeout occurred whilst verifying the bit rate of target");
                         }
-                        if(rx != btmp)
+                        if(rx != baudRateCommand)
                         {
                             throw new Exception("Communications with target failed at new baudrate");
                         }
@@ -254,7 +254,7 @@ namespace R8CFamily_Flash
                         for(var i = 0; i < 7; i++)
                         {
                             tmpBuffer[i + 5] = _idCodeBytes[i];
-                            useDefaultIdCode |= (_idCodeBytes[i] != 0xFF);
+                            nonDefaultIdCodeUsed |= (_idCodeBytes[i] != 0xFF);
                         }
 
                         data.SerialPort.Write(tmpBuffer, 0, 12);
@@ -279,8 +279,8 @@ namespace R8CFamily_Flash
                             // if the default ID code has been used and the check passes
                             // then there is no need to erase the device, so jump straight to programming
                             // otherwise force a erase/program cycle 
-                            state = useDefaultIdCode ? ProgrammingStates.EraseDevice : ProgrammingStates.DownloadingProgram;
-                            useDefaultIdCode = false;
+                            state = nonDefaultIdCodeUsed ? ProgrammingStates.EraseDevice : ProgrammingStates.DownloadingProgram;
+                            nonDefaultIdCodeUsed = false;
                         }
                         break;
 
@@ -438,11 +438,11 @@ namespace R8CFamily_Flash
                             data.SerialPort.Write(new byte[] { 0x70 }, 0, 1);
                             try
                             {
-                                var status = 0;
+                                var bytesRead = 0;
                                 var temp = new byte[2];
-                                while(status < 2 && !workerThread.CancellationPending)
+                                while(bytesRead < 2 && !workerThread.CancellationPending)
                                 {
-                                    temp[status++] = (byte)data.SerialPort.ReadByte();
+                                    temp[bytesRead++] = (byte)data.SerialPort.ReadByte();
                                 }
                             }
                             catch
