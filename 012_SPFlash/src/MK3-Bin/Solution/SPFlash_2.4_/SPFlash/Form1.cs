@@ -944,17 +944,16 @@ namespace SPFlash
                                                                     };
 
                                                   // Insert elements in alphabetical order
-                                                  RibbonGalleryItem itemToInsert = newItem;
-                                                  int iii;
-                                                  for (iii = 0; iii < targetGallery.Items.Count; iii++)
+                                                  int index;
+                                                  for (index = 0; index < targetGallery.Items.Count; index++)
                                                   {
-                                                      RibbonGalleryItem existingItem = targetGallery.Items[iii];
-                                                      if (existingItem.Text.CompareTo(itemToInsert.Text) > 0)
+                                                      RibbonGalleryItem existingItem = targetGallery.Items[index];
+                                                      if (existingItem.Text.CompareTo(newItem.Text) > 0)
                                                       {
                                                           break;
                                                       }
                                                   }
-                                                  targetGallery.Items.Insert(iii, itemToInsert);
+                                                  targetGallery.Items.Insert(index, newItem);
                                               }
                                           }
             targetGallery.Items.EndUpdate();
