@@ -585,9 +585,9 @@ namespace SPFlash
                 applicationMenu.RightPaneItems.BeginUpdate();
                 applicationMenu.RightPaneItems.ClearAndDisposeItems();
 
-                var i =
+                var titleItem =
                     new RibbonListItem(new RibbonLabel("Recent Firmware")) {AllowSelection = false};
-                applicationMenu.RightPaneItems.Add(i);
+                applicationMenu.RightPaneItems.Add(titleItem);
                 applicationMenu.RightPaneItems.Add(new RibbonListItem(new RibbonSeparator()));
                 foreach (var fileName in Settings.Default.RecentlyUsedFiles)
                 {
@@ -598,11 +598,11 @@ namespace SPFlash
                     OpenFileSplitButton.Items.Add(button);
 
                     RibbonListItem item = new RibbonListItem();
-                    RibbonButton button2 = new RibbonButton(fileName,
-                                                            Resources.document_16,
-                                                            Resources.document_24);
+                    RibbonButton appMenuButton = new RibbonButton(fileName,
+                                                                  Resources.document_16,
+                                                                  Resources.document_24);
                     item.Click += SelectRecentlyUsedFileAppMenuButtonClick;
-                    item.Items.Add(button2);
+                    item.Items.Add(appMenuButton);
                     applicationMenu.RightPaneItems.Add(item);
                 }
 
