@@ -507,11 +507,11 @@ namespace SPFlash
             {
                 try
                 {
-                    var num1 = Int32.Parse(s1.Substring(3));
-                    var num2 = Int32.Parse(s2.Substring(3));
-                    if (num1 > num2)
+                    var portNumber1 = Int32.Parse(s1.Substring(3));
+                    var portNumber2 = Int32.Parse(s2.Substring(3));
+                    if (portNumber1 > portNumber2)
                         return 1;
-                    if (num1 < num2)
+                    if (portNumber1 < portNumber2)
                         return -1;
                 }
                 catch (Exception)
