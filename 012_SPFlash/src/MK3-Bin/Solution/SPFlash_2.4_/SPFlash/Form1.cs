@@ -121,8 +121,8 @@ namespace SPFlash
                     try
                     {
                         var fileInfo = new FileInfo(file);
-                        var assmbleName = AssemblyName.GetAssemblyName(fileInfo.FullName);
-                        if (assmbleName.FullName == args.Name)
+                        var assemblyName = AssemblyName.GetAssemblyName(fileInfo.FullName);
+                        if (assemblyName.FullName == args.Name)
                         {
                             Trace.WriteLine(String.Format("SPFlash : FindAssembliesInDirectory assembly found"));
                             return Assembly.LoadFile(fileInfo.FullName);
