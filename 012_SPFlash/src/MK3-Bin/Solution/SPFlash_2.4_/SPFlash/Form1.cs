@@ -215,12 +215,12 @@ namespace SPFlash
             }
         }
 
-        private void UpdateNotifyIconProgress(int p)
+        private void UpdateNotifyIconProgress(int percent)
         {
             if (Messages == null || Messages.Count <= 0) return;
             notifyIcon.ShowBalloonTip(1000, notifyIcon.BalloonTipTitle,
-                                      p > 0
-                                          ? String.Format("{0} ({1}%)", Messages[Messages.Count - 1].Description, p)
+                                      percent > 0
+                                          ? String.Format("{0} ({1}%)", Messages[Messages.Count - 1].Description, percent)
                                           : Messages[Messages.Count - 1].Description,
                                       notifyIcon.BalloonTipIcon);
         }
