@@ -268,7 +268,7 @@ namespace SPFlash
             this.targetGallery.Name = "targetGallery";
             this.targetGallery.TextImageRelation = C1.Win.C1Ribbon.TextImageRelation.ImageBeforeText;
             this.targetGallery.VisibleItems = 1;
-            this.targetGallery.SelectedIndexChanged += new System.EventHandler(this.TargetsComboBox_SelectedIndexChanged);
+            this.targetGallery.SelectedIndexChanged += new System.EventHandler(this.TargetGallery_SelectedIndexChanged);
             // 
             // targetTypeFilterComboBox
             // 

@@ -999,7 +999,7 @@ namespace SPFlash
             SaveUserSettings();
         }
 
-        private void TargetsComboBox_SelectedIndexChanged(object sender, EventArgs e)
+        private void TargetGallery_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (targetGallery.SelectedItem == null) return;
             var newTarget = targetGallery.SelectedItem.Text.Trim();
