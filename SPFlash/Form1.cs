@@ -121,8 +121,8 @@ namespace SPFlash
                     try
                     {
                         var fileInfo = new FileInfo(file);
-                        var assmbleName = AssemblyName.GetAssemblyName(fileInfo.FullName);
-                        if (assmbleName.FullName == args.Name)
+                        var assemblyName = AssemblyName.GetAssemblyName(fileInfo.FullName);
+                        if (assemblyName.FullName == args.Name)
                         {
                             Trace.WriteLine(String.Format("SPFlash : FindAssembliesInDirectory assembly found"));
                             return Assembly.LoadFile(fileInfo.FullName);
@@ -215,12 +215,12 @@ namespace SPFlash
             }
         }
 
-        private void UpdateNotifyIconProgress(int p)
+        private void UpdateNotifyIconProgress(int percent)
         {
             if (Messages == null || Messages.Count <= 0) return;
             notifyIcon.ShowBalloonTip(1000, notifyIcon.BalloonTipTitle,
-                                      p > 0
-                                          ? String.Format("{0} ({1}%)", Messages[Messages.Count - 1].Description, p)
+                                      percent > 0
+                                          ? String.Format("{0} ({1}%)", Messages[Messages.Count - 1].Description, percent)
                                           : Messages[Messages.Count - 1].Description,
                                       notifyIcon.BalloonTipIcon);
         }
@@ -507,11 +507,11 @@ namespace SPFlash
             {
                 try
                 {
-                    var num1 = Int32.Parse(s1.Substring(3));
-                    var num2 = Int32.Parse(s2.Substring(3));
-                    if (num1 > num2)
+                    var portNumber1 = Int32.Parse(s1.Substring(3));
+                    var portNumber2 = Int32.Parse(s2.Substring(3));
+                    if (portNumber1 > portNumber2)
                         return 1;
-                    if (num1 < num2)
+                    if (portNumber1 < portNumber2)
                         return -1;
                 }
                 catch (Exception)
@@ -585,9 +585,9 @@ namespace SPFlash
                 applicationMenu.RightPaneItems.BeginUpdate();
                 applicationMenu.RightPaneItems.ClearAndDisposeItems();
 
-                var i =
+                var titleItem =
                     new RibbonListItem(new RibbonLabel("Recent Firmware")) {AllowSelection = false};
-                applicationMenu.RightPaneItems.Add(i);
+                applicationMenu.RightPaneItems.Add(titleItem);
                 applicationMenu.RightPaneItems.Add(new RibbonListItem(new RibbonSeparator()));
                 foreach (var fileName in Settings.Default.RecentlyUsedFiles)
                 {
@@ -598,11 +598,11 @@ namespace SPFlash
                     OpenFileSplitButton.Items.Add(button);
 
                     RibbonListItem item = new RibbonListItem();
-                    RibbonButton button2 = new RibbonButton(fileName,
-                                                            Resources.document_16,
-                                                            Resources.document_24);
+                    RibbonButton appMenuButton = new RibbonButton(fileName,
+                                                                  Resources.document_16,
+                                                                  Resources.document_24);
                     item.Click += SelectRecentlyUsedFileAppMenuButtonClick;
-                    item.Items.Add(button2);
+                    item.Items.Add(appMenuButton);
                     applicationMenu.RightPaneItems.Add(item);
                 }
 
@@ -944,17 +944,16 @@ namespace SPFlash
                                                                     };
 
                                                   // Insert elements in alphabetical order
-                                                  RibbonGalleryItem itemToInsert = newItem;
-                                                  int iii;
-                                                  for (iii = 0; iii < targetGallery.Items.Count; iii++)
+                                                  int index;
+                                                  for (index = 0; index < targetGallery.Items.Count; index++)
                                                   {
-                                                      RibbonGalleryItem existingItem = targetGallery.Items[iii];
-                                                      if (existingItem.Text.CompareTo(itemToInsert.Text) > 0)
+                                                      RibbonGalleryItem existingItem = targetGallery.Items[index];
+                                                      if (existingItem.Text.CompareTo(newItem.Text) > 0)
                                                       {
                                                           break;
                                                       }
                                                   }
-                                                  targetGallery.Items.Insert(iii, itemToInsert);
+                                                  targetGallery.Items.Insert(index, newItem);
                                               }
                                           }
             targetGallery.Items.EndUpdate();
@@ -1000,7 +999,7 @@ namespace SPFlash
             SaveUserSettings();
         }
 
-        private void TargetsComboBox_SelectedIndexChanged(object sender, EventArgs e)
+        private void TargetGallery_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (targetGallery.SelectedItem == null) return;
             var newTarget = targetGallery.SelectedItem.Text.Trim();
