@@ -106,22 +106,22 @@ namespace SPFlashPlugIn
         {
             // Add all byte-pairs of the payload
             // Take one's complement
-            int size = 0;
-            size += PayloadLength;  // Add byte-count
+            int checkSum = 0;
+            checkSum += PayloadLength;  // Add byte-count
             long address = Address;
             for (int i = 0; i < AddressLengthForType[(int) RecordType] / 2; i++)
             {
-                size += (int) (address & 0xFF);
+                checkSum += (int) (address & 0xFF);
                 address = address >> 8;
             }
             // Add bytes of the data
-            byte[] b = Data();
-            for (int i = 0; i < b.Length; i++)
+            byte[] data = Data();
+            for (int i = 0; i < data.Length; i++)
             {
-                size += b[i];
+                checkSum += data[i];
             }
-            size = ~size;
-            return (byte)size;
+            checkSum = ~checkSum;
+            return (byte)checkSum;
         }
 
         public bool CheckSumOk
