@@ -39,7 +39,7 @@ namespace SPFlashPlugIn
                     if (theRecord.RecordType == MotorolaHexRecord.RecordTypes.S0)
                     {
                         // Header record
-                        ModuleName = GetModuleNameFromRecord(theRecord); ;
+                        ModuleName = GetModuleNameFromRecord(theRecord);
                     }
                     else if (theRecord.IsDataRecord == true)
                     {
@@ -73,7 +73,7 @@ namespace SPFlashPlugIn
                     if (theRecord.RecordType == MotorolaHexRecord.RecordTypes.S0)
                     {
                         // Header record
-                        ModuleName = GetModuleNameFromRecord(theRecord); ;
+                        ModuleName = GetModuleNameFromRecord(theRecord);
                     }
                     else if (theRecord.IsDataRecord == true)
                     {
