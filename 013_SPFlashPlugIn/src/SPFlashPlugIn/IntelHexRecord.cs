@@ -73,7 +73,7 @@ namespace SPFlashPlugIn
         {
             get
             {
-                string hexAddressStr = _recordString.Substring(3, 4);
+                string hexAddressStr = _recordString.Substring(3, AddressLengthForType);
                 uint address;
                 if (!UInt32.TryParse(hexAddressStr, System.Globalization.NumberStyles.HexNumber, null, out address))
                 {
