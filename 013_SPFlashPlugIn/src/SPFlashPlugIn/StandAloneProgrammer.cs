@@ -233,9 +233,9 @@ namespace SPFlashPlugIn
             }
 
             bool found = false;
-            foreach (string x in SerialPort.GetPortNames())
+            foreach (string portName in SerialPort.GetPortNames())
             {
-                if (x == _comPortName)
+                if (portName == _comPortName)
                 {
                     found = true;
                     break;
