@@ -121,7 +121,7 @@ namespace STFamily_Flash
                 progData.SerialPort.RtsEnable = true;
 
                 string cleanedComPortStr = progData.SerialPort.PortName.Substring(progData.SerialPort.PortName.TrimEnd("0123456789".ToCharArray()).Length);
-                byte binSuccess = (byte)STMWrapper.ERRORS.SUCCESS;
+                byte binSuccess = STMWrapper.ERRORS.SUCCESS;
                 int progPct = 0;
                 int stepResult = 0;
 
@@ -139,13 +139,13 @@ namespace STFamily_Flash
                     {
                         throw new InvalidOperationException("Communication failed - COM Port not available");
                     }
-                    success = (byte)STMWrapper.ERRORS.SUCCESS;
+                    success = STMWrapper.ERRORS.SUCCESS;
 
                     progPct += 3;
                     bwAsync.ReportProgress(progPct,new PluginEventMessage(MessageEventType.Note, "Connecting to target"));
 
                     stepResult = stProg.GetTargetInfo();
-                    if (success != (byte) STMWrapper.ERRORS.SUCCESS + stepResult)
+                    if (success != STMWrapper.ERRORS.SUCCESS + stepResult)
                     {
                         throw new InvalidOperationException("Communication failed - verify target connection");
                     }
@@ -156,7 +156,7 @@ namespace STFamily_Flash
                         bwAsync.ReportProgress(progPct,
                                                new PluginEventMessage(MessageEventType.Note, "Removing protection"));
                         binSuccess = STMWrapper.STBL_READOUT_PERM_UNPROTECT();
-                        if (binSuccess != (byte)STMWrapper.ERRORS.SUCCESS)
+                        if (binSuccess != STMWrapper.ERRORS.SUCCESS)
                         {
                             throw new InvalidOperationException("Failed to remove device protection");
                         }
@@ -179,7 +179,7 @@ namespace STFamily_Flash
                         bwAsync.ReportProgress(progPct,
                                                new PluginEventMessage(MessageEventType.Note,
                                                                       "Erasing target flash memory"));
-                        binSuccess = (byte)stProg.EraseTarget(bwAsync);
+                        binSuccess = stProg.EraseTarget(bwAsync);
 
                         if (binSuccess != 0)
                         {
