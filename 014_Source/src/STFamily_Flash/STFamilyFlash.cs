@@ -193,7 +193,7 @@ namespace STFamily_Flash
                         tempFile = TempFileHelper.CreateTempFile(thisMapData);
 
                         progPct = 2;
-                        int filesize = stProg.GetFileInfo(tempFile);
+                        int mapStatus = stProg.GetFileInfo(tempFile);
                     }
                 }
 
