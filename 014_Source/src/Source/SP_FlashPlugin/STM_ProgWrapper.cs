@@ -61,13 +61,13 @@ namespace STM32Programmer
 			}
 
 
-			if (iStatus != (int)STMWrapper.ERRORS.SUCCESS)
+			if (iStatus != STMWrapper.ERRORS.SUCCESS)
 			{
 				return iStatus;
 			}
 			iStatus = STMWrapper.SetTimeOut(timeout);
 
-			if (iStatus != (int)STMWrapper.ERRORS.SUCCESS)
+			if (iStatus != STMWrapper.ERRORS.SUCCESS)
 			{
 				return iStatus;
 			}
@@ -93,7 +93,7 @@ namespace STM32Programmer
 			//get target ID
 			iStatus2 = STMWrapper.GetDevCmd(out dwDevID, out cmd);
 
-			if (iStatus2 != (int)STMWrapper.ERRORS.SUCCESS)
+			if (iStatus2 != STMWrapper.ERRORS.SUCCESS)
 			{
 				if (STMWrapper.COM_is_Open() == 1)
 				{
@@ -109,7 +109,7 @@ namespace STM32Programmer
 				byte NbBytes = 0;
 				if (STMWrapper.STBL_GET_ID(out NbBytes, IntPtr.Zero) == 0)
 				{
-					byte[] ID = new byte[(int)NbBytes];
+					byte[] ID = new byte[NbBytes];
 					if (STMWrapper.STBL_GET_ID(out NbBytes, IntPtr.Zero) == 0)
 					{
 						Dev_Id = 0;
@@ -134,7 +134,7 @@ namespace STM32Programmer
 			}
 			else
 			{
-				iStatus2 = (int)FilesWrapper.ERRORS.FILES_UNABLETOOPENFILE;
+				iStatus2 = FilesWrapper.ERRORS.FILES_UNABLETOOPENFILE;
 			}
 
 			int iStatusTotal = iStatus2 + iStatus;
@@ -219,7 +219,7 @@ namespace STM32Programmer
 
 					//second param is a structure that is returned when the file has been opened
 					iStatus2 = (int)FilesWrapper.FILES_FilterImageForOperation(Handle, ref mapping, (uint)FilesWrapper.FilesConstants.OPERATION_UPLOAD, optimize);
-					if (iStatus2 == (int)FilesWrapper.ERRORS.FILES_NOERROR)
+					if (iStatus2 == FilesWrapper.ERRORS.FILES_NOERROR)
 					{
 						iStatus2 = (int)FilesWrapper.FILES_GetImageNbElement(Handle, out UNPROTECT_RETURN);
 					}
@@ -231,11 +231,11 @@ namespace STM32Programmer
 					{
 						STMWrapper.COM_Close();
 					}
-					return (int)FilesWrapper.ERRORS.FILES_UNEXPECTEDERROR;
+					return FilesWrapper.ERRORS.FILES_UNEXPECTEDERROR;
 				}
 
 				var progressbarPercent = 0;
-				if ((FilesWrapper.FILES_GetImageNbElement(Handle, out NbElements) == (uint)FilesWrapper.ERRORS.FILES_NOERROR) && (iStatus2 == (int)FilesWrapper.ERRORS.FILES_NOERROR))
+				if ((FilesWrapper.FILES_GetImageNbElement(Handle, out NbElements) == (uint)FilesWrapper.ERRORS.FILES_NOERROR) && (iStatus2 == FilesWrapper.ERRORS.FILES_NOERROR))
 				{
 					uint iStatus = 1;
 					for (uint i = 0; i < NbElements; i++)
