@@ -81,7 +81,7 @@ namespace STM32Programmer
 
 		public int GetTargetInfo()
 		{
-			byte dwDevID = 0;
+			byte blVersion = 0;
 			if (STMWrapper.STBL_Init_BL() != 0)
 			{
 				return 1;
@@ -91,7 +91,7 @@ namespace STM32Programmer
 			STMWrapper.Commands cmd = new STMWrapper.Commands();
 
 			//get target ID
-			iStatus2 = STMWrapper.GetDevCmd(out dwDevID, out cmd);
+			iStatus2 = STMWrapper.GetDevCmd(out blVersion, out cmd);
 
 			if (iStatus2 != STMWrapper.ERRORS.SUCCESS)
 			{
@@ -215,13 +215,13 @@ namespace STM32Programmer
 					
 					
 					iStatus2 = 0;
-					uint UNPROTECT_RETURN = 0;
+					uint filteredNbElements = 0;
 
 					//second param is a structure that is returned when the file has been opened
 					iStatus2 = (int)FilesWrapper.FILES_FilterImageForOperation(Handle, ref mapping, (uint)FilesWrapper.FilesConstants.OPERATION_UPLOAD, optimize);
 					if (iStatus2 == FilesWrapper.ERRORS.FILES_NOERROR)
 					{
-						iStatus2 = (int)FilesWrapper.FILES_GetImageNbElement(Handle, out UNPROTECT_RETURN);
+						iStatus2 = (int)FilesWrapper.FILES_GetImageNbElement(Handle, out filteredNbElements);
 					}
 				}
 				else
@@ -262,11 +262,11 @@ namespace STM32Programmer
 
 								iStatus = STMWrapper.STBL_DNLOAD(element.dwAddress, dataToFlash, element.dwDataLength, optimize);
 
-								string message2;
+								string message;
 								if (iStatus != 0)
 								{
-									message2 = String.Format("Verifying page {1} ({2:X}), Status {0} ", iStatus, i, element.dwAddress);
-									worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.Note, UseVerboseMessaging ? message2 : null));
+									message = String.Format("Verifying page {1} ({2:X}), Status {0} ", iStatus, i, element.dwAddress);
+									worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.Note, UseVerboseMessaging ? message : null));
 
 									iStatus = STMWrapper.STBL_VERIFY(element.dwAddress, dataToFlash, element.dwDataLength, optimize);
 
@@ -284,8 +284,8 @@ namespace STM32Programmer
 									}
 								}
 
-								message2 = String.Format("Programmed page {1} ({2:X}), Status {0} ", iStatus, i, element.dwAddress);
-								worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.Note, UseVerboseMessaging ? message2 : null));
+								message = String.Format("Programmed page {1} ({2:X}), Status {0} ", iStatus, i, element.dwAddress);
+								worker.ReportProgress(WorkerCnt + progressbarPercent, new PluginEventMessage(PluginEventMessage.EventTypes.Note, UseVerboseMessaging ? message : null));
 							}
 							else
 							{
