@@ -95,7 +95,7 @@ namespace Family7080_Flash
 
                             int retries = 0;
 
-                            bool firstResponse = true;
+                            bool skipFirstReply = true;
                             while (DateTime.Now.Subtract(connectStartTime).TotalSeconds < programmingData.ConnectionTimeOut && retries < 30 && programmingState == ProgrammingStates.Connecting || programmingData.CyclicProgramming)
                             {
                                 retries++;
@@ -110,11 +110,11 @@ namespace Family7080_Flash
 
                                     if (readBuffer[0] == 0)
                                     {
-                                        if (firstResponse == true && programmingData.CyclicProgramming == true)
+                                        if (skipFirstReply == true && programmingData.CyclicProgramming == true)
                                         {
                                             //handles a VERIFY error problem in CYCLIC PROGRAMMING
                                             Thread.Sleep(1000);
-                                            firstResponse = false;
+                                            skipFirstReply = false;
                                         }
                                         else
                                         {
