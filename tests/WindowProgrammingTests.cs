@@ -29,6 +29,7 @@ public class WindowProgrammingTests : TestFiles
     {
         _window = window;
         window.Dialogs = null;
+        WindowFixture.Settings.Reset();
         _form = window.ShowForm((sender, e) =>
         {
             // What Form1Load does when the first argument is showalltargets

@@ -15,7 +15,7 @@ using Xunit;
 /// <summary>
 /// What the window tests share: one UI thread (Mono posts every BackgroundWorker event to the first UI thread of the process),
 /// on which each test creates Form1 as Program does; the built plug-ins copied to where Form1 looks for them (beside the test
-/// host), removed at the end; default settings. While Dialogs is set, the UI thread closes every modal dialog twice a second
+/// host), removed at the end. Each test starts from default settings. While Dialogs is set, the UI thread closes every modal dialog twice a second
 /// and records its text there
 /// </summary>
 public sealed class WindowFixture : IDisposable
@@ -27,7 +27,6 @@ public sealed class WindowFixture : IDisposable
 
     public WindowFixture()
     {
-        Settings.Reset(); // no recent file of a run that ended before cleaning up
         Directory.CreateDirectory(_targets);
         foreach (var file in Directory.GetFiles(Path.Combine(SerialLine.Build, "Targets")))
         {
@@ -111,6 +110,7 @@ public class WindowTests : TestFiles
     {
         _window = window;
         window.Dialogs = new List<string>();
+        WindowFixture.Settings.Reset(); // no recent file of an earlier test, or of a run that ended before cleaning up
         _form = window.ShowForm();
     }
 
