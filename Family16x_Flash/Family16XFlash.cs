@@ -70,7 +70,7 @@ namespace Family16x_Flash
         #region Inherited methods
         public override void Program(object sender, DoWorkEventArgs e)
         {
-            if (!(sender is BackgroundWorker from))
+            if (!(sender is BackgroundWorker worker))
             {
                 throw new ArgumentNullException(nameof(sender));
             }
@@ -94,7 +94,7 @@ namespace Family16x_Flash
                     {
                         case ProgrammingStates.Idle:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Start, ""));
+                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Start, ""));
                             if (pd.ProgramRangeDefined)
                             {
                                 if (pd.ProgramStartAddress%256 != 0)
@@ -119,7 +119,7 @@ namespace Family16x_Flash
                         break;
                         case ProgrammingStates.Connecting:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Connecting to target"));
+                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Connecting to target"));
                             var enterBootLoader = true;
                             var connectionStart = DateTime.Now;
                             pd.SerialPort.ReadTimeout = 500;
@@ -128,7 +128,7 @@ namespace Family16x_Flash
                             {
                                 if (pd.UseVerboseMessaging)
                                 {
-                                    from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Sending at {DateTime.Now}"));
+                                    worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Sending at {DateTime.Now}"));
                                 }
                                 pd.SerialPort.Write(new byte[1], 0, 1);
                                 try
@@ -155,11 +155,11 @@ namespace Family16x_Flash
                                 {
                                     if (pd.UseVerboseMessaging)
                                     {
-                                        from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Attempt {attempt++} failed at {DateTime.Now}"));
+                                        worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Attempt {attempt++} failed at {DateTime.Now}"));
                                     }
                                     if (!pd.CyclicProgramming)
-                                        from.ReportProgress((int)((1 - (DateTime.Now.Subtract(connectionStart).TotalSeconds / pd.ConnectionTimeOut)) * 100), null);
-                                    if (from.CancellationPending)
+                                        worker.ReportProgress((int)((1 - (DateTime.Now.Subtract(connectionStart).TotalSeconds / pd.ConnectionTimeOut)) * 100), null);
+                                    if (worker.CancellationPending)
                                     {
                                         throw new Exception("Cancelled by user");
                                     }
@@ -173,7 +173,7 @@ namespace Family16x_Flash
                         break;
                         case ProgrammingStates.DownloadingBootLoader:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Downloading boot loader program"));
+                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Downloading boot loader program"));
 
                             var bl = new IntelHexFile();
                             bl.Parse(loadIntel ? System.Text.Encoding.ASCII.GetString(Resources.intel_bootloader) : System.Text.Encoding.ASCII.GetString(Resources.amd_bootloader));
@@ -189,9 +189,9 @@ namespace Family16x_Flash
                             byte[] buffer = null;
                             bl.GetDataBlock(bl.StartAddress, 704, 0xFF, out buffer, false);
                             pd.SerialPort.Write(buffer, 0, 704);
-                            while ((pd.SerialPort.BytesToWrite > 0) && !from.CancellationPending)
+                            while ((pd.SerialPort.BytesToWrite > 0) && !worker.CancellationPending)
                             {
-                                from.ReportProgress(((704 - pd.SerialPort.BytesToWrite)*100)/704);
+                                worker.ReportProgress(((704 - pd.SerialPort.BytesToWrite)*100)/704);
                             }
                             if (pd.SerialPort.BytesToWrite > 0)
                             {
@@ -221,7 +221,7 @@ namespace Family16x_Flash
                         {
                             if (pd.UseVerboseMessaging)
                             {
-                                from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Checking boot loader is running"));
+                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Checking boot loader is running"));
                             }
                             pd.SerialPort.ReadTimeout = 200;
                             pd.SerialPort.Write(new byte[1], 0, 1);
@@ -256,7 +256,7 @@ namespace Family16x_Flash
                             }
                             if (!loadIntel && (val == 0x89))
                             {
-                                from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Intel flash memory is used on target, need to restart boot loader load process"));
+                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Intel flash memory is used on target, need to restart boot loader load process"));
                                 if (MessageBox.Show("Please power off and on the target then click OK", "Target Reset Required", MessageBoxButtons.OKCancel) == DialogResult.Cancel)
                                 {
                                     throw new Exception("Cancelled by user");
@@ -272,7 +272,7 @@ namespace Family16x_Flash
                         break;
                         case ProgrammingStates.EraseRequiredBlocks:
                         {
-                            from.ReportProgress(-1, pd.PerformFullErase ?
+                            worker.ReportProgress(-1, pd.PerformFullErase ?
                                 new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Erasing entire target flash memory") :
                                     new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Erasing target flash memory"));
                             try
@@ -296,7 +296,7 @@ namespace Family16x_Flash
                             var flashTypeSMIndex = new List<string>() { "SM-Profibus", "SM-CAN", "SM-CANopen", "SM-INTERBUS", "SM-DeviceNet" };
                             for (var block = 0; block < FlashBlockSizes.GetLength(1); ++block)
                             {
-                                if (from.CancellationPending)
+                                if (worker.CancellationPending)
                                 {
                                     throw new Exception("Cancelled by user");
                                 }
@@ -324,7 +324,7 @@ namespace Family16x_Flash
                                     {
                                         if (pd.UseVerboseMessaging)
                                         {
-                                            from.ReportProgress(progress, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Erasing block {block} starting at address {blockAddress} with block address {blockAddress >> 14}"));
+                                            worker.ReportProgress(progress, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Erasing block {block} starting at address {blockAddress} with block address {blockAddress >> 14}"));
                                         }
                                         pd.SerialPort.ReadTimeout = 10000;
                                         var data = new byte[2];
@@ -348,14 +348,14 @@ namespace Family16x_Flash
                                 }
                                 blockAddress += FlashBlockSizes[type, block]*1024;
                                 progress = (block*100)/FlashBlockSizes.GetLength(1);
-                                from.ReportProgress(progress);
+                                worker.ReportProgress(progress);
                             }
                             state = ProgrammingStates.DownloadingProgram;
                         }
                         break;
                         case ProgrammingStates.DownloadingProgram:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Downloading program to target"));
+                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, "Downloading program to target"));
                             if (programFile == null)
                             {
                                 throw new InvalidOperationException("Program file object is null");
@@ -387,14 +387,14 @@ namespace Family16x_Flash
                             {
                                 address = pd.ProgramStartAddress;
                                 writeLength = (pd.ProgramEndAddress - pd.ProgramStartAddress) + 1;
-                                from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Range programming {writeLength} bytes starting at address {address}"));
+                                worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Note, $"Range programming {writeLength} bytes starting at address {address}"));
                             }
                             var packet = new byte[pd.SerialPort.WriteBufferSize];
                             byte[] blockData = null;
                             var downloadStart = DateTime.Now;
                             while (((DateTime.Now.Subtract(downloadStart).TotalMilliseconds < timeout) || (bytesWritten >= writeLength)) && (bytesWritten < (writeLength + 256)))
                             {
-                                if (from.CancellationPending)
+                                if (worker.CancellationPending)
                                 {
                                     throw new Exception("Cancelled by user");
                                 }
@@ -474,7 +474,7 @@ namespace Family16x_Flash
                                 }
                                 bytesWritten += 256;
                                 address += 256;
-                                from.ReportProgress((int)((bytesWritten*100)/(writeLength)));
+                                worker.ReportProgress((int)((bytesWritten*100)/(writeLength)));
                             }
                             if (bytesWritten < writeLength)
                             {
@@ -485,13 +485,13 @@ namespace Family16x_Flash
                         break;
                         case ProgrammingStates.ProgrammingComplete:
                         {
-                            from.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Complete, $"Completed successfully in {DateTime.Now.Subtract(programStart).TotalSeconds:N3} seconds"));
+                            worker.ReportProgress(-1, new PluginEventMessage(PluginEventMessage.EventTypes.Complete, $"Completed successfully in {DateTime.Now.Subtract(programStart).TotalSeconds:N3} seconds"));
                             if (pd.CyclicProgramming)
                             {
                                 pd.SerialPort.ReadTimeout = 200;
                                 while (true)
                                 {
-                                    if (from.CancellationPending)
+                                    if (worker.CancellationPending)
                                     {
                                         throw new Exception("Cancelled by user");
                                     }
